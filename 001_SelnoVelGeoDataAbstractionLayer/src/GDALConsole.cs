@@ -345,7 +345,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             arguments.Add("\"" + outputFile + "\"");
 
             // -expand comes after the file names. gdal_translate accepts options in any position.
-            if (colorTable != GDALTypes.ColorTable.NONE)
+            if (colorTable != GDALTypes.ColorTable.DEFAULT)
             {
                 arguments.Add("-expand");
                 arguments.Add(GDALTypes.getColorString(colorTable));
@@ -435,7 +435,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             arguments.Add("\"" + inputFile + "\"");
             arguments.Add("\"" + outputFile + "\"");
 
-            if (colorTable != GDALTypes.ColorTable.NONE)
+            if (colorTable != GDALTypes.ColorTable.DEFAULT)
             {
                 arguments.Add("-expand");
                 arguments.Add(GDALTypes.getColorString(colorTable));
@@ -598,7 +598,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             arguments.Add("\"" + inputFile + "\"");
             arguments.Add("\"" + outputFile + "\"");
 
-            if (photometric != GDALTypes.Photometric.NONE)
+            if (photometric != GDALTypes.Photometric.UNDEFINED)
             {
                 arguments.Add("-co");
                 arguments.Add(string.Format("\"PHOTOMETRIC={0}\"", GDALTypes.getPhotometricSring(photometric)));
@@ -976,7 +976,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             }
             addExtent(ref arguments, minHorizontal, maxHorizontal, minVertical, maxVertical);
             addOutputFormat(ref arguments, outputRasterFormat, sourceEpsg, false);
-            if (outputType != GDALTypes.OutputType.NONE)
+            if (outputType != GDALTypes.OutputType.Undefined)
             {
                 arguments.Add("-ot");
                 string strOutputType = outputType.ToString();

@@ -29,6 +29,13 @@ namespace SelnoVel.GeoTools {
 
         protected const int WARNING_START = 100;
 
+        public enum ReturnCodes {
+            SUCCESS = ERROR_NONE,
+            ERROR_PARAMETER = ERROR_PARAMETER_VERIFICATION,
+            ERROR_EXECUTION = ERROR_EXCEPTION,
+            THREAD_ABORT = ERROR_TOOL_ABORTED
+        }
+
         private static readonly string[] ERROR_STRINGS = {
                                                              "Perfectly done",
                                                              "Problems to parse a parameter",
@@ -528,7 +535,7 @@ namespace SelnoVel.GeoTools {
         public const string FILE_IDENTIFIER = "File";
         public const string DIRECTORY_IDENTIFIER = "Directory";
 
-        public const GDALProvider.GdalProviderType GDAL_DEFAULT_PROVIDER = GDALProvider.GdalProviderType.GdalAndOrg;
+        public const GDALProvider.GdalProviderType GDAL_DEFAULT_PROVIDER = GDALProvider.GdalProviderType.GDAL_EMBEDDED_1_10_1;
 
         protected readonly int NR_DOWNLOAD_TRIALS = 3;
 

@@ -1,0 +1,19 @@
+using System;
+using System.Configuration;
+
+namespace SelnoVel.Configuration
+{
+    /// <summary>
+    /// Settings from the program's config file (GeoToolsCmd.exe.config, appSettings).
+    /// </summary>
+    public class AppConfigWrapper
+    {
+        /// <summary>
+        /// 1 writes JPEG 2000 instead of ECW; any other value is the ECW target compression ratio.
+        /// </summary>
+        public static int ecwCompressionFactor
+        {
+            get { return Convert.ToInt32(ConfigurationManager.AppSettings["ecwCompressionFactor"]); }
+        }
+    }
+}

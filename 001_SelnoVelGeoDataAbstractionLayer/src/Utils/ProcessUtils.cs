@@ -1,0 +1,42 @@
+using System.Diagnostics;
+using System.Reflection;
+using log4net;
+
+namespace SelnoVel.Utils
+{
+    /// <summary>
+    /// Starts external programs. The arguments are joined with spaces; callers quote them.
+    /// </summary>
+    public class ProcessUtils
+    {
+        private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public static int runProcess(bool waitForExit, string executable, string[] arguments)
+        {
+            return runProcess(waitForExit, executable, null, arguments);
+        }
+
+        /// <summary>
+        /// Returns the exit code, or 0 at once when not waiting for the exit.
+        /// </summary>
+        public static int runProcess(bool waitForExit, string executable, string workingDir, string[] arguments)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo(executable, string.Join(" ", arguments));
+            startInfo.UseShellExecute = false;
+            if (workingDir != null)
+            {
+                startInfo.WorkingDirectory = workingDir;
+            }
+            _logger.InfoFormat("runProcess(): {0} {1}", executable, startInfo.Arguments);
+            using (Process process = Process.Start(startInfo))
+            {
+                if (!waitForExit)
+                {
+                    return 0;
+                }
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+}
