@@ -7,7 +7,9 @@ using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
+using SelnoVel.GeoDataAbstractionLayer;
 using SelnoVel.GeoTools;
+using SelnoVel.Utils;
 
 namespace GeoToolsCmd
 {
@@ -27,6 +29,14 @@ namespace GeoToolsCmd
 
         public static int run(string[] args)
         {
+            // The tools run GDAL's programs from <app>\GDAL, installed from the packet beside the program.
+            string appDir = AssemblyUtils.getAssemblyDirectory(Assembly.GetEntryAssembly());
+            GDALInstaller installer = new GDALInstaller(appDir, GDALInstaller.VersionType.GDAL1_10_1_MAPSERVER6_4_0);
+            if (!installer.isInstalled(appDir))
+            {
+                installer.install(appDir);
+            }
+
             List<BaseTool> tools = typeof(BaseTool).Assembly.GetTypes()
                 .Where(type => type.IsSubclassOf(typeof(BaseTool)) && !type.IsAbstract)
                 .OrderBy(type => type.Name)

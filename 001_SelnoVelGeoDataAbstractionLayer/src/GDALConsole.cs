@@ -26,7 +26,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
         private string _path;
        
         [DllImport("kernel32.dll", EntryPoint = "GetShortPathName", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern uint GetShortPathName(string lpszLongPath, char[] lpszShortPath, int cchBuffer);
+        private static extern uint GetShortPathName(string lpszLongPath, [Out] char[] lpszShortPath, int cchBuffer);
         /// <summary>
         /// Numbers in arguments use the invariant culture, so a machine using a decimal comma still
         /// passes 0.5, not 0,5.
@@ -420,7 +420,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 }
             }
             
-            if (minVertical != 0 || maxHorizontal != 0 || minVertical != 0 || maxVertical != 0)
+            if (minHorizontal != 0 || maxHorizontal != 0 || minVertical != 0 || maxVertical != 0)
             {
                 // -projwin takes ulx uly lrx lry, which is the top-left corner followed by the
                 // bottom-right: minX maxY maxX minY.
@@ -816,7 +816,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 arguments.Add("\"" + destProj4 + "\"");
             }
 
-            if (minVertical != 0 || maxHorizontal != 0 || minVertical != 0 || maxVertical != 0)
+            if (minHorizontal != 0 || maxHorizontal != 0 || minVertical != 0 || maxVertical != 0)
             {
                 if (clipSourceOrTarget)
                 {

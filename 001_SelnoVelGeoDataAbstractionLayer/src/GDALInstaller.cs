@@ -97,6 +97,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                                          new FileInfo ("proj.dll", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
                                          new FileInfo ("proj.exe", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
                                          new FileInfo ("rgb2pct.py", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
+                                         new FileInfo ("rgb2pct.bat", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
                                          new FileInfo ("spatialite.dll", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
                                          new FileInfo ("sqlite3.dll", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),
                                          new FileInfo ("ssleay32.dll", FileInfo.PacketType.CORE, FileInfo.TargetSubDirType.ROOT),

@@ -2,6 +2,13 @@ namespace SelnoVel.GeoDataAbstractionLayer
 {
     public class GDALTypes
     {
+        /// <summary>
+        /// The exit code of a GDAL program that succeeded.
+        /// </summary>
+        public enum ErrorCode
+        {
+            ERROR_NONE = 0,
+        }
         public enum OutputType
         {
             /// <summary>

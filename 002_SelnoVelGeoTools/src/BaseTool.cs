@@ -36,6 +36,12 @@ namespace SelnoVel.GeoTools {
             THREAD_ABORT = ERROR_TOOL_ABORTED
         }
 
+        public enum EXIT_CODE {
+            SUCCESS = ERROR_NONE,
+            INPUT_PARAMETERS_CORRUPT = ERROR_PARAMETER_VERIFICATION,
+            UNKNOWN_PROBLEM_OCCURED = ERROR_UNKNOWN
+        }
+
         private static readonly string[] ERROR_STRINGS = {
                                                              "Perfectly done",
                                                              "Problems to parse a parameter",

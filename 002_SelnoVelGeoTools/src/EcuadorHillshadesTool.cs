@@ -3,8 +3,6 @@ using System.IO;
 using log4net;
 using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
-using SelnoVel.MapGenerators;
-using SelnoVel.WindowsUtils;
 using System.ComponentModel.DataAnnotations;
 
 namespace SelnoVel.GeoTools
@@ -103,8 +101,8 @@ namespace SelnoVel.GeoTools
             }
 
             warpHillshades();
-            GDALInterface gdalProvider = GDALProvider.getInstance(GDALProvider.GdalProviderType.TYPE_GDAL);
-            int err = gdalProvider.gdalTranslate(900913, _warpedMergedHillshades, null, GDALTypes.RasterFormat.RASTER_FORMAT_ECW, _translatedWarpedMergedHillshades, true);
+            GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
+            int err = gdalProvider.gdalTranslate(900913, _warpedMergedHillshades, null, GDALTypes.RasterFormat.ECW, _translatedWarpedMergedHillshades, true, GDALTypes.ColorTable.DEFAULT);
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
             {
                 throw new Exception(String.Format("translateHillshades(): Failed to generate file {0}", _translatedWarpedMergedHillshades));
@@ -133,11 +131,11 @@ namespace SelnoVel.GeoTools
 
             buildHillshades();
 
-            GDALInterface gdalProvider = GDALProvider.getInstance(GDALProvider.GdalProviderType.TYPE_GDAL);
+            GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             double pixelScale = 20037508.342789244 / (Math.Pow(2, 15) * 256);
             pixelScale *= 2;
             int err = gdalProvider.gdalWarp(24877, 900913, null, null, 0, false, false, GDALTypes.ResamplingAlgorithm.CUBIC, 0.0, 0.0, 0.0, 0.0, 
-                                _mergedHillshades, pixelScale, pixelScale, GDALTypes.RasterFormat.RASTER_FORMAT_PCI, _warpedMergedHillshades, false);
+                                _mergedHillshades, pixelScale, pixelScale, GDALTypes.RasterFormat.PCIDSK, _warpedMergedHillshades, false);
             
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
             {
@@ -155,8 +153,8 @@ namespace SelnoVel.GeoTools
             }
             mergeDem();
 
-            GDALInterface gdalProvider = GDALProvider.getInstance(GDALProvider.GdalProviderType.TYPE_GDAL);
-            int err =gdalProvider.gdaldemHillshade(24877, 1, 1, 315, 45, _mergedDem, GDALTypes.RasterFormat.RASTER_FORMAT_GTIFF, _mergedHillshades);
+            GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
+            int err =gdalProvider.gdaldemHillshade(24877, 1, 1, 315, 45, _mergedDem, GDALTypes.RasterFormat.GEOTIFF, _mergedHillshades);
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
             {
                 throw new Exception(String.Format("buildHillshades(): Failed to generate file {0}", _mergedHillshades));
@@ -171,20 +169,20 @@ namespace SelnoVel.GeoTools
                 return;
             }
             int err;
-            GDALInterface gdalProvider = GDALProvider.getInstance(GDALProvider.GdalProviderType.TYPE_GDAL);
+            GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             if(File.Exists(_virtualDem) == false)
             {
                 getAsciiFiles();
 
                 string[] ascFiles = Directory.GetFiles(_workingDir, "*.asc");
-                err = gdalProvider.gdalMerge_virtualRaster(0, false, 24877, null, ascFiles, 0, 0, 0, 0, GDALTypes.RasterFormat.RASTER_FORMAT_VRT, _virtualDem, true);
+                err = gdalProvider.gdalMerge_virtualRaster(0, false, 24877, null, ascFiles, 0, 0, 0, 0, GDALTypes.RasterFormat.VRT, _virtualDem, true);
                 if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
                 {
                     throw new Exception(String.Format("mergeDem(): Failed to generate file {0}", _virtualDem));
                 }
             }
-            err = gdalProvider.gdalTranslate(24877, _virtualDem, null, GDALTypes.RasterFormat.RASTER_FORMAT_GTIFF, _mergedDem, false);
+            err = gdalProvider.gdalTranslate(24877, _virtualDem, null, GDALTypes.RasterFormat.GEOTIFF, _mergedDem, false, GDALTypes.ColorTable.DEFAULT);
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
             {
                 throw new Exception(String.Format("mergeDem(): Failed to generate file {0}", _mergedDem));

@@ -153,7 +153,7 @@ namespace SelnoVel.GeoTools
         {
             // The wildcard path is passed on to the merge step as it is. It picks up every .tif in
             // the temp directory, so stray TIFFs there would end up in the output.
-            GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GPT_COMMAND_LINE);
+            GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             string files = String.Format("{0}\\*.tif",
                 _tempDir);
@@ -173,7 +173,7 @@ namespace SelnoVel.GeoTools
                     null,
                     new string[1] { files },
                     0.0, 0.0, 0.0, 0.0,
-                    GDALTypes.RasterFormat.RF_VRT,
+                    GDALTypes.RasterFormat.VRT,
                     vrtFile, false);
 
                 if (ret != 0)
@@ -194,10 +194,10 @@ namespace SelnoVel.GeoTools
             {
                 int ret = gdal.gdalTranslate(_mapEpsg,
                     vrtFile, null,
-                    GDALTypes.RasterFormat.RF_ECW,
+                    GDALTypes.RasterFormat.ECW,
                     ecwFile,
                     false,
-                    GDALTypes.ColorTable.CT_DEFAULT);
+                    GDALTypes.ColorTable.DEFAULT);
 
                 if (ret != 0)
                 {
@@ -319,7 +319,7 @@ namespace SelnoVel.GeoTools
                     xRightMargin,
                     yUpperMargin);
 
-                GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GPT_COMMAND_LINE);
+                GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
                 int ret = gdal.mapServerShpToImage(mapFile,
                     _imageFormat, pngFile);
@@ -347,14 +347,14 @@ namespace SelnoVel.GeoTools
 
             if (!File.Exists(tifFile))
             {
-                GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GPT_COMMAND_LINE);
+                GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
                 int ret = gdal.gdalTranslate(_mapEpsg,
                     pngFile, null,
-                    GDALTypes.RasterFormat.RF_GTIFF,
+                    GDALTypes.RasterFormat.GEOTIFF,
                     tifFile,
                     false,
-                    GDALTypes.ColorTable.CT_DEFAULT);
+                    GDALTypes.ColorTable.DEFAULT);
 
                 if (ret != 0)
                 {

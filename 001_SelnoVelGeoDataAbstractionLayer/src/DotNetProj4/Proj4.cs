@@ -14,6 +14,8 @@ namespace SelnoVel.DotNetProj4
         private const int EPSG_CODE_GOOGLE_MAPS = 900913;
         private const string GOOGLE_MAPS_PROJ4 = "+proj=merc +a=6378137 +b=6378137 +lat_ts=0 +lon_0=0 +x_0=0 +y_0=0 +k=1 +units=m +nadgrids=@null +wktext +no_defs";
         private const string PROJ_LIBRARY = "libproj.so.25";
+        // Debian's PROJ data (proj.db); the GDAL provider points PROJ_LIB at the Windows bundle.
+        private const string PROJ_DATA_DIR = "/usr/share/proj";
         private const int PJ_FWD = 1;
         private const int PJ_PROJ_4 = 1;
 
@@ -22,6 +24,9 @@ namespace SelnoVel.DotNetProj4
 
         [DllImport(PROJ_LIBRARY)]
         private static extern IntPtr proj_context_create();
+
+        [DllImport(PROJ_LIBRARY)]
+        private static extern void proj_context_set_search_paths(IntPtr context, int count, string[] paths);
 
         [DllImport(PROJ_LIBRARY)]
         private static extern IntPtr proj_create(IntPtr context, string definition);
@@ -48,6 +53,7 @@ namespace SelnoVel.DotNetProj4
                 if (_context == IntPtr.Zero)
                 {
                     _context = proj_context_create();
+                    proj_context_set_search_paths(_context, 1, new string[] { PROJ_DATA_DIR });
                 }
                 return _context;
             }

@@ -5,7 +5,9 @@ using log4net;
 namespace SelnoVel.Utils
 {
     /// <summary>
-    /// Starts external programs. The arguments are joined with spaces; callers quote them.
+    /// Starts external programs. The arguments are joined with spaces; callers quote them. Mono
+    /// splits the command line like a shell, where a backslash escapes the next character, so
+    /// each backslash is doubled to reach the program as Windows passes it.
     /// </summary>
     public class ProcessUtils
     {
@@ -21,7 +23,7 @@ namespace SelnoVel.Utils
         /// </summary>
         public static int runProcess(bool waitForExit, string executable, string workingDir, string[] arguments)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo(executable, string.Join(" ", arguments));
+            ProcessStartInfo startInfo = new ProcessStartInfo(executable, string.Join(" ", arguments).Replace(@"\", @"\\"));
             startInfo.UseShellExecute = false;
             if (workingDir != null)
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using ICSharpCode.SharpZipLib.BZip2;
 using ICSharpCode.SharpZipLib.GZip;
@@ -82,6 +83,11 @@ namespace SelnoVel.Utils
                     using (Stream source = zip.GetInputStream(zip.GetEntry(entry)))
                     {
                         source.CopyTo(target);
+                        // An entry packed on Unix keeps its permissions, so a program stays executable.
+                        if (zip.GetEntry(entry).HostSystem == (int)HostSystemID.Unix)
+                        {
+                            chmod(target.Name, (uint)(zip.GetEntry(entry).ExternalFileAttributes >> 16) & 0xFFF);
+                        }
                     }
                 }
                 else
@@ -94,6 +100,9 @@ namespace SelnoVel.Utils
             }
             return true;
         }
+
+        [DllImport("libc")]
+        private static extern int chmod(string path, uint mode);
 
         private bool isZip()
         {

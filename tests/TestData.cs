@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace SelnoVel.GeoTools.Tests
+{
+    /// <summary>
+    /// Folders and files the tests make, and Debian's GDAL programs to look at the products.
+    /// </summary>
+    public static class TestData
+    {
+        private static readonly object _lock = new object();
+        private static bool _installed;
+
+        /// <summary>
+        /// Installs the stand-in GDAL packet beside the tests the way the start does.
+        /// </summary>
+        public static void installGdal()
+        {
+            lock (_lock)
+            {
+                if (!_installed)
+                {
+                    int exitCode;
+                    Start.run(out exitCode);
+                    _installed = true;
+                }
+            }
+        }
+
+        public static string newDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "geotools-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// An ArcView ASCII grid of size x size cells whose value rises from west to east.
+        /// </summary>
+        public static string asciiGrid(string file, double xll, double yll, double cellSize, int size, string center = "corner")
+        {
+            StringBuilder text = new StringBuilder();
+            text.AppendFormat("ncols {0}\nnrows {0}\nxll{1} {2}\nyll{1} {3}\ncellsize {4}\nnodata_value -9999\n",
+                size, center, xll.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                yll.ToString(System.Globalization.CultureInfo.InvariantCulture), cellSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            for (int row = 0; row < size; row++)
+            {
+                text.AppendLine(string.Join(" ", Enumerable.Range(0, size).Select(col => (500 + 10 * col + 3 * row).ToString())));
+            }
+            File.WriteAllText(file, text.ToString());
+            return file;
+        }
+
+        /// <summary>
+        /// Packs the files into a zip archive, each under its file name.
+        /// </summary>
+        public static string zip(string zipFile, params string[] files)
+        {
+            using (ICSharpCode.SharpZipLib.Zip.ZipOutputStream zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(zipFile)))
+            {
+                foreach (string file in files)
+                {
+                    zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(Path.GetFileName(file)));
+                    byte[] content = File.ReadAllBytes(file);
+                    zip.Write(content, 0, content.Length);
+                }
+            }
+            return zipFile;
+        }
+
+        /// <summary>
+        /// Runs one of Debian's programs and returns what it printed.
+        /// </summary>
+        public static string run(string program, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a.Replace(@"\", "/") + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            // The GDAL provider points these at the Windows bundle.
+            info.EnvironmentVariables.Remove("GDAL_DATA");
+            info.EnvironmentVariables.Remove("PROJ_LIB");
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
