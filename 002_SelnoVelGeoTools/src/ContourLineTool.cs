@@ -3,7 +3,6 @@ using System.IO;
 using System.ComponentModel.DataAnnotations;
 using OSGeo.OGR;
 using log4net;
-using SelnoVel.WindowsUtils;
 using SelnoVel.GeoDataAbstractionLayer;
 
 namespace SelnoVel.GeoTools

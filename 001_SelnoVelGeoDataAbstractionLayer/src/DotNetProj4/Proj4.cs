@@ -13,7 +13,7 @@ namespace SelnoVel.DotNetProj4
 
         private const int EPSG_CODE_GOOGLE_MAPS = 900913;
         private const string GOOGLE_MAPS_PROJ4 = "+proj=merc +a=6378137 +b=6378137 +lat_ts=0 +lon_0=0 +x_0=0 +y_0=0 +k=1 +units=m +nadgrids=@null +wktext +no_defs";
-        private const string PROJ_LIBRARY = "libproj.so.25";
+        private const string PROJ_LIBRARY = "proj";
         // Debian's PROJ data (proj.db); the GDAL provider points PROJ_LIB at the Windows bundle.
         private const string PROJ_DATA_DIR = "/usr/share/proj";
         private const int PJ_FWD = 1;
