@@ -42,6 +42,18 @@ namespace SelnoVel.GeoTools {
             UNKNOWN_PROBLEM_OCCURED = ERROR_UNKNOWN
         }
 
+        public enum ExitCode {
+            OK = ERROR_NONE,
+            SUCCESS = ERROR_NONE,
+            ERROR_INVALID_ARGUMENTS = ERROR_PARAMETER_VERIFICATION,
+            HELP = ERROR_PARAMETER_VERIFICATION,
+            ERROR_OTHER = ERROR_UNKNOWN,
+            ERROR_DATA = ERROR_FILE_CURRUPT,
+            ERROR_EMPTY_RESULT = ERROR_NO_OUTPUT,
+            EXCEPTION = ERROR_EXCEPTION,
+            REMOTE_SENSING_FAILED = ERROR_FILE_EXISTANCE
+        }
+
         private static readonly string[] ERROR_STRINGS = {
                                                              "Perfectly done",
                                                              "Problems to parse a parameter",
