@@ -29,6 +29,12 @@ namespace GeoToolsCmd
 
         public static int run(string[] args)
         {
+            // Windows gives every program a TEMP folder; the tools rely on it.
+            if (Environment.GetEnvironmentVariable("TEMP") == null)
+            {
+                Environment.SetEnvironmentVariable("TEMP", System.IO.Path.GetTempPath());
+            }
+
             // The tools run GDAL's programs from <app>\GDAL, installed from the packet beside the program.
             string appDir = AssemblyUtils.getAssemblyDirectory(Assembly.GetEntryAssembly());
             GDALInstaller installer = new GDALInstaller(appDir, GDALInstaller.VersionType.GDAL1_10_1_MAPSERVER6_4_0);

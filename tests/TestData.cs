@@ -13,6 +13,7 @@ namespace SelnoVel.GeoTools.Tests
     {
         private static readonly object _lock = new object();
         private static bool _installed;
+        private static string _webRoot;
 
         /// <summary>
         /// Installs the stand-in GDAL packet beside the tests the way the start does.
@@ -28,6 +29,39 @@ namespace SelnoVel.GeoTools.Tests
                     _installed = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// The folder the stand-in web server answers from, laid out as host/path; the server is
+        /// started on first use and the program reaches it as its HTTP proxy.
+        /// </summary>
+        public static string webRoot()
+        {
+            lock (_lock)
+            {
+                if (_webRoot == null)
+                {
+                    _webRoot = newDir();
+                    int port = new Random().Next(20000, 40000);
+                    Process server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" {2}",
+                        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web_server.py"), _webRoot, port)) { UseShellExecute = false });
+                    AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
+                    // What http_proxy does for the started program; this process may have read it already.
+                    System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
+                    System.Threading.Thread.Sleep(1000);
+                }
+                return _webRoot;
+            }
+        }
+
+        /// <summary>
+        /// Puts a file on the stand-in web server under http://host/path.
+        /// </summary>
+        public static void serve(string hostAndPath, byte[] content)
+        {
+            string file = Path.Combine(webRoot(), hostAndPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, content);
         }
 
         public static string newDir()

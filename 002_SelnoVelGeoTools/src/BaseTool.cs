@@ -42,6 +42,12 @@ namespace SelnoVel.GeoTools {
             UNKNOWN_PROBLEM_OCCURED = ERROR_UNKNOWN
         }
 
+        public enum ErrorCodes {
+            OK = ERROR_NONE,
+            WRONG_ARGUMENTS = ERROR_PARAMETER_VERIFICATION,
+            EXECUTION_PROBLEM = ERROR_EXCEPTION
+        }
+
         public enum ExitCode {
             OK = ERROR_NONE,
             SUCCESS = ERROR_NONE,

@@ -181,7 +181,7 @@ namespace SelnoVel.GeoTools
                 return false;
             }
             // Download a file which size is less then 1000 - bad, since there must be a ocean somewhere in every file
-            FileInfo info = new FileInfo(file);
+            System.IO.FileInfo info = new System.IO.FileInfo(file);
             // A reply under 1000 bytes is taken as an error or empty answer rather than data.
             if (info.Length < 1000)
             {
@@ -276,7 +276,7 @@ namespace SelnoVel.GeoTools
 			{
                 return true;
             }
-            FileInfo info = new FileInfo(inputFile);
+            System.IO.FileInfo info = new System.IO.FileInfo(inputFile);
             if (info.Length > 2000000000)
 			{
                 return false;

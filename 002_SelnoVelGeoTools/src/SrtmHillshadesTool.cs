@@ -5,7 +5,7 @@ using System.Net;
 using SelnoVel.Utils;
 using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
-using SelnoVel.GeoDataAbstractionLayer.GDALTypes;
+using static SelnoVel.GeoDataAbstractionLayer.GDALTypes;
 
 namespace SelnoVel.GeoTools
 {
@@ -164,8 +164,8 @@ namespace SelnoVel.GeoTools
 
 
             int err;
-            GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_VER_CMD);
-            err = gdal.gdalTranslate(_targetEpsg, _resampledWarpedMergedHillshades, null, RasterFormat.ECW, _translatedResamledWarpedMergedHillshades, true);
+            GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
+            err = gdal.gdalTranslate(_targetEpsg, _resampledWarpedMergedHillshades, null, RasterFormat.ECW, _translatedResamledWarpedMergedHillshades, true, ColorTable.DEFAULT);
             if (err != 0)
             {
                 throw new System.Exception(String.Format("translateHillshades(): Failed to generate file {0}", _translatedResamledWarpedMergedHillshades));
@@ -216,7 +216,7 @@ namespace SelnoVel.GeoTools
             double xmax = x;
             double ymin = y;
             int err;
-            GDALInterface gdal = GDALProvider.getInstance (GDALProvider.GdalProviderType.GDAL_VER_CMD);
+            GDALInterface gdal = GDALProvider.getInstance (GDAL_DEFAULT_PROVIDER);
             // Source and target projection are the same here; the step only crops to the area and
             // resamples to the requested pixel size.
             err = gdal.gdalWarp(_targetEpsg, _targetEpsg, null, null, 
@@ -248,10 +248,10 @@ namespace SelnoVel.GeoTools
             raiseActionIndicationEvent("About calculating the hillshades from the warped and merged Digital Elevation Model (DEM)");
 
             int err;
-            GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_VER_CMD);
+            GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // Height factor from the vertical exaggeration; light from azimuth 315 degrees
             // (northwest) at 65 degrees altitude.
-            err = gdal.gdaldemHillshade(_targetEpsg, _verticalExageration, 1.0, 315.0, 65.0, _warpedMergedDem, RasterFormat.GTiff, _warpedMergedHillshades);
+            err = gdal.gdaldemHillshade(_targetEpsg, _verticalExageration, 1.0, 315.0, 65.0, _warpedMergedDem, RasterFormat.GEOTIFF, _warpedMergedHillshades);
             if (err != 0)
             {
                 throw new System.Exception(String.Format("buildHillshades(): Failed to generate file {0}", _warpedMergedHillshades));
@@ -272,7 +272,7 @@ namespace SelnoVel.GeoTools
             raiseActionIndicationEvent("About warping the merged Digital Elevation Model (DEM) data");
 
             int err;
-            GDALInterface gdal = GDALProvider.getInstance (GDALProvider.GdalProviderType.GDAL_VER_CMD);
+            GDALInterface gdal = GDALProvider.getInstance (GDAL_DEFAULT_PROVIDER);
             // Grid step in target units: one arc second is taken as about 30.92 m, times 1 or 3 by
             // the enum value. Example: ARCSEC3_M90 with resampling 2 gives 30.922 * 3 * 2 = 185.53
             // m; with -3 it gives 30.922.
@@ -299,7 +299,7 @@ namespace SelnoVel.GeoTools
                 ResamplingAlgorithm.CUBIC, 
                 0,0,0,0, 
                 _mergedDem, gridStep, gridStep,
-                RasterFormat.GTiff, _warpedMergedDem, 
+                RasterFormat.GEOTIFF, _warpedMergedDem, 
                 false);
 
             if (err != 0)
@@ -319,7 +319,7 @@ namespace SelnoVel.GeoTools
             // exists.
             if (!File.Exists(_mergedDem)) // ugly hack to have a restart in case of an error
             {
-                gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_VER_CMD);
+                gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
                 if (!File.Exists(_virtualDem))
                 {
@@ -343,7 +343,7 @@ namespace SelnoVel.GeoTools
 
                 // Clips the mosaic to the exact requested area; note the x range is given before
                 // the y range.
-                err = gdal.gdalTranslate(Proj4.WORLD_GEODETIC_SYSTEM, _virtualDem, null, null, _ulx, _lrx, _lry, _uly, RasterFormat.GTiff, _mergedDem, false);
+                err = gdal.gdalTranslate(Proj4.WORLD_GEODETIC_SYSTEM, _virtualDem, null, null, _ulx, _lrx, _lry, _uly, RasterFormat.GEOTIFF, _mergedDem, false, ColorTable.DEFAULT);
                 if (err != 0)
                 {
                     throw new System.Exception(String.Format("mergeDem(): Failed to generate file {0}", _mergedDem));
@@ -368,7 +368,7 @@ namespace SelnoVel.GeoTools
         private void createContourLines(int contourInterval)
         {
             int err;
-            GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_VER_CMD);
+            GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             string contourFile = string.Format(@"{0}\{1}_Contour{2}.shp", Path.GetDirectoryName(_mergedDem), Path.GetFileNameWithoutExtension(_mergedDem), contourInterval);
             if (File.Exists (contourFile))
@@ -403,13 +403,14 @@ namespace SelnoVel.GeoTools
 
         /// <summary>
         /// Builds the latitude/longitude tile name with two latitude and three longitude digits.
-        /// Example: x = 10, y = 42 gives "N42E010"; negative values pick S or W. The format takes y
+        /// Example: x = 10, y = 42 gives "N42E010"; negative values pick S or W with the absolute
+        /// degrees, so x = -5, y = -1 gives "S01W005". The format takes y
         /// as argument 1 and x as argument 0.
         /// </summary>
         private string getDemCode_1ArcSec(int x, int y)
         {
             string code = (y >= 0 ? "N" : "S") + "{1:D2}" + (x >= 0 ? "E" : "W") + "{0:D3}";
-            string demCode = String.Format(code, x, y);
+            string demCode = String.Format(code, Math.Abs(x), Math.Abs(y));
             return demCode;
         }
         /// <summary>
@@ -467,7 +468,7 @@ namespace SelnoVel.GeoTools
                 // on the next call.
                 if (File.Exists (localFileName))
                 {
-                    FileInfo fileInfo = new FileInfo(localFileName);
+                    System.IO.FileInfo fileInfo = new System.IO.FileInfo(localFileName);
                     if (fileInfo.Length == 0) // file size = 0
                     {
                         _logger.WarnFormat("downloadZipFile(): A file {0} with size 0 got downloaded. Will delete it!", fileName);

@@ -1,9 +1,10 @@
 #!/usr/bin/env python3
-# Stand-in for the programs of the embedded Windows GDAL bundle (gdal_translate.exe, gdalwarp.exe,
-# gdalbuildvrt.exe, gdaldem.exe, gdal_contour.exe, ogr2ogr.exe, gdal_rasterize.exe, rgb2pct.bat,
-# shp2img.exe). The build puts this script into the stand-in release packet once under each of
-# those names; it hands its arguments to Debian's program of that name (MapServer 8's map2img for
-# shp2img). Like the Windows programs it takes Windows-style paths, in the arguments and in the
+# Stand-in for the Windows programs the tools run: those of the embedded GDAL bundle
+# (gdal_translate.exe, gdalwarp.exe, gdalbuildvrt.exe, gdaldem.exe, gdal_contour.exe, ogr2ogr.exe,
+# gdal_rasterize.exe, rgb2pct.bat, shp2img.exe) and osmconvert.exe beside the program. The build
+# puts this script into the stand-in GDAL release packet once under each of the bundle's names, and
+# beside the program as osmconvert.exe; it hands its arguments to Debian's program of that name
+# (MapServer 8's map2img for shp2img). Like the Windows programs it takes Windows-style paths, in the arguments and in the
 # file list of -input_file_list, and expands a wildcard itself. Debian's GDAL has no ECW driver:
 # -of ECW writes GeoTIFF, -of JP2ECW writes JPEG 2000 through JP2OpenJPEG, and the ECW-only
 # creation options are dropped.
