@@ -3,8 +3,9 @@
 # SBB, CAI, CAS, Piemonte, Russian maps, Ecuador). The program reaches it as its HTTP proxy
 # (http_proxy=http://127.0.0.1:<port>), so the tools keep their URLs. A GET of
 # http://<host>/<path>[?<query>] answers the file <root>/<host>/<path>[?<query>], 404 where there
-# is none. The Overpass API (POST http://overpass-api.de/api/interpreter with a bbox-query) answers
-# the OSM data of the box, cut by osmconvert out of <root>/overpass-api.de/planet.osm.
+# is none; a folder answers its index.html. The Overpass API (POST
+# http://overpass-api.de/api/interpreter with a bbox-query) answers the OSM data of the box, cut by
+# osmconvert out of <root>/overpass-api.de/planet.osm.
 #
 # Usage: web_server.py <root> [port]   (port 8080 when not given)
 import http.server
@@ -19,6 +20,8 @@ PORT = int(sys.argv[2]) if len(sys.argv) > 2 else 8080
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
+    protocol_version = 'HTTP/1.1'
+
     def answer(self, data):
         if data is None:
             self.send_error(404)
@@ -32,6 +35,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
         url = urllib.parse.urlsplit(self.path)
         name = url.path.lstrip('/') + ('?' + url.query if url.query else '')
         file = os.path.join(ROOT, url.hostname or '', *name.split('/'))
+        if os.path.isdir(file):
+            file = os.path.join(file, 'index.html')
         if not os.path.isfile(file):
             self.answer(None)
             return

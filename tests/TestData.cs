@@ -48,6 +48,8 @@ namespace SelnoVel.GeoTools.Tests
                     AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
                     // What http_proxy does for the started program; this process may have read it already.
                     System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
+                    // What the program's config sets (connectionManagement).
+                    System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
                     System.Threading.Thread.Sleep(1000);
                 }
                 return _webRoot;

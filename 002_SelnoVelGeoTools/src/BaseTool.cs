@@ -401,7 +401,7 @@ namespace SelnoVel.GeoTools {
                 return null;
 
             ParameterInfo[] paramInfos = info.GetParameters();
-            if (paramInfos == null || paramInfos.Length == 0)
+            if (paramInfos == null)
                 return null;
 
             return paramInfos;

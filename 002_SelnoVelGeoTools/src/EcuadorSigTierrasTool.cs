@@ -6,12 +6,8 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Xml;
 using log4net;
-using SelnoVel.Globals;
-using SelnoVel.ImageHelpers;
-using SelnoVel.MapGenerators;
 using SelnoVel.Utils;
 using OSGeo.OGR;
-using SelnoVel.Interfaces;
 
 /* ECUADOR Sig Tierras web pages
 
@@ -193,12 +189,10 @@ namespace SelnoVel.GeoTools {
                 _logger.WarnFormat ("getWebUri(): Can't orient in web path for {0}", blockCode);
                 return null;
             }
-            // Drops the service prefix plus the slash after it, and one more trailing character.
-            // For a web path of prefix +
-            // "/Cartas1_50k/raster1-50k/ECU1-2c.ecw?access_key=web-mercator", the length is
-            // webPath.Length - prefix.Length - 2, so the last character of the access key is cut
-            // as well.
-            webPath = webPath.Substring (URI_PREFIX.Length + 1, webPath.Length - URI_PREFIX.Length - 2);
+            // Drops the service prefix plus the slash after it, so a web path of prefix +
+            // "/Cartas1_50k/raster1-50k/ECU1-2c.ecw?access_key=web-mercator" gives
+            // "Cartas1_50k/raster1-50k/ECU1-2c.ecw?access_key=web-mercator".
+            webPath = webPath.Substring (URI_PREFIX.Length + 1, webPath.Length - URI_PREFIX.Length - 1);
             return webPath;
         }
 

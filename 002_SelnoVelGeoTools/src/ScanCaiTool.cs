@@ -4,8 +4,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using log4net;
-using SelnoVel.Interfaces;
-using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Waypoints;
 
 namespace SelnoVel.GeoTools
