@@ -77,10 +77,19 @@ namespace OSGeo.GDAL
             Native.useDebianData();
         }
 
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern IntPtr GDALGetDriverByName(string name);
+
         public static Dataset Open(string fileName, Access access)
         {
             IntPtr handle = GDALOpen(fileName, access);
             return handle == IntPtr.Zero ? null : new Dataset(handle);
+        }
+
+        public static Driver GetDriverByName(string name)
+        {
+            IntPtr handle = GDALGetDriverByName(name);
+            return handle == IntPtr.Zero ? null : new Driver(handle);
         }
     }
 
@@ -91,9 +100,27 @@ namespace OSGeo.GDAL
         [DllImport(Native.GDAL_LIBRARY)]
         private static extern IntPtr GDALGetDriverLongName(IntPtr driver);
 
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern IntPtr GDALCreate(IntPtr driver, string fileName, int xSize, int ySize, int bands, DataType type, string[] options);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern IntPtr GDALCreateCopy(IntPtr driver, string fileName, IntPtr source, int strict, string[] options, IntPtr progress, IntPtr progressData);
+
         internal Driver(IntPtr handle)
         {
             _handle = handle;
+        }
+
+        public Dataset Create(string fileName, int xSize, int ySize, int bands, DataType type, string[] options)
+        {
+            IntPtr handle = GDALCreate(_handle, fileName, xSize, ySize, bands, type, Native.toList(options));
+            return handle == IntPtr.Zero ? null : new Dataset(handle);
+        }
+
+        public Dataset CreateCopy(string fileName, Dataset source, int strict, string[] options)
+        {
+            IntPtr handle = GDALCreateCopy(_handle, fileName, source.Handle, strict, Native.toList(options), IntPtr.Zero, IntPtr.Zero);
+            return handle == IntPtr.Zero ? null : new Dataset(handle);
         }
 
         public string LongName
@@ -105,6 +132,14 @@ namespace OSGeo.GDAL
     public class Dataset : IDisposable
     {
         private IntPtr _handle;
+
+        internal IntPtr Handle { get { return _handle; } }
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int GDALSetGeoTransform(IntPtr dataset, double[] transform);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int GDALSetProjection(IntPtr dataset, string wkt);
 
         [DllImport(Native.GDAL_LIBRARY)]
         private static extern int GDALGetGeoTransform(IntPtr dataset, [Out] double[] transform);
@@ -145,6 +180,16 @@ namespace OSGeo.GDAL
         public void GetGeoTransform(double[] transform)
         {
             GDALGetGeoTransform(_handle, transform);
+        }
+
+        public int SetGeoTransform(double[] transform)
+        {
+            return GDALSetGeoTransform(_handle, transform);
+        }
+
+        public int SetProjection(string wkt)
+        {
+            return GDALSetProjection(_handle, wkt);
         }
 
         public string GetProjectionRef()
@@ -265,6 +310,14 @@ namespace OSGeo.GDAL
         {
             return GDALRasterIO(_handle, 0, xOffset, yOffset, xSize, ySize, buffer, bufferXSize, bufferYSize, bufferType, pixelSpace, lineSpace);
         }
+
+        /// <summary>
+        /// Writes the buffer into the window; returns the CPLErr (0 = none).
+        /// </summary>
+        public int WriteRaster(int xOffset, int yOffset, int xSize, int ySize, IntPtr buffer, int bufferXSize, int bufferYSize, DataType bufferType, int pixelSpace, int lineSpace)
+        {
+            return GDALRasterIO(_handle, 1, xOffset, yOffset, xSize, ySize, buffer, bufferXSize, bufferYSize, bufferType, pixelSpace, lineSpace);
+        }
     }
 }
 
@@ -286,6 +339,18 @@ namespace OSGeo.OSR
         [DllImport(Native.GDAL_LIBRARY)]
         private static extern void OSRRelease(IntPtr srs);
 
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int OSRImportFromEPSG(IntPtr srs, int epsg);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int OSRExportToWkt(IntPtr srs, out IntPtr wkt);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int OSRAutoIdentifyEPSG(IntPtr srs);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern IntPtr OSRGetAuthorityCode(IntPtr srs, string targetKey);
+
         public SpatialReference(string wkt)
         {
             Handle = OSRNewSpatialReference(wkt);
@@ -299,6 +364,30 @@ namespace OSGeo.OSR
         public int ImportFromProj4(string proj4)
         {
             return OSRImportFromProj4(Handle, proj4);
+        }
+
+        public int ImportFromEPSG(int epsg)
+        {
+            return OSRImportFromEPSG(Handle, epsg);
+        }
+
+        public int ExportToWkt(out string wkt)
+        {
+            IntPtr text;
+            int result = OSRExportToWkt(Handle, out text);
+            wkt = Marshal.PtrToStringAnsi(text);
+            Native.VSIFree(text);
+            return result;
+        }
+
+        public int AutoIdentifyEPSG()
+        {
+            return OSRAutoIdentifyEPSG(Handle);
+        }
+
+        public string GetAuthorityCode(string targetKey)
+        {
+            return Marshal.PtrToStringAnsi(OSRGetAuthorityCode(Handle, targetKey));
         }
 
         public int ExportToProj4(out string proj4)

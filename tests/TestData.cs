@@ -74,19 +74,33 @@ namespace SelnoVel.GeoTools.Tests
         }
 
         /// <summary>
-        /// An ArcView ASCII grid of size x size cells whose value rises from west to east.
+        /// An ArcView ASCII grid of size x size cells whose value (by row and column) rises from
+        /// west to east unless given.
         /// </summary>
-        public static string asciiGrid(string file, double xll, double yll, double cellSize, int size, string center = "corner")
+        public static string asciiGrid(string file, double xll, double yll, double cellSize, int size, string center = "corner", Func<int, int, int> value = null)
         {
+            value = value ?? ((row, col) => 500 + 10 * col + 3 * row);
             StringBuilder text = new StringBuilder();
             text.AppendFormat("ncols {0}\nnrows {0}\nxll{1} {2}\nyll{1} {3}\ncellsize {4}\nnodata_value -9999\n",
                 size, center, xll.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 yll.ToString(System.Globalization.CultureInfo.InvariantCulture), cellSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
             for (int row = 0; row < size; row++)
             {
-                text.AppendLine(string.Join(" ", Enumerable.Range(0, size).Select(col => (500 + 10 * col + 3 * row).ToString())));
+                text.AppendLine(string.Join(" ", Enumerable.Range(0, size).Select(col => value(row, col).ToString())));
             }
             File.WriteAllText(file, text.ToString());
+            return file;
+        }
+
+        /// <summary>
+        /// A lossless JPEG 2000 raster of 256 x 256 cells of 10 m in EPSG 32632 with its upper left
+        /// corner at 600000/5002560, one band per value function.
+        /// </summary>
+        public static string jp2(string file, params Func<int, int, int>[] bands)
+        {
+            string[] grids = bands.Select((band, i) => asciiGrid(file + i + ".asc", 600000, 5000000, 10, 256, "corner", band)).ToArray();
+            run("gdalbuildvrt", new[] { "-separate", file + ".vrt" }.Concat(grids).ToArray());
+            run("gdal_translate", "-ot", "Byte", "-a_srs", "EPSG:32632", "-of", "JP2OpenJPEG", "-co", "REVERSIBLE=YES", "-co", "QUALITY=100", file + ".vrt", file);
             return file;
         }
 

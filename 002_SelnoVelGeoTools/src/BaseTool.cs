@@ -42,6 +42,15 @@ namespace SelnoVel.GeoTools {
             UNKNOWN_PROBLEM_OCCURED = ERROR_UNKNOWN
         }
 
+        public enum ReturnCode {
+            NoError = ERROR_NONE,
+            BadInputParameter = ERROR_PARAMETER_VERIFICATION,
+            SystemError = ERROR_EXCEPTION,
+            InputFileProblem = ERROR_DIFFERENT_PROJ,
+            CellSizeMismatch = ERROR_DIFFERENT_CELLSIZE,
+            NoOverlap = ERROR_NO_OVERLAPPING
+        }
+
         public enum ErrorCodes {
             OK = ERROR_NONE,
             WRONG_ARGUMENTS = ERROR_PARAMETER_VERIFICATION,
@@ -562,6 +571,9 @@ namespace SelnoVel.GeoTools {
         public const GDALProvider.GdalProviderType GDAL_DEFAULT_PROVIDER = GDALProvider.GdalProviderType.GDAL_EMBEDDED_1_10_1;
 
         protected readonly int NR_DOWNLOAD_TRIALS = 3;
+
+        // Web Mercator of the map tiles (Google, OpenStreetMap), known to GDAL as EPSG 3857.
+        public const int EPSG_CODE_GOOGLE_MAPS = 900913;
 
         /// <summary>
         /// An empty culture name gives the invariant culture.

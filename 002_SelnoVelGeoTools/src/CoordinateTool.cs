@@ -5,6 +5,7 @@ using System.Reflection;
 
 using log4net;
 
+using SelnoVel.DotNetEcwLib;
 using SelnoVel.DotNetProj4;
 
 namespace SelnoVel.GeoTools

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Xml;
 using log4net;
+using SelnoVel.ImageHelpers;
 using SelnoVel.Utils;
 using OSGeo.OGR;
 

@@ -9,7 +9,7 @@ namespace SelnoVel.GeoTools
 
 	using SelnoVel.DotNetProj4;
 	using SelnoVel.GeoDataAbstractionLayer;
-	using SelnoVel.GeoDataAbstractionLayer.GDALTypes;
+	using static SelnoVel.GeoDataAbstractionLayer.GDALTypes;
 	using SelnoVel.ImageHelpers;
 
 	using log4net;
@@ -46,7 +46,7 @@ namespace SelnoVel.GeoTools
 		private const string GEOREFERENCED = "Georeferenced";
 		private const string REPROJECTED = "Reprojected";
 		private const string MERGED = "Merged";
-		private const ResamplingAlgorithm GDAL_RESAMPLING_ALGORITHM = ResamplingAlgorithm.GDAL_RESAMPLING_ALG_BILINEAR;
+		private const ResamplingAlgorithm GDAL_RESAMPLING_ALGORITHM = ResamplingAlgorithm.BILINEAR;
 		private const int POLYNOMINAL_ORDER = 2;
 
 		private static readonly string GCP_EXTENSION_POINTS = "points";
@@ -546,7 +546,7 @@ namespace SelnoVel.GeoTools
 
 		private void embedGCPsToRaster_Helper(GroundControlPoint[] gcps, string inputDir, string outputDir, string rasterFile)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string inputFile = Path.Combine(inputDir, rasterFile);
 			string outputFile = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(rasterFile)) + ".tif";
@@ -566,7 +566,7 @@ namespace SelnoVel.GeoTools
 
 			// The ground control points are attached in the map projection, and the output is
 			// always a GeoTIFF in the output directory.
-			int retVal = gdal.gdalTranslate(_mapEpsg, inputFile, gcps, RasterFormat.GDAL_RASTER_FORMAT_GTIFF, outputFile, false, ColorTable.GPI_RGB);
+			int retVal = gdal.gdalTranslate(_mapEpsg, inputFile, gcps, RasterFormat.GEOTIFF, outputFile, false, ColorTable.DEFAULT);
 
 			if (retVal != 0)
 				throw(new Exception(string.Format("embedGCPsToRaster_Helper(): Failed for file {0}", inputFile)));
@@ -574,7 +574,7 @@ namespace SelnoVel.GeoTools
 
 		private void georeferenceRaster(GroundControlPoint[] gcps, string inputFile, string outputFile)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string outputDir = Path.GetDirectoryName(outputFile);
 
@@ -617,7 +617,7 @@ namespace SelnoVel.GeoTools
 			// min/max horizontal followed by min/max vertical.
 			int retVal = gdal.gdalWarp(0, _mapEpsg, null, null, POLYNOMINAL_ORDER, false, false, GDAL_RESAMPLING_ALGORITHM, 
 										minHorizontal, maxHorizontal, minVertical, maxVertical, inputFile, 
-										pixelSize, pixelSize, RasterFormat.GDAL_RASTER_FORMAT_GTIFF, tifOutputFile, false);
+										pixelSize, pixelSize, RasterFormat.GEOTIFF, tifOutputFile, false);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("georeferenceRaster(): Failed for file {0}", inputFile)));
@@ -635,7 +635,7 @@ namespace SelnoVel.GeoTools
 
 		private void mergeRaster(string inputDir, string[] rasterNames, string outputDir, string outputRasterName, int epsg)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string[] inputFiles = new string[rasterNames.Length];
 			for (int i=0; i < rasterNames.Length; i++)
@@ -661,7 +661,7 @@ namespace SelnoVel.GeoTools
 			}
 
 			// A VRT output only references the input rasters and does not copy their pixels.
-			int retVal = gdal.gdalMerge_virtualRaster(0.0, false, epsg, new double[1], inputFiles, 0, 0, 0, 0, RasterFormat.GDAL_RASTER_FORMAT_VRT, outputFile, true);
+			int retVal = gdal.gdalMerge_virtualRaster(0.0, false, epsg, new double[1], inputFiles, 0, 0, 0, 0, RasterFormat.VRT, outputFile, true);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("mergeRaster(): Failed for file {0}", outputFile)));
@@ -672,7 +672,7 @@ namespace SelnoVel.GeoTools
 		/// </summary>
 		private void geotiffToJp2(string workingDir, string inputRasterName, string outputRasterName, int epsg)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string outputFile = Path.Combine(workingDir, outputRasterName);
 			
@@ -689,7 +689,7 @@ namespace SelnoVel.GeoTools
 					return;
 			}
 
-			int retVal = gdal.gdalTranslate(epsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.GDAL_RASTER_FORMAT_JPEG2000, outputFile, true, ColorTable.GPI_RGB);
+			int retVal = gdal.gdalTranslate(epsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.JP2ECW, outputFile, true, ColorTable.DEFAULT);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("geotiffToJp2(): Failed for file {0}", outputFile)));
@@ -705,7 +705,7 @@ namespace SelnoVel.GeoTools
 		/// </summary>
 		private void geotiffToEcw(string workingDir, string inputRasterName, string outputRasterName, int epsg)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string outputFile = Path.Combine(workingDir, outputRasterName);
 			
@@ -722,7 +722,7 @@ namespace SelnoVel.GeoTools
 					return;
 			}
 
-			int retVal = gdal.gdalTranslate(epsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.GDAL_RASTER_FORMAT_ECW, outputFile, true, ColorTable.GPI_RGB);
+			int retVal = gdal.gdalTranslate(epsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.ECW, outputFile, true, ColorTable.DEFAULT);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("geotiffToEcw(): Failed for file {0}", outputFile)));
@@ -738,7 +738,7 @@ namespace SelnoVel.GeoTools
 		/// </summary>
 		private void toGeotiff(string workingDir, string inputRasterName, string outputRasterName)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string outputFile = Path.Combine(workingDir, outputRasterName);
 			
@@ -755,7 +755,7 @@ namespace SelnoVel.GeoTools
 					return;
 			}
 
-			int retVal = gdal.gdalTranslate(_mapEpsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.GDAL_RASTER_FORMAT_GTIFF, outputFile, true, ColorTable.GPI_RGB);
+			int retVal = gdal.gdalTranslate(_mapEpsg, Path.Combine(workingDir, inputRasterName), null, RasterFormat.GEOTIFF, outputFile, true, ColorTable.DEFAULT);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("toGeotiff(): Failed for file {0}", outputFile)));
@@ -782,7 +782,7 @@ namespace SelnoVel.GeoTools
 
 		private void mapReprojectRaster(string inputFile, string outputFile)
 		{
-			GDALInterface gdal = GDALProvider.getInstance(GDALProvider.GdalProviderType.SOLVORIO_NET_WRAPPER);
+			GDALInterface gdal = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			string outputDir = Path.GetDirectoryName(outputFile);
 
@@ -808,7 +808,7 @@ namespace SelnoVel.GeoTools
 			// size. Zero bounds are passed, so no output rectangle is given.
 			int retVal = gdal.gdalWarp(_mapEpsg, EPSG_CODE_GOOGLE_MAPS, new double[1], null, 0, false, false, GDAL_RESAMPLING_ALGORITHM, 
 										0, 0, 0, 0, inputFile, 
-										pixelSizeGoogleMaps, pixelSizeGoogleMaps, RasterFormat.GDAL_RASTER_FORMAT_GTIFF, outputFile, false);
+										pixelSizeGoogleMaps, pixelSizeGoogleMaps, RasterFormat.GEOTIFF, outputFile, false);
 
 			if (retVal != 0)
 				throw (new Exception(string.Format("mapReprojectRaster(): Failed for file {0}", outputFile)));

@@ -6,7 +6,7 @@ using System.ComponentModel.DataAnnotations;
 using log4net;
 
 using SelnoVel.GeoDataAbstractionLayer;
-using SelnoVel.GeoDataAbstractionLayer.GDALTypes;
+using static SelnoVel.GeoDataAbstractionLayer.GDALTypes;
 using SelnoVel.DotNetProj4;
 using SelnoVel.DotNetEcwLib;
 using SelnoVel.ImageHelpers;
@@ -159,7 +159,7 @@ namespace SelnoVel.GeoTools
 			extension=extension.Replace(".","").ToLower();
 			// The output format follows the source extension, not the target file name. Anything
 			// other than jp2 becomes ECW.
-			_outputFormat = (extension=="jp2"? RasterFormat.JPEG2000 : RasterFormat.ECW);
+			_outputFormat = (extension=="jp2"? RasterFormat.JP2ECW : RasterFormat.ECW);
 
 			processMap();
 
@@ -222,7 +222,7 @@ namespace SelnoVel.GeoTools
 				return tileFile;
 			}
 
-			GDALInterface gdalAccess=GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_PROVIDER_TYPE_EXE);
+			GDALInterface gdalAccess=GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
 			double minHorizontal = _xOrigin + x*_xTileSize*_ecwFile.cellIncrementX;
 			double maxHorizontal = _xOrigin + (x+1)*_xTileSize*_ecwFile.cellIncrementX;
@@ -239,7 +239,7 @@ namespace SelnoVel.GeoTools
 			                                    maxVertical, 
 		                                        minVertical, 
 			                                           _outputFormat, 
-			                                           tileFile, true);
+			                                           tileFile, true, ColorTable.DEFAULT);
 			if(result!=0)
 			{
 				throw new Exception(string.Format("extractTile(): Can't extract file {0}", tileFile));
@@ -257,14 +257,14 @@ namespace SelnoVel.GeoTools
 				return outputFile;
 			}
 			string outputFile2=string.Format("{0}\\{1}_Warped.tif",Path.GetDirectoryName(inputFile),Path.GetFileNameWithoutExtension(inputFile));
-			GDALInterface gdalAccess=GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_PROVIDER_TYPE_EXE);
+			GDALInterface gdalAccess=GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 			if(!File.Exists(outputFile2))
 			{
 				// The output is always GeoTIFF, whatever the target format is. Conversion to ECW
 				// or JPEG 2000 happens only once, at the merge.
 				int result=gdalAccess.gdalWarp(_sourceEpsg, _targetEpsg, null, new double[1] {0}, 0, false, false, 
 				                                _resamplingAlgorithm, 0,0,0,0,
-				                               inputFile, _targetPixelSize, _targetPixelSize, RasterFormat.GeoTIFF, 
+				                               inputFile, _targetPixelSize, _targetPixelSize, RasterFormat.GEOTIFF, 
 				                                  outputFile2, false) ;
 				if(result!=0)
 				{
@@ -293,7 +293,7 @@ namespace SelnoVel.GeoTools
 			{
 				File.Delete(vrtName);
 			}
-			GDALInterface gdalAccess=GDALProvider.getInstance(GDALProvider.GdalProviderType.GDAL_PROVIDER_TYPE_EXE);
+			GDALInterface gdalAccess=GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 			int result=gdalAccess.gdalMerge_virtualRaster(0, false, _targetEpsg, new double[1] {0}, tiles, 
 			                         0,0,0,0,
 			                         RasterFormat.VRT, vrtName, true);
@@ -303,7 +303,7 @@ namespace SelnoVel.GeoTools
 			} 
 			// All-zero bounds are passed, so the full extent of the VRT is translated.
 			result=gdalAccess.gdalTranslate(_targetEpsg, vrtName, null, null, 0d, 0d, 0d, 0d, 
-			                                _outputFormat, _targetFile, true);
+			                                _outputFormat, _targetFile, true, ColorTable.DEFAULT);
 			if(result!=0)
 			{
 				throw new Exception(string.Format("warpTile(): Can't translate file {0}", vrtName));
@@ -491,7 +491,7 @@ namespace SelnoVel.GeoTools
 		private double _targetPixelSize=2.388657133911;
 
 		[Display(Description="The resampling algorithme to be applied.")]
-		private ResamplingAlgorithm _resamplingAlgorithm=ResamplingAlgorithm.Bicubic;
+		private ResamplingAlgorithm _resamplingAlgorithm=ResamplingAlgorithm.CUBIC;
 
 		[Display(Description="Upper left longitude in WGS84 and decimal degree.")]
 		private double _ulx=10.09;
