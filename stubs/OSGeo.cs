@@ -1,7 +1,8 @@
 // Stand-in for GDAL's C# bindings (OSGeo.GDAL, OSGeo.OGR, OSGeo.OSR), which no registry serves:
 // the classes and members the project calls, each a thin P/Invoke call into Debian's libgdal (the
 // C API of gdal.h, ogr_api.h and ogr_srs_api.h). The provider points GDAL_DATA and PROJ_LIB at the
-// Windows bundle, so registering the drivers points the library back at Debian's data.
+// Windows bundle, so registering the drivers points the library back at Debian's data; file names
+// may use the backslash as separator, as on Windows.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -25,6 +26,15 @@ namespace OSGeo
         {
             CPLSetConfigOption("GDAL_DATA", "/usr/share/gdal");
             OSRSetPROJSearchPaths(new string[] { "/usr/share/proj", null });
+        }
+
+        /// <summary>
+        /// A file name as GDAL takes it here: like GDAL on Windows, the bindings accept a backslash
+        /// as the separator.
+        /// </summary>
+        public static string path(string fileName)
+        {
+            return fileName.Replace('\\', '/');
         }
 
         /// <summary>
@@ -82,7 +92,7 @@ namespace OSGeo.GDAL
 
         public static Dataset Open(string fileName, Access access)
         {
-            IntPtr handle = GDALOpen(fileName, access);
+            IntPtr handle = GDALOpen(Native.path(fileName), access);
             return handle == IntPtr.Zero ? null : new Dataset(handle);
         }
 
@@ -113,13 +123,13 @@ namespace OSGeo.GDAL
 
         public Dataset Create(string fileName, int xSize, int ySize, int bands, DataType type, string[] options)
         {
-            IntPtr handle = GDALCreate(_handle, fileName, xSize, ySize, bands, type, Native.toList(options));
+            IntPtr handle = GDALCreate(_handle, Native.path(fileName), xSize, ySize, bands, type, Native.toList(options));
             return handle == IntPtr.Zero ? null : new Dataset(handle);
         }
 
         public Dataset CreateCopy(string fileName, Dataset source, int strict, string[] options)
         {
-            IntPtr handle = GDALCreateCopy(_handle, fileName, source.Handle, strict, Native.toList(options), IntPtr.Zero, IntPtr.Zero);
+            IntPtr handle = GDALCreateCopy(_handle, Native.path(fileName), source.Handle, strict, Native.toList(options), IntPtr.Zero, IntPtr.Zero);
             return handle == IntPtr.Zero ? null : new Dataset(handle);
         }
 
@@ -426,7 +436,7 @@ namespace OSGeo.OGR
 
         public static DataSource Open(string name, int update)
         {
-            IntPtr handle = OGROpen(name, update, IntPtr.Zero);
+            IntPtr handle = OGROpen(Native.path(name), update, IntPtr.Zero);
             return handle == IntPtr.Zero ? null : new DataSource(handle);
         }
 
@@ -451,7 +461,7 @@ namespace OSGeo.OGR
 
         public DataSource CreateDataSource(string name, string[] options)
         {
-            IntPtr handle = OGR_Dr_CreateDataSource(_handle, name, Native.toList(options));
+            IntPtr handle = OGR_Dr_CreateDataSource(_handle, Native.path(name), Native.toList(options));
             return handle == IntPtr.Zero ? null : new DataSource(handle);
         }
     }

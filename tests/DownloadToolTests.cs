@@ -96,9 +96,7 @@ namespace SelnoVel.GeoTools.Tests
         {
             TestData.installGdal();
             string source = TestData.newDir();
-            TestData.asciiGrid(Path.Combine(source, "n42.asc"), 10 - 1 / 2400.0, 42 - 1 / 2400.0, 1 / 1200.0, 1201);
-            TestData.run("gdal_translate", "-of", "SRTMHGT", "-ot", "Int16", Path.Combine(source, "n42.asc"), Path.Combine(source, "N42E010.hgt"));
-            TestData.serve("www.viewfinderpanoramas.org/dem3/K32.zip", File.ReadAllBytes(TestData.zip(Path.Combine(source, "K32.zip"), Path.Combine(source, "N42E010.hgt"))));
+            TestData.serve("www.viewfinderpanoramas.org/dem3/K32.zip", File.ReadAllBytes(TestData.srtmZip(source)));
 
             string demDir = Path.Combine(_dir, "dem");
             int exitCode;

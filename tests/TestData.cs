@@ -105,6 +105,32 @@ namespace SelnoVel.GeoTools.Tests
         }
 
         /// <summary>
+        /// The SRTM archive K32.zip in the folder, holding the 3 arc second tile N42E010.hgt.
+        /// </summary>
+        public static string srtmZip(string dir)
+        {
+            asciiGrid(Path.Combine(dir, "n42.asc"), 10 - 1 / 2400.0, 42 - 1 / 2400.0, 1 / 1200.0, 1201);
+            run("gdal_translate", "-of", "SRTMHGT", "-ot", "Int16", Path.Combine(dir, "n42.asc"), Path.Combine(dir, "N42E010.hgt"));
+            return zip(Path.Combine(dir, "K32.zip"), Path.Combine(dir, "N42E010.hgt"));
+        }
+
+        /// <summary>
+        /// A three band web Mercator raster (EPSG 3857) of one colour on whole tiles of the zoom
+        /// level: from tile column 113 and the row below tile row 543 (counted from the equator
+        /// and Greenwich), 2 x 2 tiles of level 12 at any level.
+        /// </summary>
+        public static string webMercatorJp2(string file, int zoomLevel, int red)
+        {
+            double tile12 = 20037508.342789244 / 2048;
+            int size = 512 << (zoomLevel - 12);
+            run("gdal_create", "-of", "GTiff", "-outsize", size.ToString(), size.ToString(), "-bands", "3", "-burn", red.ToString(), "-burn", "150", "-burn", "200", "-ot", "Byte",
+                "-a_srs", "EPSG:3857", "-a_ullr", (113 * tile12).ToString("R"), (543 * tile12).ToString("R"), (115 * tile12).ToString("R"), (541 * tile12).ToString("R"), file + ".tif");
+            run("gdal_translate", "-of", "JP2OpenJPEG", file + ".tif", file);
+            File.Delete(file + ".tif");
+            return file;
+        }
+
+        /// <summary>
         /// Packs the files into a zip archive, each under its file name.
         /// </summary>
         public static string zip(string zipFile, params string[] files)

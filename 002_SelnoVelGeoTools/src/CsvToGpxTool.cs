@@ -6,6 +6,7 @@ using System.Text;
 using SelnoVel.Utils;
 using log4net;
 using SelnoVel.Waypoints;
+using SelnoVel.MapGenerators;
 
 
 namespace SelnoVel.GeoTools

@@ -3,6 +3,7 @@ using System.IO;
 using log4net;
 using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
+using SelnoVel.MapGenerators;
 using System.ComponentModel.DataAnnotations;
 
 namespace SelnoVel.GeoTools

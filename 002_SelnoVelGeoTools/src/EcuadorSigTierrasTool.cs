@@ -6,9 +6,12 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Xml;
 using log4net;
+using SelnoVel.Globals;
 using SelnoVel.ImageHelpers;
+using SelnoVel.MapGenerators;
 using SelnoVel.Utils;
 using OSGeo.OGR;
+using SelnoVel.Interfaces;
 
 /* ECUADOR Sig Tierras web pages
 

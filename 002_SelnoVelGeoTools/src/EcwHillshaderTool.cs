@@ -16,7 +16,7 @@ using SelnoVel.Interfaces;
 using SelnoVel.DotNetEcwLib;
 using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
-using SelnoVel.GeoDataAbstractionLayer.GDALTypes;
+using static SelnoVel.GeoDataAbstractionLayer.GDALTypes;
 using SelnoVel.MapGenerators;
 using SelnoVel.Globals;
 
@@ -189,7 +189,7 @@ namespace SelnoVel.GeoTools
         range = 2.0037508342789244E7 / ( Math.Pow( 2.0, (double)(mobacZoomLevel - 1) ) * 256.0 );
       }
 
-      GDALProvider gdalProvider = GDALProvider.getInstance( GDALProvider.GdalProviderType.GENERIC_CLI );
+      GDALInterface gdalProvider = GDALProvider.getInstance( GDAL_DEFAULT_PROVIDER );
 
       string warped = string.Format( "{0}\\{1}_Warped.ecw", _workingDir, Path.GetFileNameWithoutExtension( _outputMapFile ) );
       // An existing warped file is reused as is, so a stale one must be deleted to force a new

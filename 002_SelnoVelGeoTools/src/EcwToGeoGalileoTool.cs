@@ -114,7 +114,7 @@ namespace SelnoVel.GeoTools
             _singleMapSourceDescriptor = new MapSourceDescriptor(workingDir, mapName, mapGeneratorDescriptor,
                 forceEpsg);
 
-            ZoomLevel[] zoomLevels = _singleMapSourceDescriptor.availableZoomLevels;
+            IZoomLevel[] zoomLevels = _singleMapSourceDescriptor.availableZoomLevels;
             int zoomLevelCount = zoomLevels.Length;
             _mapCompositionLayers = new MapCompositionLayer[zoomLevelCount];
             for (int pos = 0; pos < zoomLevelCount; pos++)

@@ -3,6 +3,9 @@ using System.Threading;
 using System.Collections.Generic;
 using log4net;
 using System.Reflection;
+using SelnoVel.MapGenerators;
+using SelnoVel.TileCache;
+using SelnoVel.Globals;
 
 namespace SelnoVel.GeoTools
 {

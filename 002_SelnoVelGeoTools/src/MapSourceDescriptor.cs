@@ -18,7 +18,7 @@ using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Interfaces;
 using SelnoVel.DotNetEcwLib;
 using SelnoVel.GeoDataAbstractionLayer;
-using SelnoVel.GeoDataAbstractionLayer.GDALTypes;
+using static SelnoVel.GeoDataAbstractionLayer.GDALTypes;
 using SelnoVel.MapGenerators;
 using SelnoVel.DotNetProj4;
 using SelnoVel.Utils;

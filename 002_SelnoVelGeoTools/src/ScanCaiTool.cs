@@ -4,6 +4,8 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using log4net;
+using SelnoVel.Interfaces;
+using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Waypoints;
 
 namespace SelnoVel.GeoTools
