@@ -148,9 +148,24 @@ namespace SelnoVel.GeoTools.Tests
         }
 
         /// <summary>
+        /// Starts GeoToolsCmd.exe under Mono in a process of its own, for the tools that look for
+        /// their files beside the program; returns what it printed.
+        /// </summary>
+        public static string runProgram(out int exitCode, params string[] args)
+        {
+            return run(out exitCode, "mono", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GeoToolsCmd.exe") }.Concat(args).ToArray());
+        }
+
+        /// <summary>
         /// Runs one of Debian's programs and returns what it printed.
         /// </summary>
         public static string run(string program, params string[] args)
+        {
+            int exitCode;
+            return run(out exitCode, program, args);
+        }
+
+        private static string run(out int exitCode, string program, params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a.Replace(@"\", "/") + "\"")))
             {
@@ -164,6 +179,7 @@ namespace SelnoVel.GeoTools.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                exitCode = process.ExitCode;
                 return output;
             }
         }

@@ -1,11 +1,12 @@
-using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 
 namespace SelnoVel.ImageHelpers
 {
     /// <summary>
-    /// A bitmap that is assembled from smaller bitmaps of the same pixel format.
+    /// A bitmap that is assembled from smaller bitmaps of the same pixel format. A 24bpp blob
+    /// holds red, green and blue in this byte order, as the raster files' bitmaps do
+    /// (SelnoVel.DotNetEcwLib), so its lines go to a raster writer as they are.
     /// </summary>
     public class ImageBlob
     {
@@ -24,7 +25,8 @@ namespace SelnoVel.ImageHelpers
         }
 
         /// <summary>
-        /// Copies the bitmap's pixels, byte for byte, into the rectangle at x/y.
+        /// Copies the bitmap's pixels into the rectangle at x/y; 24bpp pixels, which a bitmap holds
+        /// as blue, green, red, are turned into red, green, blue.
         /// </summary>
         public void insertBitmap(int x, int y, int width, int height, Bitmap bitmap)
         {
@@ -35,6 +37,12 @@ namespace SelnoVel.ImageHelpers
             for (int line = 0; line < height; line++)
             {
                 System.Runtime.InteropServices.Marshal.Copy(source.Scan0 + line * source.Stride, row, 0, row.Length);
+                for (int pixel = 0; _bitmap.PixelFormat == PixelFormat.Format24bppRgb && pixel < row.Length; pixel += 3)
+                {
+                    byte blue = row[pixel];
+                    row[pixel] = row[pixel + 2];
+                    row[pixel + 2] = blue;
+                }
                 System.Runtime.InteropServices.Marshal.Copy(row, 0, target.Scan0 + line * target.Stride, row.Length);
             }
             bitmap.UnlockBits(source);

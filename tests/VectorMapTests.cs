@@ -1,0 +1,52 @@
+using System.IO;
+using Xunit;
+
+namespace SelnoVel.GeoTools.Tests
+{
+    public class VectorMapTests
+    {
+        private readonly string _dir = TestData.newDir();
+
+        public VectorMapTests()
+        {
+            TestData.installGdal();
+        }
+
+        private string file(string name)
+        {
+            return Path.Combine(_dir, name);
+        }
+
+        [Fact]
+        public void CompilesTheOsmDataWithTheShapeLayers()
+        {
+            File.WriteAllText(file("in.osm"), "<?xml version=\"1.0\"?><osm version=\"0.6\"><node id=\"1\" lat=\"46.05\" lon=\"8.1\"/></osm>");
+            File.WriteAllText(file("forest.geojson"), "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[0,0],[1,0],[1,1],[0,0]]]}}]}");
+            TestData.run("ogr2ogr", file("forest.shp"), file("forest.geojson"));
+            int exitCode;
+            Start.run(out exitCode, "/osmToCartotype", file("in.osm"), "", file("forest.shp"), "", "", "", "", "8.0", "46.1", "8.2", "46.0", file("out.ctm1"));
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Proj4='+proj=merc +a=6378137 +b=6378137", File.ReadAllText(file("forestlines.xml")));
+            string compiled = File.ReadAllText(file("out.ctm1"));
+            Assert.Contains("/extent=8,46,8.2,46.1", compiled);
+            Assert.Contains("/input=forestlines.xml", compiled);
+            Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/osmToCartotype", file("in.osm"), "", "", "", "", "", "", "8.0", "46.1", "8.2", "46.0", file("out.map")));
+        }
+
+        [Fact]
+        public void StitchesTheRenderedTilesIntoARaster()
+        {
+            File.WriteAllText(file("out.ctm1"), "CTM1 stand-in\n");
+            int exitCode;
+            // The renderer's style sheet and fonts are found beside the program, so it runs on its own.
+            TestData.runProgram(out exitCode, "/cartotypeToEcw", file("out.ctm1"), file("map.ecw"), "8.0", "46.1", "8.2", "46.0", "14", "0");
+            Assert.Equal(0, exitCode);
+            string info = TestData.run("gdalinfo", file("map.ecw"));
+            Assert.Contains("Size is 2048, 1280", info);
+            Assert.Contains("Pixel Size = (9.5546", info);
+            Assert.Contains("Pseudo-Mercator", info);
+            Assert.Equal("242\n239\n233\n", TestData.run("gdallocationinfo", "-valonly", file("map.ecw"), "10", "10"));
+            Assert.Contains("Extent is too small for the zoom", TestData.runProgram(out exitCode, "/cartotypeToEcw", file("out.ctm1"), file("map4.ecw"), "8.0", "46.1", "8.2", "46.0", "4", "0"));
+        }
+    }
+}
