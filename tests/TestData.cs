@@ -14,6 +14,7 @@ namespace SelnoVel.GeoTools.Tests
         private static readonly object _lock = new object();
         private static bool _installed;
         private static string _webRoot;
+        private static string _ftpRoot;
 
         /// <summary>
         /// Installs the stand-in GDAL packet beside the tests the way the start does.
@@ -53,6 +54,45 @@ namespace SelnoVel.GeoTools.Tests
                     System.Threading.Thread.Sleep(1000);
                 }
                 return _webRoot;
+            }
+        }
+
+        /// <summary>
+        /// The folder the stand-in FTP server answers from, started on first use at the address
+        /// the test configuration names (modisServer).
+        /// </summary>
+        public static string ftpRoot()
+        {
+            lock (_lock)
+            {
+                if (_ftpRoot == null)
+                {
+                    _ftpRoot = newDir();
+                    string port = System.Configuration.ConfigurationManager.AppSettings["modisServer"].Split(':')[1];
+                    Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format("\"{0}\" \"{1}\" {2}",
+                        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ftp_server.py"), _ftpRoot, port)) { UseShellExecute = false });
+                    AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
+                    System.Threading.Thread.Sleep(1000);
+                }
+                return _ftpRoot;
+            }
+        }
+
+        /// <summary>
+        /// A display for the clipboard: a virtual one (Xvfb) where there is none.
+        /// </summary>
+        public static void display()
+        {
+            lock (_lock)
+            {
+                if (Environment.GetEnvironmentVariable("DISPLAY") == null)
+                {
+                    string display = ":" + new Random().Next(100, 999);
+                    Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display) { UseShellExecute = false });
+                    AppDomain.CurrentDomain.ProcessExit += (sender, e) => xvfb.Kill();
+                    Environment.SetEnvironmentVariable("DISPLAY", display);
+                    System.Threading.Thread.Sleep(1000);
+                }
             }
         }
 
@@ -105,13 +145,15 @@ namespace SelnoVel.GeoTools.Tests
         }
 
         /// <summary>
-        /// The SRTM archive K32.zip in the folder, holding the 3 arc second tile N42E010.hgt.
+        /// The SRTM archive (K32.zip by default) in the folder, holding the 3 arc second tile of the
+        /// degree north and east (N42E010.hgt by default).
         /// </summary>
-        public static string srtmZip(string dir)
+        public static string srtmZip(string dir, int lat = 42, int lon = 10, string archive = "K32.zip")
         {
-            asciiGrid(Path.Combine(dir, "n42.asc"), 10 - 1 / 2400.0, 42 - 1 / 2400.0, 1 / 1200.0, 1201);
-            run("gdal_translate", "-of", "SRTMHGT", "-ot", "Int16", Path.Combine(dir, "n42.asc"), Path.Combine(dir, "N42E010.hgt"));
-            return zip(Path.Combine(dir, "K32.zip"), Path.Combine(dir, "N42E010.hgt"));
+            string tile = string.Format("N{0:D2}E{1:D3}", lat, lon);
+            asciiGrid(Path.Combine(dir, tile + ".asc"), lon - 1 / 2400.0, lat - 1 / 2400.0, 1 / 1200.0, 1201);
+            run("gdal_translate", "-of", "SRTMHGT", "-ot", "Int16", Path.Combine(dir, tile + ".asc"), Path.Combine(dir, tile + ".hgt"));
+            return zip(Path.Combine(dir, archive), Path.Combine(dir, tile + ".hgt"));
         }
 
         /// <summary>

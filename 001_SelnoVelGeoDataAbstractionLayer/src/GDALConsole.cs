@@ -200,6 +200,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 case GDALTypes.ResamplingAlgorithm.CUBIC: return "cubic";
                 case GDALTypes.ResamplingAlgorithm.CUBIC_SPLINE: return "cubicspline";
                 case GDALTypes.ResamplingAlgorithm.LAZCOS: return "lanczos";
+                case GDALTypes.ResamplingAlgorithm.Q75: return "q3";
                 default: throw new Exception("getResamplingString(): Unknown algorithm");
             }
         }

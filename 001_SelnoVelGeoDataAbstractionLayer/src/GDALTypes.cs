@@ -66,6 +66,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
             CUBIC,
             CUBIC_SPLINE,
             LAZCOS,
+            /// <summary>
+            /// The third quartile (75 %) of the source pixels, gdalwarp's q3.
+            /// </summary>
+            Q75,
         }
         public enum Photometric
         {

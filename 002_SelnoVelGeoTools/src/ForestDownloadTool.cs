@@ -247,7 +247,7 @@ namespace SelnoVel.GeoTools
             // GetFileNameWithoutExtension strips only ".gz"; removing ".tif" leaves the bare tile
             // name that the remote path uses twice.
             onlyFile = onlyFile.Replace(".tif", "");
-            Uri uri = new Uri(string.Format(@"ftp://ftp.glcf.umd.edu/modis/VCF/Collection_5/2010/{0}/{0}.tif.gz", onlyFile));
+            Uri uri = new Uri(string.Format(@"ftp://{1}/modis/VCF/Collection_5/2010/{0}/{0}.tif.gz", onlyFile, AppConfigWrapper.modisServer));
             FtpWebRequest ftpRequest = (FtpWebRequest)WebRequest.Create(uri);
             ftpRequest.UseBinary = true;
             ftpRequest.Method = WebRequestMethods.Ftp.DownloadFile;
@@ -355,7 +355,7 @@ namespace SelnoVel.GeoTools
             // Merges every MODIS tile tif found in the working directory, not only those for the
             // current extent. Leftover tiles from other runs are included.
             string[] inputFiles = Directory.GetFiles(_workingDir, @"MOD44B_V5_TRE.2010.*.tif");
-            GDALInterface g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             exit = g.gdalMerge_virtualRaster(0.0,
                                              false,
                                              4326,
@@ -384,7 +384,7 @@ namespace SelnoVel.GeoTools
             }
             int exit;
 
-            GDALInterface g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // Clips the merged VRT to the requested extent in WGS84 degrees, keeping band 1 only.
             exit = g.gdalTranslate(4326,
                                    inputFile,
@@ -394,10 +394,10 @@ namespace SelnoVel.GeoTools
                                    _lrx,
                                    _lry,
                                    _uly,
-                                   GDALTypes.RasterFormat.GTiff,
+                                   GDALTypes.RasterFormat.GEOTIFF,
                                    outputFile,
                                    true,
-                                   GDALTypes.ColorTable.None);
+                                   GDALTypes.ColorTable.DEFAULT);
             if (exit != 0)
             {
                 throw new Exception(string.Format("extractModis(): Failed to generate file {0}", outputFile));
@@ -693,7 +693,7 @@ namespace SelnoVel.GeoTools
             }
 
             string layerName = Path.GetFileNameWithoutExtension(outputShape);
-            var g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            var g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             for (int i = 1; i < inputShapeFiles.Length; i++)
             {
                 int exit = g.ogr2ogr(0,
@@ -701,7 +701,7 @@ namespace SelnoVel.GeoTools
                                      false,
                                      0.0, 0.0, 0.0, 0.0,
                                      null,
-                                     GDALTypes.LayerType.Vector,
+                                     GDALTypes.LayerType.NONE,
                                      inputShapeFiles[i],
                                      outputShape,
                                      layerName);
@@ -721,7 +721,7 @@ namespace SelnoVel.GeoTools
                 throw new Exception("getExtractCorineVector(): shapeFile=null!");
             }
 
-            var g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            var g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             string extractedShape = string.Format(@"{0}\{1}_Extract.shp", _workingDir, Path.GetFileNameWithoutExtension(shapeFile));
             if (File.Exists(extractedShape))
@@ -751,7 +751,7 @@ namespace SelnoVel.GeoTools
             // directory, so changing the extent does not refresh an existing extract.
             raiseActionIndicationEvent(string.Format("About extracting CORINE data {0}", Path.GetFileNameWithoutExtension(shapeFile)));
             int exit;
-            exit = g.ogr2ogr(3035, _targetEpsg, true, ulxTransf, lrxTransf, lryTransf, ulyTransf, null, GDALTypes.LayerType.Vector, shapeFile, extractedShape, null);
+            exit = g.ogr2ogr(3035, _targetEpsg, true, ulxTransf, lrxTransf, lryTransf, ulyTransf, null, GDALTypes.LayerType.NONE, shapeFile, extractedShape, null);
             if (exit != 0)
             {
                 throw new Exception(string.Format("getExtractCorineVector(): Problems to create an extract from {0}", shapeFile));
@@ -806,7 +806,7 @@ namespace SelnoVel.GeoTools
 
             int exit;
 
-            GDALInterface g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // The coordinates passed are in EPSG:3035 metres even though 4326 is passed as the
             // first argument.
             exit = g.gdalTranslate(4326,
@@ -817,10 +817,10 @@ namespace SelnoVel.GeoTools
                                    lrx, 
                                    lry, 
                                    uly,
-                                   GDALTypes.RasterFormat.GTiff,
+                                   GDALTypes.RasterFormat.GEOTIFF,
                                    outputFile,
                                    true,
-                                   GDALTypes.ColorTable.None);
+                                   GDALTypes.ColorTable.DEFAULT);
             if (exit != 0)
             {
                 throw new Exception(string.Format("extractModis(): Failed to generate file {0}", outputFile));
@@ -840,11 +840,11 @@ namespace SelnoVel.GeoTools
             }
 
             int exit;
-            GDALInterface g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // CORINE holds class codes, so nearest neighbour keeps each value a valid code. MODIS
             // holds percentages, which can be resampled with Q75.
             GDALTypes.ResamplingAlgorithm algorithm = (_landCoverDataType == LandCoverDataType.CORINE_100) ?
-                GDALTypes.ResamplingAlgorithm.NearestNeigbour :
+                GDALTypes.ResamplingAlgorithm.NEAR :
                 GDALTypes.ResamplingAlgorithm.Q75;
             // 200 and 253 are marked as nodata only for MODIS, matching the merge step. CORINE is
             // warped without a nodata set.
@@ -895,7 +895,7 @@ namespace SelnoVel.GeoTools
             }
 
             int exit;
-            GDALInterface g = GDALProvider.getInstance(GDALProvider.GdalProviderType.POWERSHELL);
+            GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             exit = g.gdalTranslate(_targetEpsg,
                                    inputFile,
                                    null,
@@ -904,7 +904,7 @@ namespace SelnoVel.GeoTools
                                    rasterFormat,
                                    outputFile,
                                    true,
-                                   GDALTypes.ColorTable.None);
+                                   GDALTypes.ColorTable.DEFAULT);
             if (exit != 0)
             {
                 throw new Exception(string.Format("extractModis(): Failed to generate file {0}", outputFile));

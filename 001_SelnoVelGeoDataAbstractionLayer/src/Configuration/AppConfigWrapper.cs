@@ -15,5 +15,13 @@ namespace SelnoVel.Configuration
         {
             get { return Convert.ToInt32(ConfigurationManager.AppSettings["ecwCompressionFactor"]); }
         }
+
+        /// <summary>
+        /// The FTP server (host[:port]) of the MODIS land cover tiles, ftp.glcf.umd.edu unless set.
+        /// </summary>
+        public static string modisServer
+        {
+            get { return ConfigurationManager.AppSettings["modisServer"] ?? "ftp.glcf.umd.edu"; }
+        }
     }
 }

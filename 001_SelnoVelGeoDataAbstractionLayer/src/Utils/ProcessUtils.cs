@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Reflection;
 using log4net;
 
@@ -38,6 +40,33 @@ namespace SelnoVel.Utils
                 }
                 process.WaitForExit();
                 return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Puts the text on the clipboard, from a thread of its own as the clipboard needs a
+        /// single-threaded apartment (on X11 a display, e.g. Xvfb).
+        /// </summary>
+        public static void copyToClipboard(string text)
+        {
+            Exception failure = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    System.Windows.Forms.Clipboard.SetText(text);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (failure != null)
+            {
+                throw failure;
             }
         }
     }

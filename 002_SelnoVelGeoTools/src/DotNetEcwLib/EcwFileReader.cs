@@ -36,7 +36,10 @@ namespace SelnoVel.DotNetEcwLib
             srs.AutoIdentifyEPSG();
             int code;
             epsg = int.TryParse(srs.GetAuthorityCode(null), out code) ? code : 0;
-            if (epsg == EPSG_CODE_WEB_MERCATOR)
+            // GDAL's programs write the web Mercator of a proj4 definition without its code.
+            string proj4;
+            srs.ExportToProj4(out proj4);
+            if (epsg == EPSG_CODE_WEB_MERCATOR || (epsg == 0 && proj4 != null && proj4.Contains("+proj=merc +a=6378137 +b=6378137 ")))
             {
                 epsg = EPSG_CODE_GOOGLE_MAPS;
             }

@@ -58,11 +58,14 @@ namespace SelnoVel.DotNetEcwLib
                 throw new Exception(string.Format("CompressStart(): Can't create {0}", geoTiff));
             }
             dataset.SetGeoTransform(new double[] { originX, cellIncrementX, 0, originY, 0, cellIncrementY });
-            SpatialReference srs = new SpatialReference("");
-            srs.ImportFromEPSG(epsg == EPSG_CODE_GOOGLE_MAPS ? EPSG_CODE_WEB_MERCATOR : epsg);
-            string wkt;
-            srs.ExportToWkt(out wkt);
-            dataset.SetProjection(wkt);
+            if (epsg != 0)
+            {
+                SpatialReference srs = new SpatialReference("");
+                srs.ImportFromEPSG(epsg == EPSG_CODE_GOOGLE_MAPS ? EPSG_CODE_WEB_MERCATOR : epsg);
+                string wkt;
+                srs.ExportToWkt(out wkt);
+                dataset.SetProjection(wkt);
+            }
 
             byte[] line = new byte[sizeX * bands];
             GCHandle handle = GCHandle.Alloc(line, GCHandleType.Pinned);
