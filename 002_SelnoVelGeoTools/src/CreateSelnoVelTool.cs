@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using log4net;
 using SelnoVel.Interfaces;
-using SelnoVel.AvalancheRisk;
 using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Configuration;
 using SelnoVel.DotNetEcwLib;
@@ -646,7 +645,7 @@ namespace SelnoVel.GeoTools
             }
 
             // Convert
-            var gdalInterface = GDALProvider.getInstance(GDALProvider.GdalProviderType.Translate);
+            var gdalInterface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             int retVal = gdalInterface.gdalTranslate(
                 900913,
                 ecwFile,
@@ -659,7 +658,7 @@ namespace SelnoVel.GeoTools
                 GDALTypes.RasterFormat.GEOTIFF,
                 geoTiff,
                 false,
-                GDALTypes.ColorTable.NONE
+                GDALTypes.ColorTable.DEFAULT
                 );
             if (retVal != 0)
             {

@@ -222,7 +222,7 @@ namespace SelnoVel.GeoTools
             // Nearest neighbour keeps the original pixel values of the map colors. Lanczos below
             // smooths the continuous gray values of the hillshade.
             String reprojectedFile = reproject(rasterMerged, _targetEpsg, _targetPixelSize,
-                    GDALTypes.ResamplingAlgorithm.NearestNeighbour);
+                    GDALTypes.ResamplingAlgorithm.NEAR);
 
             raiseActionIndicationEvent("About translating the topographic raster map to GEOTIFF", true);
             String geotiffFile = toGeotiff(reprojectedFile);
@@ -235,7 +235,7 @@ namespace SelnoVel.GeoTools
 
             raiseActionIndicationEvent("About reprojecting the hillshades", true);
             String hillshadeReprojectedFile = reproject(hillshadeFile, _targetEpsg, _targetPixelSize,
-                    GDALTypes.ResamplingAlgorithm.Lanczos);
+                    GDALTypes.ResamplingAlgorithm.LAZCOS);
             // The auxiliary metadata sidecar of the reprojected hillshade is removed, so only the
             // image itself goes on to the later steps.
             String hillshadeReprojectedXmlFile = hillshadeReprojectedFile + ".aux.xml";
@@ -314,7 +314,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String createContourLines(String inputFile, Int32 contourInterval)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             String contourMergedShapeFile = String.Format(@"{0}\{1}\Contour_Lines_{2}.shp",
                     _workingDir, INTERMEDIATE_SUBDIR, contourInterval);
@@ -345,7 +345,7 @@ namespace SelnoVel.GeoTools
 
             returnCode = gdalIface.ogr2ogr(SOURCE_EPSG, _targetEpsg, true,
                     minHorizontal, minVertical, maxHorizontal, maxVertical,
-                    null, GDALTypes.LayerType.ALL, contourShape32632File, contourMergedShapeFile, null);
+                    null, GDALTypes.LayerType.NONE, contourShape32632File, contourMergedShapeFile, null);
             if (returnCode != 0)
             {
                 throw new Exception(String.Format("createContourLines(): Can't reproject! mergedShape={0}",
@@ -361,7 +361,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String toJp2(String inputFile)
         {
-            GDALTypes.RasterFormat jp2Format = GDALTypes.RasterFormat.JP2;
+            GDALTypes.RasterFormat jp2Format = GDALTypes.RasterFormat.JP2ECW;
             String jp2Extension = GDALTypes.getRasterFormatExtension(jp2Format);
             String jp2File = String.Format(@"{0}\{1}\{2}.{3}", _workingDir,
                         INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(inputFile), jp2Extension);
@@ -370,10 +370,10 @@ namespace SelnoVel.GeoTools
                 return jp2File;
             }
 
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             Int32 returnCode = gdalIface.gdalTranslate(_targetEpsg, inputFile, null, new Double[] { 0 }, 0, 0, 0, 0,
-                    jp2Format, jp2File, false, GDALTypes.ColorTable.ReferenceColors);
+                    jp2Format, jp2File, false, GDALTypes.ColorTable.DEFAULT);
             if (returnCode != 0)
             {
                 throw new Exception(String.Format("toJp2(): Problems for file {0}", inputFile));
@@ -388,9 +388,9 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String rasterizePolygons(String shapeFile, Double[] colors)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
-            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GTiff;
+            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GEOTIFF;
             String rasterExtension = GDALTypes.getRasterFormatExtension(rasterFormat);
             String rasterPolygonsFile = String.Format(@"{0}\{1}\{2}_Polygons.{3}", _workingDir,
                     INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(shapeFile), rasterExtension);
@@ -416,7 +416,7 @@ namespace SelnoVel.GeoTools
                         maxVertical,
                         shapeFile,
                         rasterFormat,
-                        GDALTypes.OutputType.GDT_Byte,
+                        GDALTypes.OutputType.Byte,
                         rasterPolygonsFile);
                 if (returnCode != 0)
                 {
@@ -434,7 +434,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String rasterizeLines(String shapeFile, Int32 thickness, Color color)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             String shapeFile_Lines = String.Format(@"{0}\{1}\{2}_Lines.shp",
                     _workingDir, INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(shapeFile));
@@ -443,7 +443,7 @@ namespace SelnoVel.GeoTools
             {
                 // Keeps only line geometry, so polygon layers turn into their outlines, which
                 // become shores and forest borders.
-                returnCode = gdalIface.ogr2ogr(0, 0, true, 0, 0, 0, 0, null, GDALTypes.LayerType.LINE,
+                returnCode = gdalIface.ogr2ogr(0, 0, true, 0, 0, 0, 0, null, GDALTypes.LayerType.LINESTRING,
                         shapeFile, shapeFile_Lines, null);
                 if (returnCode != 0)
                 {
@@ -452,7 +452,7 @@ namespace SelnoVel.GeoTools
                 }
             }
 
-            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GTiff;
+            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GEOTIFF;
             String rasterExtension = GDALTypes.getRasterFormatExtension(rasterFormat);
             String rasterFile = String.Format(@"{0}\{1}\{2}.{3}",
                     _workingDir, INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(shapeFile_Lines), rasterExtension);
@@ -482,7 +482,7 @@ namespace SelnoVel.GeoTools
                                maxVertical,
                                shapeFile_Lines,
                                rasterFormat,
-                               GDALTypes.OutputType.GDT_Byte,
+                               GDALTypes.OutputType.Byte,
                                rasterFile);
                 if (returnCode != 0)
                 {
@@ -505,9 +505,9 @@ namespace SelnoVel.GeoTools
                 // Resamples back to the target pixel size so the line raster lies on the same grid
                 // as the rasters it is merged with.
                 returnCode = gdalIface.gdalWarp(_targetEpsg, _targetEpsg, null, new Double[] { 0 }, 0, false, false,
-                        GDALTypes.ResamplingAlgorithm.NearestNeighbour, 0, 0, 0, 0,
+                        GDALTypes.ResamplingAlgorithm.NEAR, 0, 0, 0, 0,
                         rasterFile, _targetPixelSize, _targetPixelSize,
-                        GDALTypes.RasterFormat.GTiff, rasterResampledFile, false);
+                        GDALTypes.RasterFormat.GEOTIFF, rasterResampledFile, false);
                 if (returnCode != 0)
                 {
                     throw new Exception(String.Format("rasterizeLines(): Problems to warp! rasterResampled={0}",
@@ -524,9 +524,9 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String mergeRasters(String[] inputFiles, String suffix)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
-            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GTiff;
+            GDALTypes.RasterFormat rasterFormat = GDALTypes.RasterFormat.GEOTIFF;
             String rasterExtension = GDALTypes.getRasterFormatExtension(rasterFormat);
 
             String colorMergedFile = String.Format(@"{0}\{1}\{2}_{3}.{4}",
@@ -556,7 +556,7 @@ namespace SelnoVel.GeoTools
             }
 
             returnCode = gdalIface.gdalTranslate(0, vrtFile, null, rasterFormat, colorMergedFile,
-                    false, GDALTypes.ColorTable.ReferenceColors);
+                    false, GDALTypes.ColorTable.DEFAULT);
             if (returnCode != 0)
             {
                 throw new Exception(String.Format("merge(): Problems to translate vrt raster! vs={0}",
@@ -568,7 +568,7 @@ namespace SelnoVel.GeoTools
 
         private String mergeShapeTiles(String inputShapePattern, String tipoAttribute, String outputName)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             
             String outputShapeFile = String.Format(@"{0}\{1}\{2}.shp",
                     _workingDir, INTERMEDIATE_SUBDIR, outputName);
@@ -613,7 +613,7 @@ namespace SelnoVel.GeoTools
 
                 // Only features whose TIPO attribute equals the given code are copied.
                 Int32 returnCode = gdalIface.ogr2ogr(0, 0, true, 0, 0, 0, 0, String.Format("TIPO='{0}'", tipoAttribute),
-                        GDALTypes.LayerType.ALL, inputShapeFile, mergedFile, tmpOutputLayer);
+                        GDALTypes.LayerType.NONE, inputShapeFile, mergedFile, tmpOutputLayer);
 
                 if (returnCode != 0)
                 {
@@ -637,7 +637,7 @@ namespace SelnoVel.GeoTools
             // to the area.
             Int32 returnCode2 = gdalIface.ogr2ogr(SOURCE_EPSG, _targetEpsg, true,
                     minHorizontal, minVertical, maxHorizontal, maxVertical,
-                    null, GDALTypes.LayerType.ALL, mergedFile, outputShapeFile, null);
+                    null, GDALTypes.LayerType.NONE, mergedFile, outputShapeFile, null);
             if (returnCode2 != 0)
             {
                 throw new Exception(String.Format("mergeShape(): Can't reproject! mergedShape={0}", mergedFile));
@@ -651,7 +651,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String toGeotiff(String inputFile)
         {
-            GDALTypes.RasterFormat geotiffFormat = GDALTypes.RasterFormat.GTiff;
+            GDALTypes.RasterFormat geotiffFormat = GDALTypes.RasterFormat.GEOTIFF;
             String geotiffExtension = GDALTypes.getRasterFormatExtension(geotiffFormat);
             String geotiffFile = String.Format(@"{0}\{1}\{2}_RGB.{3}", _workingDir,
                     INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(inputFile), geotiffExtension);
@@ -660,7 +660,7 @@ namespace SelnoVel.GeoTools
                 return geotiffFile;
             }
 
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             String tmpFile = String.Format(@"{0}\{1}\{2}.{3}", _workingDir,
                     INTERMEDIATE_SUBDIR, Path.GetFileNameWithoutExtension(inputFile), geotiffExtension);
@@ -669,7 +669,7 @@ namespace SelnoVel.GeoTools
                 // The first pass writes a plain GeoTIFF with no-data 0 and the reference colors.
                 // It is kept, and a rerun reuses it.
                 Int32 returnCode1 = gdalIface.gdalTranslate(_targetEpsg, inputFile, null, new Double[] { 0 }, 0, 0, 0, 0,
-                        geotiffFormat, tmpFile, false, GDALTypes.ColorTable.ReferenceColors);
+                        geotiffFormat, tmpFile, false, GDALTypes.ColorTable.DEFAULT);
                 if (returnCode1 != 0)
                 {
                     throw new Exception(String.Format("toGeotiff(): Problems for file {0}", inputFile));
@@ -679,7 +679,7 @@ namespace SelnoVel.GeoTools
             // The second pass rewrites the first result with no-data 255 and a gray scale table
             // into the "_RGB" file.
             Int32 returnCode = gdalIface.gdalTranslate(_targetEpsg, tmpFile, null, new Double[] { 255 }, 0, 0, 0, 0,
-                    geotiffFormat, geotiffFile, false, GDALTypes.ColorTable.GrayScale);
+                    geotiffFormat, geotiffFile, false, GDALTypes.ColorTable.RGB);
             if (returnCode != 0)
             {
                 throw new Exception(String.Format("toGeotiff(): Problems for file {0}", tmpFile));
@@ -748,12 +748,12 @@ namespace SelnoVel.GeoTools
                 return reprojectedFile;
             }
 
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             Int32 returnCode = gdalIface.gdalWarp(SOURCE_EPSG, targetEpsg, null, null, 0, false, false,
                     resamplingAlgorithm, 0, 0, 0, 0,
                     inputFile, pixelSize, pixelSize,
-                    GDALTypes.RasterFormat.GTiff, reprojectedFile, false);
+                    GDALTypes.RasterFormat.GEOTIFF, reprojectedFile, false);
             if (returnCode != 0)
             {
                 throw new Exception(String.Format("rasterizeLines(): Problems to warp! rasterResampled={0}", inputFile));
@@ -1040,7 +1040,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String calculateHillshades(String inputFile)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             String hillshadesJp2File = String.Format("{0}\\{1}_Hillshades.jp2", Path.GetDirectoryName(inputFile),
                     Path.GetFileNameWithoutExtension(inputFile));
@@ -1054,14 +1054,14 @@ namespace SelnoVel.GeoTools
             // runs again.
             if (!File.Exists(hillshadesTiffFile))
             {
-                Int32 returnCode = gdalIface.gdaldemHillshade(SOURCE_EPSG, 1, 1, 315, 45, inputFile, GDALTypes.RasterFormat.GTiff, hillshadesTiffFile);
+                Int32 returnCode = gdalIface.gdaldemHillshade(SOURCE_EPSG, 1, 1, 315, 45, inputFile, GDALTypes.RasterFormat.GEOTIFF, hillshadesTiffFile);
                 if (returnCode != 0)
                 {
                     throw new Exception(String.Format("calculateHillshades(): Failed for file {0}", inputFile));
                 }
             }
 
-            Int32 returnCode2 = gdalIface.gdalTranslate(SOURCE_EPSG, hillshadesTiffFile, null, GDALTypes.RasterFormat.JP2, hillshadesJp2File, false, GDALTypes.ColorTable.ReferenceColors);
+            Int32 returnCode2 = gdalIface.gdalTranslate(SOURCE_EPSG, hillshadesTiffFile, null, GDALTypes.RasterFormat.JP2ECW, hillshadesJp2File, false, GDALTypes.ColorTable.DEFAULT);
             if (returnCode2 != 0)
             {
                 throw new Exception(String.Format("calculateHillshades(): Failed for file {0}", hillshadesJp2File));
@@ -1077,7 +1077,7 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private String mergeRasterTiles(String scheme, String mapName, Double pixelSize)
         {
-            GDALInterface gdalIface = GDALProvider.getInstance(GDALProvider.GdalProviderType.OSGEO);
+            GDALInterface gdalIface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
 
             // The pattern is split into a directory and a file mask for Directory.GetFiles.
             String directory = Path.GetDirectoryName(scheme);
@@ -1109,8 +1109,8 @@ namespace SelnoVel.GeoTools
                     INTERMEDIATE_SUBDIR, mapName);
             if (!File.Exists(mergeJp2File))
             {
-                Int32 returnCode2 = gdalIface.gdalTranslate(SOURCE_EPSG, mergeVrtFile, null, GDALTypes.RasterFormat.JP2,
-                        mergeJp2File, false, GDALTypes.ColorTable.ReferenceColors);
+                Int32 returnCode2 = gdalIface.gdalTranslate(SOURCE_EPSG, mergeVrtFile, null, GDALTypes.RasterFormat.JP2ECW,
+                        mergeJp2File, false, GDALTypes.ColorTable.DEFAULT);
                 if (returnCode2 != 0)
                 {
                     throw new Exception(String.Format("merge(): Failed for file {0}", mergeJp2File));

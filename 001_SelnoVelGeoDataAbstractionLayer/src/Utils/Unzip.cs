@@ -67,7 +67,8 @@ namespace SelnoVel.Utils
         }
 
         /// <summary>
-        /// Writes the entry as targetDir\(file name of the entry); false when there is no such entry.
+        /// Writes the entry as targetDir\(file name of the entry), creating the folder when it is
+        /// missing; false when there is no such entry.
         /// </summary>
         public bool Extract(string entry, string targetDir)
         {
@@ -75,6 +76,7 @@ namespace SelnoVel.Utils
             {
                 return false;
             }
+            Directory.CreateDirectory(targetDir);
             using (FileStream target = File.Create(Path.Combine(targetDir, Path.GetFileName(entry))))
             {
                 if (isZip())

@@ -6,8 +6,8 @@ namespace SelnoVel.CoordinateReferenceSystem
     /// <summary>
     /// A position in a coordinate reference system given by map datum, coordinate system and
     /// zone (the UTM zone, negative in the south). The systems that have an EPSG code here are
-    /// web Mercator, WGS84 longitude/latitude and the WGS84 UTM zones; conversions run through
-    /// PROJ.
+    /// web Mercator (a WGS84 Cartesian system without zone), WGS84 longitude/latitude and the
+    /// WGS84 UTM zones; conversions run through PROJ.
     /// </summary>
     public class Coordinate
     {
@@ -55,8 +55,10 @@ namespace SelnoVel.CoordinateReferenceSystem
             {
                 switch (coordinateSystem)
                 {
-                    case CoordinateSystem.GOOGLE_MERCATOR: return EPSG_CODE_GOOGLE_MAPS;
-                    case CoordinateSystem.WGS84: return Proj4.WORLD_GEODETIC_SYSTEM;
+                    case CoordinateSystem.GOOGLE_MERCATOR:
+                    case CoordinateSystem.CARTESIAN_XY: return EPSG_CODE_GOOGLE_MAPS;
+                    case CoordinateSystem.WGS84:
+                    case CoordinateSystem.GEOGRAFICAL: return Proj4.WORLD_GEODETIC_SYSTEM;
                     case CoordinateSystem.UTM: return zone > 0 ? 32600 + zone : 32700 - zone;
                 }
             }
