@@ -674,6 +674,9 @@ namespace OSGeo.OGR
         [DllImport(Native.GDAL_LIBRARY)]
         private static extern void OGR_F_SetFieldDouble(IntPtr feature, int field, double value);
 
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern void OGR_F_SetFieldString(IntPtr feature, int field, string value);
+
         public Feature(FeatureDefn featureDefn) : this(OGR_F_Create(featureDefn.Handle))
         {
         }
@@ -743,6 +746,11 @@ namespace OSGeo.OGR
         {
             OGR_F_SetFieldDouble(Handle, field, value);
         }
+
+        public void SetField(int field, string value)
+        {
+            OGR_F_SetFieldString(Handle, field, value);
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -777,6 +785,12 @@ namespace OSGeo.OGR
 
         [DllImport(Native.GDAL_LIBRARY)]
         private static extern void OGR_G_GetEnvelope(IntPtr geometry, [Out] Envelope envelope);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern int OGR_G_Contains(IntPtr geometry, IntPtr other);
+
+        [DllImport(Native.GDAL_LIBRARY)]
+        private static extern double OGR_G_Distance(IntPtr geometry, IntPtr other);
 
         public Geometry(wkbGeometryType type) : this(OGR_G_CreateGeometry(type), null)
         {
@@ -817,6 +831,16 @@ namespace OSGeo.OGR
         public void GetEnvelope(Envelope envelope)
         {
             OGR_G_GetEnvelope(Handle, envelope);
+        }
+
+        public bool Contains(Geometry other)
+        {
+            return OGR_G_Contains(Handle, other.Handle) != 0;
+        }
+
+        public double Distance(Geometry other)
+        {
+            return OGR_G_Distance(Handle, other.Handle);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.ComponentModel.DataAnnotations;
 using log4net;
-using SelnoVel.WindowsUtils;
 using SelnoVel.AvalancheRisk;
 
 namespace SelnoVel.GeoTools

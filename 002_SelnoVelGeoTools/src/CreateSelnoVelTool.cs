@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using log4net;
 using SelnoVel.Interfaces;
+using SelnoVel.AvalancheRisk;
 using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Configuration;
 using SelnoVel.DotNetEcwLib;

@@ -19,6 +19,14 @@ namespace SelnoVel.Configuration
         /// <summary>
         /// The FTP server (host[:port]) of the MODIS land cover tiles, ftp.glcf.umd.edu unless set.
         /// </summary>
+        /// <summary>
+        /// The address of the avalanche bulletin (a zip of its danger districts' shape file).
+        /// </summary>
+        public static string avalancheBulletin
+        {
+            get { return ConfigurationManager.AppSettings["avalancheBulletin"]; }
+        }
+
         public static string modisServer
         {
             get { return ConfigurationManager.AppSettings["modisServer"] ?? "ftp.glcf.umd.edu"; }
