@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Xml;
-using Mono.Data.Sqlite;
 using SelnoVel.CoordinateReferenceSystem;
 using SelnoVel.Interfaces;
 
@@ -13,54 +12,24 @@ namespace SelnoVel.MapGenerators
     /// outputName.otrk2.xml, one layer per zoom level, and the tile store OruxMapsImages.db
     /// (table tiles: x and y counted from the layer's upper left tile, z the zoom level).
     /// </summary>
-    public class OruxMapsFormat : Format
+    public class OruxMapsFormat : SqliteFormat
     {
-        private readonly string _mapDir;
-        private readonly string _database;
         private readonly string _calibration;
         private readonly List<string[]> _layers = new List<string[]>();
-        private SqliteConnection _connection;
 
-        public OruxMapsFormat(IMapComposition composition, ITileCache tileCache, IMap map) : base(composition, tileCache, map)
+        public OruxMapsFormat(IMapComposition composition, ITileCache tileCache, IMap map)
+            : base(composition, tileCache, map, Path.Combine(composition.selectedMapSourceObject.storagePath, composition.outputName, "OruxMapsImages.db"),
+                   "CREATE TABLE tiles (x INTEGER, y INTEGER, z INTEGER, image BLOB, PRIMARY KEY (x, y, z)); CREATE TABLE android_metadata (locale TEXT); INSERT INTO android_metadata VALUES ('en_US');")
         {
-            _mapDir = Path.Combine(_source.storagePath, composition.outputName);
-            _database = Path.Combine(_mapDir, "OruxMapsImages.db");
-            _calibration = Path.Combine(_mapDir, composition.outputName + ".otrk2.xml");
-            Directory.CreateDirectory(_mapDir);
-            File.Delete(_database);
-            using (SqliteConnection connection = open())
-            using (SqliteCommand command = new SqliteCommand("CREATE TABLE tiles (x INTEGER, y INTEGER, z INTEGER, image BLOB, PRIMARY KEY (x, y, z)); CREATE TABLE android_metadata (locale TEXT); INSERT INTO android_metadata VALUES ('en_US');", connection))
-            {
-                command.ExecuteNonQuery();
-            }
+            string mapDir = Path.Combine(_source.storagePath, composition.outputName);
+            _calibration = Path.Combine(mapDir, composition.outputName + ".otrk2.xml");
             _fileNamesForGui.Add(_calibration);
-            _fileNamesForGui.Add(_database);
-        }
-
-        private SqliteConnection open()
-        {
-            SqliteConnection connection = new SqliteConnection("Data Source=" + _database + ";Version=3");
-            connection.Open();
-            return connection;
-        }
-
-        public override bool beforeProcessMap(IZoomLevel zoomLevel)
-        {
-            _connection = open();
-            new SqliteCommand("BEGIN", _connection).ExecuteNonQuery();
-            return base.beforeProcessMap(zoomLevel);
+            _fileNamesForGui.Add(Path.Combine(mapDir, "OruxMapsImages.db"));
         }
 
         protected override void writeTile(IZoomLevel zoomLevel, int xMapSeq, int yMapSeq, byte[] png)
         {
-            using (SqliteCommand command = new SqliteCommand("INSERT INTO tiles (x, y, z, image) VALUES (@x, @y, @z, @image)", _connection))
-            {
-                command.Parameters.AddWithValue("@x", xMapSeq - _xLeft);
-                command.Parameters.AddWithValue("@y", _yUp - 1 - yMapSeq);
-                command.Parameters.AddWithValue("@z", zoomLevel.mobacLevel);
-                command.Parameters.AddWithValue("@image", png);
-                command.ExecuteNonQuery();
-            }
+            execute(_connection, "INSERT INTO tiles (x, y, z, image) VALUES (@p0, @p1, @p2, @p3)", xMapSeq - _xLeft, _yUp - 1 - yMapSeq, zoomLevel.mobacLevel, png);
         }
 
         /// <summary>
@@ -68,12 +37,7 @@ namespace SelnoVel.MapGenerators
         /// </summary>
         public override void afterProcessMap(IZoomLevel zoomLevel)
         {
-            if (_connection != null)
-            {
-                new SqliteCommand("COMMIT", _connection).ExecuteNonQuery();
-                _connection.Dispose();
-                _connection = null;
-            }
+            commit();
             Coordinate upperLeft = getCorner(zoomLevel, _xLeft, _yUp);
             Coordinate lowerRight = getCorner(zoomLevel, _xRight, _yDown);
             _layers.Add(new[] { zoomLevel.mobacLevel.ToString(), (_xRight - _xLeft).ToString(), (_yUp - _yDown).ToString(),
