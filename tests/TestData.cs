@@ -51,7 +51,7 @@ namespace SelnoVel.GeoTools.Tests
                     System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
                     // What the program's config sets (connectionManagement).
                     System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
-                    System.Threading.Thread.Sleep(1000);
+                    waitForPort(port);
                 }
                 return _webRoot;
             }
@@ -72,9 +72,30 @@ namespace SelnoVel.GeoTools.Tests
                     Process server = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Format("\"{0}\" \"{1}\" {2}",
                         Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ftp_server.py"), _ftpRoot, port)) { UseShellExecute = false });
                     AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.Kill();
-                    System.Threading.Thread.Sleep(1000);
+                    waitForPort(int.Parse(port));
                 }
                 return _ftpRoot;
+            }
+        }
+
+        /// <summary>
+        /// Waits (10 s at most) until a server listens on the port of this machine.
+        /// </summary>
+        private static void waitForPort(int port)
+        {
+            for (int trial = 0; trial < 100; trial++)
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                    {
+                        return;
+                    }
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
             }
         }
 
