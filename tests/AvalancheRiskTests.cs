@@ -6,15 +6,8 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class AvalancheRiskTests
+    public class AvalancheRiskTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
-        }
-
         private static string polygon(string properties, int x0, int x1)
         {
             return "{\"type\":\"Feature\",\"properties\":{" + properties + "},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[" + x0 + ",200000],[" + x1 + ",200000],[" + x1 + ",205000],[" + x0 + ",205000],[" + x0 + ",200000]]]}}";
@@ -23,13 +16,6 @@ namespace SelnoVel.GeoTools.Tests
         private static string tour(string name, int x0, int x1)
         {
             return "{\"type\":\"Feature\",\"properties\":{\"NAME\":\"" + name + "\"},\"geometry\":{\"type\":\"LineString\",\"coordinates\":[[" + x0 + ",202500],[" + x1 + ",202500]]}}";
-        }
-
-        private string shapes(string name, params string[] features)
-        {
-            File.WriteAllText(file(name + ".geojson"), "{\"type\":\"FeatureCollection\",\"features\":[" + string.Join(",", features) + "]}");
-            TestData.run("ogr2ogr", "-a_srs", "EPSG:21781", file(name + ".shp"), file(name + ".geojson"));
-            return file(name + ".shp");
         }
 
         /// <summary>
@@ -45,8 +31,8 @@ namespace SelnoVel.GeoTools.Tests
             TestData.asciiGrid(file("dem.asc"), 600000, 200000, 10, 600, "corner", (r, c) => c < 300 ? (int)(2000 + 0.78 * (r * 10 + 5)) : 1500);
             TestData.run("gdal_translate", "-ot", "Float32", "-a_srs", "EPSG:21781", file("dem.asc"), Path.Combine(work, SwissDem.DEM_SUBDIR, SwissDem.HILLSHADE_NAME + "_warpedMergedDem.tif"));
             string districts = "\"ELEVATION\":2000.0,\"ASPECTFROM\":270.0,\"ASPECTTO\":90.0,\"EDITION\":\"No 42\"";
-            string bulletin = shapes("bulletin", polygon("\"DANGER\":3," + districts, 600000, 603500), polygon("\"DANGER\":2," + districts, 603500, 606000));
-            string tours = shapes("tours", tour("North slope", 601000, 602000), tour("Flat", 604200, 605000));
+            string bulletin = shapes("bulletin", "EPSG:21781", polygon("\"DANGER\":3," + districts, 600000, 603500), polygon("\"DANGER\":2," + districts, 603500, 606000));
+            string tours = shapes("tours", "EPSG:21781", tour("North slope", 601000, 602000), tour("Flat", 604200, 605000));
             if (fromServer)
             {
                 TestData.serve("avalanche-bulletin/bulletin.zip", File.ReadAllBytes(TestData.zip(file("bulletin.zip"), new[] { "shp", "shx", "dbf", "prj" }.Select(e => file("bulletin." + e)).ToArray())));

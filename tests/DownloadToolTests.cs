@@ -7,10 +7,8 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class DownloadToolTests
+    public class DownloadToolTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         private static string planet()
         {
             StringBuilder osm = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<osm version=\"0.6\" generator=\"test\">\n");

@@ -5,19 +5,12 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class LandCoverTests
+    public class LandCoverTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         public LandCoverTests()
         {
             TestData.installGdal();
             TestData.display();
-        }
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
         }
 
         /// <summary>
@@ -27,9 +20,8 @@ namespace SelnoVel.GeoTools.Tests
         private string corineZip(int code, int x, int y)
         {
             string name = "clc06_c" + code;
-            File.WriteAllText(file(name + ".geojson"), "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{\"code\":" + code +
-                "},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[" + x + "," + y + "],[" + (x + 8000) + "," + y + "],[" + (x + 8000) + "," + (y + 8000) + "],[" + x + "," + (y + 8000) + "],[" + x + "," + y + "]]]}}]}");
-            TestData.run("ogr2ogr", "-a_srs", "EPSG:3035", file(name + ".shp"), file(name + ".geojson"));
+            shapes(name, "EPSG:3035", "{\"type\":\"Feature\",\"properties\":{\"code\":" + code + "},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[" + x + "," + y + "],[" +
+                (x + 8000) + "," + y + "],[" + (x + 8000) + "," + (y + 8000) + "],[" + x + "," + (y + 8000) + "],[" + x + "," + y + "]]]}}");
             return TestData.zip(file(name + ".zip"), new[] { "shp", "shx", "dbf", "prj" }.Select(e => file(name + "." + e)).ToArray());
         }
 

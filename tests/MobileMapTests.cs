@@ -6,10 +6,8 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class MobileMapTests
+    public class MobileMapTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         public MobileMapTests()
         {
             TestData.installGdal();

@@ -6,15 +6,8 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class RasterToolTests
+    public class RasterToolTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
-        }
-
         private static int[] pixel(string raster, int x, int y)
         {
             return TestData.run("gdallocationinfo", "-valonly", raster, x.ToString(), y.ToString()).Split('\n').Where(v => v != "").Select(int.Parse).ToArray();

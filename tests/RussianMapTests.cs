@@ -4,18 +4,11 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class RussianMapTests
+    public class RussianMapTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         public RussianMapTests()
         {
             TestData.installGdal();
-        }
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
         }
 
         private static string oziMap(string name, double north, double west, double south, double east)

@@ -247,4 +247,28 @@ namespace SelnoVel.GeoTools.Tests
             }
         }
     }
+
+    /// <summary>
+    /// A test that works in a folder of its own.
+    /// </summary>
+    public abstract class FolderTest
+    {
+        protected readonly string _dir = TestData.newDir();
+
+        protected string file(string name)
+        {
+            return Path.Combine(_dir, name);
+        }
+
+        /// <summary>
+        /// A shape file of the GeoJSON features, in the spatial reference system srs ("" for none).
+        /// </summary>
+        protected string shapes(string name, string srs, params string[] features)
+        {
+            File.WriteAllText(file(name + ".geojson"), "{\"type\":\"FeatureCollection\",\"features\":[" + string.Join(",", features) + "]}");
+            string[] assign = srs == "" ? new string[0] : new[] { "-a_srs", srs };
+            TestData.run("ogr2ogr", assign.Concat(new[] { file(name + ".shp"), file(name + ".geojson") }).ToArray());
+            return file(name + ".shp");
+        }
+    }
 }

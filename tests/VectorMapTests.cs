@@ -3,26 +3,18 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class VectorMapTests
+    public class VectorMapTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         public VectorMapTests()
         {
             TestData.installGdal();
-        }
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
         }
 
         [Fact]
         public void CompilesTheOsmDataWithTheShapeLayers()
         {
             File.WriteAllText(file("in.osm"), "<?xml version=\"1.0\"?><osm version=\"0.6\"><node id=\"1\" lat=\"46.05\" lon=\"8.1\"/></osm>");
-            File.WriteAllText(file("forest.geojson"), "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[0,0],[1,0],[1,1],[0,0]]]}}]}");
-            TestData.run("ogr2ogr", file("forest.shp"), file("forest.geojson"));
+            shapes("forest", "", "{\"type\":\"Feature\",\"properties\":{},\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[[0,0],[1,0],[1,1],[0,0]]]}}");
             int exitCode;
             Start.run(out exitCode, "/osmToCartotype", file("in.osm"), "", file("forest.shp"), "", "", "", "", "8.0", "46.1", "8.2", "46.0", file("out.ctm1"));
             Assert.Equal(0, exitCode);

@@ -4,26 +4,12 @@ using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
 {
-    public class WholeMapTests
+    public class WholeMapTests : FolderTest
     {
-        private readonly string _dir = TestData.newDir();
-
         public WholeMapTests()
         {
             TestData.installGdal();
             TestData.display();
-        }
-
-        private string file(string name)
-        {
-            return Path.Combine(_dir, name);
-        }
-
-        private string shapes(string name, string features)
-        {
-            File.WriteAllText(file(name + ".geojson"), "{\"type\":\"FeatureCollection\",\"features\":[" + features + "]}");
-            TestData.run("ogr2ogr", file(name + ".shp"), file(name + ".geojson"));
-            return file(name + ".shp");
         }
 
         private static string square(string properties, int x, int y, int size)
@@ -40,8 +26,8 @@ namespace SelnoVel.GeoTools.Tests
             TestData.run("rgb2pct.py", "-n", "4", file("ctr.tif"), file("CTR_s072060.tif"));
             File.WriteAllText(file("CTR_s072060.tfw"), "10\n0\n0\n-10\n428005\n5089995\n");
             TestData.asciiGrid(file("DTM10_f072.asc"), 428000, 5082000, 10, 800);
-            shapes("f072_polygon", string.Join(",", square("\"TIPO\":\"2.07.04\"", 430500, 5084000, 1500), square("\"TIPO\":\"2.03.02\"", 432500, 5086000, 800), square("\"TIPO\":\"2.03.01\"", 431000, 5087000, 600)));
-            shapes("f072l_arc", "{\"type\":\"Feature\",\"properties\":{\"TIPO\":\"1.03.01\"},\"geometry\":{\"type\":\"LineString\",\"coordinates\":[[430000,5083500],[433500,5088500]]}}");
+            shapes("f072_polygon", "", square("\"TIPO\":\"2.07.04\"", 430500, 5084000, 1500), square("\"TIPO\":\"2.03.02\"", 432500, 5086000, 800), square("\"TIPO\":\"2.03.01\"", 431000, 5087000, 600));
+            shapes("f072l_arc", "", "{\"type\":\"Feature\",\"properties\":{\"TIPO\":\"1.03.01\"},\"geometry\":{\"type\":\"LineString\",\"coordinates\":[[430000,5083500],[433500,5088500]]}}");
             string server = "www.regione.piemonte.it/risorseApplicative/GEOSCA/";
             TestData.serve(server + "CTR/CTR_s072060.zip", File.ReadAllBytes(TestData.zip(file("CTR_s072060.zip"), file("CTR_s072060.tif"), file("CTR_s072060.tfw"))));
             TestData.serve(server + "DTM10/DTM10_f072.zip", File.ReadAllBytes(TestData.zip(file("DTM10_f072.zip"), file("DTM10_f072.asc"))));
@@ -71,7 +57,7 @@ namespace SelnoVel.GeoTools.Tests
             Directory.CreateDirectory(coastlines);
             Directory.CreateDirectory(dem);
             Directory.CreateDirectory(Path.Combine(corine, "Vector"));
-            shapes("processed_p", square("\"id\":1", 10, 42, 1));
+            shapes("processed_p", "", square("\"id\":1", 10, 42, 1));
             foreach (string extension in new[] { "shp", "shx", "dbf" })
             {
                 File.Copy(file("processed_p." + extension), Path.Combine(coastlines, "processed_p." + extension));
@@ -81,7 +67,7 @@ namespace SelnoVel.GeoTools.Tests
             TestData.run("gdal_translate", "-ot", "Byte", "-a_srs", "EPSG:3035", file("g100_06.asc"), Path.Combine(corine, "g100_06.tif"));
             foreach (int code in new[] { 311, 312, 313, 332, 335 })
             {
-                TestData.run("ogr2ogr", "-a_srs", "EPSG:3035", Path.Combine(corine, "Vector", "clc06_c" + code + ".shp"), shapes("c" + code, square("\"code\":" + code, 4340000 + (code - 311) * 1000, 2180000, 4000)));
+                TestData.run("ogr2ogr", "-a_srs", "EPSG:3035", Path.Combine(corine, "Vector", "clc06_c" + code + ".shp"), shapes("c" + code, "", square("\"code\":" + code, 4340000 + (code - 311) * 1000, 2180000, 4000)));
             }
             File.WriteAllText(file("elba.osm"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<osm version=\"0.6\" generator=\"test\">\n" +
                 string.Concat(Enumerable.Range(0, 15).Select(i => string.Format(System.Globalization.CultureInfo.InvariantCulture,

@@ -572,8 +572,7 @@ namespace SelnoVel.GeoTools {
 
         protected readonly int NR_DOWNLOAD_TRIALS = 3;
 
-        // Web Mercator of the map tiles (Google, OpenStreetMap), known to GDAL as EPSG 3857.
-        public const int EPSG_CODE_GOOGLE_MAPS = 900913;
+        public const int EPSG_CODE_GOOGLE_MAPS = SelnoVel.DotNetProj4.Proj4.EPSG_CODE_GOOGLE_MAPS;
 
         /// <summary>
         /// An empty culture name gives the invariant culture.

@@ -11,7 +11,9 @@ namespace SelnoVel.DotNetProj4
     {
         public const int WORLD_GEODETIC_SYSTEM = 4326;
 
-        private const int EPSG_CODE_GOOGLE_MAPS = 900913;
+        // The web Mercator of the map tiles (Google, OpenStreetMap), known to PROJ and GDAL as 3857.
+        public const int EPSG_CODE_GOOGLE_MAPS = 900913;
+        public const int EPSG_CODE_WEB_MERCATOR = 3857;
         private const string GOOGLE_MAPS_PROJ4 = "+proj=merc +a=6378137 +b=6378137 +lat_ts=0 +lon_0=0 +x_0=0 +y_0=0 +k=1 +units=m +nadgrids=@null +wktext +no_defs";
         private const string PROJ_LIBRARY = "proj";
         // Debian's PROJ data (proj.db); the GDAL provider points PROJ_LIB at the Windows bundle.

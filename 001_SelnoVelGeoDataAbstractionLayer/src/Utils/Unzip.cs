@@ -19,11 +19,13 @@ namespace SelnoVel.Utils
     public class Unzip
     {
         private readonly string _archive;
+        private readonly string _extension;
         private readonly string[] _entries;
 
         public Unzip(string archive)
         {
             _archive = archive;
+            _extension = Path.GetExtension(archive).ToLowerInvariant();
             if (isZip())
             {
                 using (ZipFile zip = new ZipFile(archive))
@@ -31,7 +33,7 @@ namespace SelnoVel.Utils
                     _entries = zip.Cast<ZipEntry>().Select(e => e.IsDirectory ? "" : e.Name).ToArray();
                 }
             }
-            else if (Path.GetExtension(archive).ToLowerInvariant() == ".tar")
+            else if (_extension == ".tar")
             {
                 List<string> entries = new List<string>();
                 using (TarInputStream tar = new TarInputStream(File.OpenRead(archive), null))
@@ -108,8 +110,7 @@ namespace SelnoVel.Utils
 
         private bool isZip()
         {
-            string extension = Path.GetExtension(_archive).ToLowerInvariant();
-            return extension != ".gz" && extension != ".bz2" && extension != ".tar";
+            return _extension != ".gz" && _extension != ".bz2" && _extension != ".tar";
         }
 
         /// <summary>
@@ -117,12 +118,11 @@ namespace SelnoVel.Utils
         /// </summary>
         private Stream openStream(string entry)
         {
-            string extension = Path.GetExtension(_archive).ToLowerInvariant();
-            if (extension == ".gz")
+            if (_extension == ".gz")
             {
                 return new GZipInputStream(File.OpenRead(_archive));
             }
-            if (extension == ".bz2")
+            if (_extension == ".bz2")
             {
                 return new BZip2InputStream(File.OpenRead(_archive));
             }

@@ -15,8 +15,6 @@ namespace SelnoVel.CoordinateReferenceSystem
 
         public enum CoordinateSystem { GOOGLE_MERCATOR, WGS84, UTM, BONNE, GEOGRAFICAL, CARTESIAN_XY }
 
-        private const int EPSG_CODE_GOOGLE_MAPS = 900913;
-
         public double horizontal { get; private set; }
         public double vertical { get; private set; }
         private readonly int _epsg;
@@ -56,7 +54,7 @@ namespace SelnoVel.CoordinateReferenceSystem
                 switch (coordinateSystem)
                 {
                     case CoordinateSystem.GOOGLE_MERCATOR:
-                    case CoordinateSystem.CARTESIAN_XY: return EPSG_CODE_GOOGLE_MAPS;
+                    case CoordinateSystem.CARTESIAN_XY: return Proj4.EPSG_CODE_GOOGLE_MAPS;
                     case CoordinateSystem.WGS84:
                     case CoordinateSystem.GEOGRAFICAL: return Proj4.WORLD_GEODETIC_SYSTEM;
                     case CoordinateSystem.UTM: return zone > 0 ? 32600 + zone : 32700 - zone;
@@ -79,13 +77,13 @@ namespace SelnoVel.CoordinateReferenceSystem
         public static MapDatum getMapDatumFromEPSG(int epsg)
         {
             string proj4 = Proj4.getProj4String(epsg);
-            return epsg == EPSG_CODE_GOOGLE_MAPS || proj4.Contains("+datum=WGS84") ? MapDatum.WGS84 : MapDatum.OTHER;
+            return epsg == Proj4.EPSG_CODE_GOOGLE_MAPS || proj4.Contains("+datum=WGS84") ? MapDatum.WGS84 : MapDatum.OTHER;
         }
 
         public static CoordinateSystem getCoordinateSystemFromEPSG(int epsg)
         {
             string proj4 = Proj4.getProj4String(epsg);
-            if (epsg == EPSG_CODE_GOOGLE_MAPS || epsg == 3857)
+            if (epsg == Proj4.EPSG_CODE_GOOGLE_MAPS || epsg == Proj4.EPSG_CODE_WEB_MERCATOR)
             {
                 return CoordinateSystem.GOOGLE_MERCATOR;
             }

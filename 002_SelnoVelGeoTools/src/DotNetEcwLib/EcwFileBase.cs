@@ -16,10 +16,6 @@ namespace SelnoVel.DotNetEcwLib
             ECW_CELL_UNITS_FEET,
         }
 
-        // The web Mercator EPSG code the tools use; GDAL knows it as 3857.
-        protected const int EPSG_CODE_GOOGLE_MAPS = 900913;
-        protected const int EPSG_CODE_WEB_MERCATOR = 3857;
-
         public string fileName { get; protected set; }
         public int epsg { get; set; }
         public int sizeX { get; set; }

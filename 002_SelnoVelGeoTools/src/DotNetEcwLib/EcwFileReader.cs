@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using OSGeo.GDAL;
 using OSGeo.OSR;
+using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
 
 namespace SelnoVel.DotNetEcwLib
@@ -32,18 +33,18 @@ namespace SelnoVel.DotNetEcwLib
             cellIncrementX = pixelSizeX;
             cellIncrementY = pixelSizeY;
 
-            SpatialReference srs = new SpatialReference(dataset.GetProjectionRef());
+            string wkt = dataset.GetProjectionRef();
+            SpatialReference srs = new SpatialReference(wkt);
             srs.AutoIdentifyEPSG();
             int code;
             epsg = int.TryParse(srs.GetAuthorityCode(null), out code) ? code : 0;
             // GDAL's programs write the web Mercator of a proj4 definition without its code.
             string proj4;
             srs.ExportToProj4(out proj4);
-            if (epsg == EPSG_CODE_WEB_MERCATOR || (epsg == 0 && proj4 != null && proj4.Contains("+proj=merc +a=6378137 +b=6378137 ")))
+            if (epsg == Proj4.EPSG_CODE_WEB_MERCATOR || (epsg == 0 && proj4 == Proj4.getProj4String(Proj4.EPSG_CODE_GOOGLE_MAPS)))
             {
-                epsg = EPSG_CODE_GOOGLE_MAPS;
+                epsg = Proj4.EPSG_CODE_GOOGLE_MAPS;
             }
-            string wkt = dataset.GetProjectionRef();
             cellSizeUnits = wkt.StartsWith("GEOGCS") || wkt.StartsWith("GEOGCRS") ? CellSizeUnits.ECW_CELL_UNITS_DEGREES : CellSizeUnits.ECW_CELL_UNITS_METERS;
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using OSGeo.GDAL;
 using OSGeo.OSR;
+using SelnoVel.DotNetProj4;
 using SelnoVel.GeoDataAbstractionLayer;
 
 namespace SelnoVel.DotNetEcwLib
@@ -61,7 +62,7 @@ namespace SelnoVel.DotNetEcwLib
             if (epsg != 0)
             {
                 SpatialReference srs = new SpatialReference("");
-                srs.ImportFromEPSG(epsg == EPSG_CODE_GOOGLE_MAPS ? EPSG_CODE_WEB_MERCATOR : epsg);
+                srs.ImportFromEPSG(epsg == Proj4.EPSG_CODE_GOOGLE_MAPS ? Proj4.EPSG_CODE_WEB_MERCATOR : epsg);
                 string wkt;
                 srs.ExportToWkt(out wkt);
                 dataset.SetProjection(wkt);

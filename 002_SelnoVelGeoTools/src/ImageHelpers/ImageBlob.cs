@@ -37,11 +37,9 @@ namespace SelnoVel.ImageHelpers
             for (int line = 0; line < height; line++)
             {
                 System.Runtime.InteropServices.Marshal.Copy(source.Scan0 + line * source.Stride, row, 0, row.Length);
-                for (int pixel = 0; _bitmap.PixelFormat == PixelFormat.Format24bppRgb && pixel < row.Length; pixel += 3)
+                if (_bitmap.PixelFormat == PixelFormat.Format24bppRgb)
                 {
-                    byte blue = row[pixel];
-                    row[pixel] = row[pixel + 2];
-                    row[pixel + 2] = blue;
+                    ImageUtils.swapRedAndBlue(row);
                 }
                 System.Runtime.InteropServices.Marshal.Copy(row, 0, target.Scan0 + line * target.Stride, row.Length);
             }

@@ -26,5 +26,19 @@ namespace SelnoVel.ImageHelpers
                 stream.Position = 0;
             }
         }
+
+        /// <summary>
+        /// Swaps the first and third byte of every 3-byte pixel of a 24bpp row: a bitmap holds blue,
+        /// green, red, the raster files red, green, blue.
+        /// </summary>
+        public static void swapRedAndBlue(byte[] row)
+        {
+            for (int pixel = 0; pixel + 2 < row.Length; pixel += 3)
+            {
+                byte first = row[pixel];
+                row[pixel] = row[pixel + 2];
+                row[pixel + 2] = first;
+            }
+        }
     }
 }

@@ -24,7 +24,6 @@ namespace SelnoVel.Interfaces
         bool isSelected { get; set; }
         IZoomLevel metadata { get; set; }
         int mobacZoomLevel { get; }
-        string displayName { get; }
     }
 
     public interface IMapGeneratorDescriptor
@@ -38,14 +37,12 @@ namespace SelnoVel.Interfaces
     /// </summary>
     public interface IMapSourceDescriptor
     {
-        string displayName { get; }
-        string storagePath { get; set; }
+        string storagePath { get; }
         MapDatum mapDatum { get; }
         CoordinateSystem coordinateSystem { get; }
         int zone { get; }
         int xPixelIn { get; }
         int yPixelIn { get; }
-        IZoomLevel[] availableZoomLevels { get; }
         double getXCoordByMapSeq(int xPixelOut, int xMapSeq, IZoomLevel zoomLevel);
         double getYCoordByMapSeq(int yPixelOut, int yMapSeq, IZoomLevel zoomLevel);
         void calculateSeqNumbersFromMapArea(double lonUpperLeft, double latUpperLeft, double lonLowerRight, double latLowerRight,
@@ -54,20 +51,16 @@ namespace SelnoVel.Interfaces
     }
 
     /// <summary>
-    /// What is to be generated: the source, its layers, the area (WGS84) and the output.
+    /// What is to be generated: the source, the area (WGS84) and the output's name.
     /// </summary>
     public interface IMapComposition
     {
         IMapSourceDescriptor selectedMapSourceObject { get; }
-        IMapCompositionLayer[] layers { get; }
         double lonUpperLeft { get; }
         double latUpperLeft { get; }
         double lonLowerRight { get; }
         double latLowerRight { get; }
-        IMapGeneratorDescriptor selectedMapGeneratorObject { get; }
         string outputName { get; }
-        int xPixelOut { get; }
-        int yPixelOut { get; }
     }
 
     /// <summary>

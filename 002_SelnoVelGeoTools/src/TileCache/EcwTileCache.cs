@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using SelnoVel.DotNetEcwLib;
+using SelnoVel.ImageHelpers;
 using SelnoVel.Interfaces;
 
 namespace SelnoVel.TileCache
@@ -62,12 +63,7 @@ namespace SelnoVel.TileCache
             for (int y = 0; y < bitmap.Height; y++)
             {
                 System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
-                for (int x = 0; x < row.Length; x += 3)
-                {
-                    byte red = row[x];
-                    row[x] = row[x + 2];
-                    row[x + 2] = red;
-                }
+                ImageUtils.swapRedAndBlue(row);
                 System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
             }
             bitmap.UnlockBits(data);
