@@ -23,10 +23,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
     def answer(self, data):
-        if data is None:
-            self.send_error(404)
-            return
-        self.send_response(200)
+        status = 200 if data is not None else 404
+        data = data if data is not None else b'Not Found'
+        self.send_response(status)
         self.send_header('Content-Length', str(len(data)))
         self.end_headers()
         self.wfile.write(data)

@@ -6,8 +6,8 @@
 # beside the program as osmconvert.exe; it hands its arguments to Debian's program of that name
 # (MapServer 8's map2img for shp2img). Like the Windows programs it takes Windows-style paths, in the arguments and in the
 # file list of -input_file_list, and expands a wildcard itself. Debian's GDAL has no ECW driver:
-# -of ECW writes GeoTIFF, -of JP2ECW writes JPEG 2000 through JP2OpenJPEG (32 bit integers with 31
-# bits, as OpenJPEG takes no more), and the ECW-only creation options are dropped.
+# -of ECW writes GeoTIFF, -of JP2ECW writes JPEG 2000 through JP2OpenJPEG (lossless where TARGET is 0;
+# 32 bit integers with 28 bits, which OpenJPEG keeps exactly), and the ECW-only creation options are dropped.
 import glob
 import json
 import os
@@ -37,6 +37,8 @@ while i < len(args):
         i += 2
         continue
     if argument == '-co' and i + 1 < len(args) and ecw and args[i + 1].split('=')[0].upper() in ECW_OPTIONS:
+        if args[i + 1].upper() == 'TARGET=0' and 'JP2OpenJPEG' in command:
+            command += ['-co', 'REVERSIBLE=YES', '-co', 'QUALITY=100']
         i += 2
         continue
     if argument == '-input_file_list' and i + 1 < len(args):
@@ -58,7 +60,7 @@ while i < len(args):
 if 'JP2OpenJPEG' in command and name == 'gdal_translate':
     bands = json.loads(subprocess.run(['gdalinfo', '-json', command[-2]], capture_output=True).stdout or '{}').get('bands', [])
     if any(band['type'] in ('Int32', 'UInt32') for band in bands):
-        command[1:1] = ['-co', 'NBITS=31']
+        command[1:1] = ['-co', 'NBITS=28']
 exit_code = subprocess.call(command)
 for converted_list in converted_lists:
     os.unlink(converted_list)
