@@ -38,9 +38,17 @@ namespace GeoToolsCmd
             // The tools run GDAL's programs from <app>\GDAL, installed from the packet beside the program.
             string appDir = AssemblyUtils.getAssemblyDirectory(Assembly.GetEntryAssembly());
             GDALInstaller installer = new GDALInstaller(appDir, GDALInstaller.VersionType.GDAL1_10_1_MAPSERVER6_4_0);
-            if (!installer.isInstalled(appDir))
+            try
             {
-                installer.install(appDir);
+                if (!installer.isInstalled(appDir))
+                {
+                    installer.install(appDir);
+                }
+            }
+            catch (Exception e)
+            {
+                // Tools that need no GDAL still run; the others fail on their own.
+                _logger.Error(e.Message);
             }
 
             List<BaseTool> tools = typeof(BaseTool).Assembly.GetTypes()

@@ -66,7 +66,12 @@ namespace SelnoVel.GeoTools.Tests
 
             Start.run(out exitCode, "/warpEcw", file("src.jp2"), "4326", "0", Path.Combine(_dir, "out", "cut.jp2"), "900913", "100", "BILINEAR", "8.02", "46.08", "8.06", "46.03");
             Assert.Equal(0, exitCode);
-            Assert.Contains("Origin = (892773.", TestData.run("gdalinfo", Path.Combine(_dir, "out", "cut.jp2")));
+            info = TestData.run("gdalinfo", Path.Combine(_dir, "out", "cut.jp2"));
+            Assert.Contains("Origin = (892773.", info);
+            Assert.Contains("Lower Right (  897173.", info);
+
+            File.WriteAllText(file("text.ecw"), "no raster");
+            Assert.Contains("Not possible to open source file", Start.run(out exitCode, "/warpEcw", file("text.ecw"), "0", "0", Path.Combine(_dir, "out", "x.ecw"), "900913", "20", "NEAR", "0", "0", "0", "0"));
         }
 
         [Fact]

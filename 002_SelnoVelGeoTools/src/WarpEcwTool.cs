@@ -184,10 +184,10 @@ namespace SelnoVel.GeoTools
 
 		private void limitExtent(ref double minHorizontal, ref double maxHorizontal, ref double minVertical, ref double maxVertical)
 		{
-			double limitMinHorizontal=_ecwFile.originX;
-			double limitMaxHorizontal=_ecwFile.originX+_ecwFile.sizeX*_ecwFile.cellIncrementX;
-			double limitMaxVertical=_ecwFile.originY+_ecwFile.sizeY*_ecwFile.cellIncrementY;
-			double limitMinVertical=_ecwFile.originY;
+			double limitMinHorizontal=_xOrigin;
+			double limitMaxHorizontal=_xOrigin+_xSize*_ecwFile.cellIncrementX;
+			double limitMaxVertical=_yOrigin+_ySize*_ecwFile.cellIncrementY;
+			double limitMinVertical=_yOrigin;
 			if(minHorizontal<limitMinHorizontal)
 			{
 				minHorizontal=limitMinHorizontal;
@@ -196,8 +196,9 @@ namespace SelnoVel.GeoTools
 			{
 				maxHorizontal=limitMaxHorizontal;
 			}
-			// In this method minVertical must not lie below the bottom edge, and maxVertical must
-			// not lie above the origin, which is the top edge.
+			// In this method minVertical must not lie below the window's bottom edge, and maxVertical
+			// must not lie above its origin, which is the top edge. The window is the extract that
+			// setExtentData computed, the whole map when no extent is given.
 			if(minVertical<limitMaxVertical)
 			{
 				minVertical=limitMaxVertical;
@@ -411,7 +412,7 @@ namespace SelnoVel.GeoTools
 			calculateRecommendedTileSize(out _xTileSize, out _yTileSize);
 			setExtentData();
 			// Ceiling keeps a last partial tile. Example: 9500 columns / 4000 gives 3 tiles, and
-			// the third is cut back to the map edge by limitExtent.
+			// the third is cut back to the window's edge by limitExtent.
 			int xMax=Convert.ToInt32(Math.Ceiling((double)_xSize/(double)_xTileSize));
 			int yMax=Convert.ToInt32(Math.Ceiling((double)_ySize/(double)_yTileSize));
 			_logger.InfoFormat("processMap(): Will process tiles the following amout of tiles: xMax={0} * yMax={1}", xMax, yMax);

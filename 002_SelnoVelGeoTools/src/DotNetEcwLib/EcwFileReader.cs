@@ -53,7 +53,16 @@ namespace SelnoVel.DotNetEcwLib
         /// </summary>
         public static EcwFileReader Create(string file)
         {
-            Dataset dataset = GdalHelper.createDataset(file, Access.GA_ReadOnly);
+            Dataset dataset;
+            try
+            {
+                dataset = GdalHelper.createDataset(file, Access.GA_ReadOnly);
+            }
+            catch (Exception)
+            {
+                // GdalHelper throws where GDAL can't open an existing file.
+                return null;
+            }
             return dataset == null ? null : new EcwFileReader(file, dataset);
         }
 
