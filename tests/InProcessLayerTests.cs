@@ -31,6 +31,15 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Contains("ele (Real) = 520.0", info);
             Assert.Contains("Hotine", info);
 
+            // Without z-values the elevations come from a DEM of terraces at 500, 520 and 540 m.
+            TestData.run("ogr2ogr", "-dim", "XY", Path.Combine(dir, "in2d.shp"), Path.Combine(dir, "in.shp"));
+            TestData.asciiGrid(Path.Combine(dir, "dem.asc"), 599000, 199000, 10, 400, "corner", (r, c) => 540 - 20 * ((r - 50) / 100));
+            TestData.run("gdal_translate", "-ot", "Float32", Path.Combine(dir, "dem.asc"), Path.Combine(dir, "dem.tif"));
+            Start.run(out exitCode, "/contourLine", Path.Combine(dir, "in2d.shp"), Path.Combine(dir, "out2d.shp"), Path.Combine(dir, "dem.tif"), "20", "5");
+            info = TestData.run("ogrinfo", "-al", Path.Combine(dir, "out2d.shp"));
+            Assert.Contains("ele (Real) = 500.0", info);
+            Assert.Contains("ele (Real) = 540.0", info);
+
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/contourLine", Path.Combine(dir, "none.shp"), Path.Combine(dir, "out2.shp"), "", "20", "20"));
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.ComponentModel.DataAnnotations;
+using OSGeo.GDAL;
 using OSGeo.OGR;
 using log4net;
 using SelnoVel.GeoDataAbstractionLayer;
@@ -81,7 +82,7 @@ namespace SelnoVel.GeoTools
         #endregion
         #region private mehhods
         //====================================================
-        private void  calcStatistics(Geometry inputGeometry, Geometry outputGeometry, ref double meanElevation, ref double sigmaElevation)
+        private void  calcStatistics(Geometry inputGeometry, Geometry outputGeometry, RasterView dem, ref double meanElevation, ref double sigmaElevation)
         {
             int pointCount = inputGeometry.GetPointCount();
 
@@ -95,7 +96,9 @@ namespace SelnoVel.GeoTools
                 double[] point = new double[3];
                 inputGeometry.GetPoint(i, point);
 
-                double elevation = point[2];
+                // With a DEM the elevation comes from it; its no-data gives NaN, a point without elevation.
+                double elevation = dem == null ? point[2] : dem.getValue(point);
+                elevation = double.IsNaN(elevation) ? -9999 : elevation;
                 if(elevation != -9999)
                 {
                     bool process = sigmaElevation == 0 ? true : elevation >= meanElevation-sigmaElevation && elevation <= meanElevation+sigmaElevation;
@@ -118,9 +121,10 @@ namespace SelnoVel.GeoTools
         }
 
         //====================================================
-        private Feature  createOutputFeature(Feature inputFeature, FeatureDefn outputFeatureDefn)
+        private Feature  createOutputFeature(Feature inputFeature, FeatureDefn outputFeatureDefn, Dataset dem)
         {
             Geometry inputGeometry = inputFeature.GetGeometryRef();
+            RasterView demView = dem == null ? null : new RasterView(inputGeometry, 0, dem, 1, false);
 
             Geometry polyline = new Geometry(wkbGeometryType.wkbLineString);
             double sigma=0, mean=0;
@@ -129,7 +133,7 @@ namespace SelnoVel.GeoTools
             for(int i=0; i<2; i++)
             {
                 Geometry curve = i == 0 ? polyline : null;
-                calcStatistics(inputGeometry, curve, ref mean, ref sigma);
+                calcStatistics(inputGeometry, curve, demView, ref mean, ref sigma);
                 
                 double elevation = _interval*Math.Round(mean/_interval);
                 
@@ -152,6 +156,7 @@ namespace SelnoVel.GeoTools
         {
             DataSource inputDs = OgrHelper.openDataSource(_inputContourLines);
             Feature[] inputFeatures = OgrHelper.getFeatures(inputDs, 0);
+            Dataset dem = _demRasterFile != "" ? GdalHelper.createDataset(_demRasterFile, Access.GA_ReadOnly) : null;
 
             if(File.Exists(_outputContourLines))
             {
@@ -172,7 +177,7 @@ namespace SelnoVel.GeoTools
             int count = 0;
             foreach(Feature inputFeature in inputFeatures)
             {
-                Feature outputFeature = createOutputFeature(inputFeature, outputLayerDefn);
+                Feature outputFeature = createOutputFeature(inputFeature, outputLayerDefn, dem);
                 if(outputFeature != null)
                 {
                     int result = outputLayer.CreateFeature(outputFeature);
