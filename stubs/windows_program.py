@@ -6,8 +6,9 @@
 # beside the program as osmconvert.exe; it hands its arguments to Debian's program of that name
 # (MapServer 8's map2img for shp2img). Like the Windows programs it takes Windows-style paths, in the arguments and in the
 # file list of -input_file_list, and expands a wildcard itself. Debian's GDAL has no ECW driver:
-# -of ECW writes GeoTIFF, -of JP2ECW writes JPEG 2000 through JP2OpenJPEG (lossless where TARGET is 0;
-# 32 bit integers with 28 bits, which OpenJPEG keeps exactly), and the ECW-only creation options are dropped.
+# -of ECW writes GeoTIFF, -of JP2ECW writes a JP2 file, whatever its extension, through JP2OpenJPEG
+# (lossless where TARGET is 0; 32 bit integers with 28 bits, which OpenJPEG keeps exactly), and the
+# ECW-only creation options are dropped.
 import glob
 import json
 import os
@@ -33,7 +34,7 @@ while i < len(args):
     argument = args[i]
     if argument == '-of' and i + 1 < len(args) and args[i + 1] in FORMATS:
         ecw = True
-        command += ['-of', FORMATS[args[i + 1]]]
+        command += ['-of', FORMATS[args[i + 1]]] + (['-co', 'CODEC=JP2'] if args[i + 1] == 'JP2ECW' else [])
         i += 2
         continue
     if argument == '-co' and i + 1 < len(args) and ecw and args[i + 1].split('=')[0].upper() in ECW_OPTIONS:

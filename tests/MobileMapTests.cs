@@ -58,6 +58,14 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Contains("Size is ", TestData.run("gdalinfo", Path.Combine(_dir, "out", "out.jp2")));
             Assert.Equal("13;", query(Path.Combine(_dir, "out", "out_13", "OruxMapsImages.db"), "SELECT DISTINCT z FROM tiles"));
             Assert.True(File.Exists(Path.Combine(_dir, "out", "out_13.sqlitedb")));
+
+            // In another EPSG the map is warped first; the mobile map holds the shaded pixels.
+            Start.run(out exitCode, "/ecwHillshader", Path.Combine(_dir, "in.jp2"), Path.Combine(_dir, "utm", "out.jp2"), demDir, "32632", "10.0", "42.9", "10.1", "42.8", "2.0", "1");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("UTM zone 32N", TestData.run("gdalinfo", Path.Combine(_dir, "utm", "out.jp2")));
+            query(Path.Combine(_dir, "utm", "out_13", "OruxMapsImages.db"), "SELECT writefile('" + file("tile.png") + "', image) FROM tiles ORDER BY length(image) DESC LIMIT 1");
+            string red = TestData.run("gdalinfo", "-mm", file("tile.png")).Split(new[] { "Computed Min/Max=" }, StringSplitOptions.None)[1];
+            Assert.InRange(double.Parse(red.Substring(red.IndexOf(',') + 1, 6).Trim(), System.Globalization.CultureInfo.InvariantCulture), 1, 99);
         }
 
         [Fact]

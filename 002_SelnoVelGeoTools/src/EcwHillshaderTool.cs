@@ -191,9 +191,10 @@ namespace SelnoVel.GeoTools
 
       GDALInterface gdalProvider = GDALProvider.getInstance( GDAL_DEFAULT_PROVIDER );
 
-      string warped = string.Format( "{0}\\{1}_Warped.ecw", _workingDir, Path.GetFileNameWithoutExtension( _outputMapFile ) );
+      string warped = string.Format( "{0}\\Dem\\{1}_Warped.ecw", _workingDir, Path.GetFileNameWithoutExtension( _outputMapFile ) );
       // An existing warped file is reused as is, so a stale one must be deleted to force a new
-      // warp. _workingDir must already be set by process().
+      // warp. _workingDir must already be set by process(). The copy lies in the Dem subdirectory,
+      // out of the directory that is packed into the mobile maps.
       if ( !File.Exists( warped ) )
       {
         WarpEcwTool warpTool = new WarpEcwTool( raiseActionIndicationEvent, null );
@@ -211,7 +212,7 @@ namespace SelnoVel.GeoTools
 
     private int process()
     {
-      // Must run before getEcwFile, which writes the warped file into this directory.
+      // Must run before getEcwFile, which writes the warped file into the Dem subdirectory of it.
       _workingDir = Path.GetDirectoryName( _outputMapFile );
 
       // 1.) Warp input ecw
