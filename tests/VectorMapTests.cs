@@ -37,7 +37,8 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Contains("Size is 2048, 1280", info);
             Assert.Contains("Pixel Size = (9.5546", info);
             Assert.Contains("Pseudo-Mercator", info);
-            Assert.Equal("242\n239\n233\n", TestData.run("gdallocationinfo", "-valonly", file("map.ecw"), "10", "10"));
+            // White, the background that ForestTool tints where the land cover has forests.
+            Assert.Equal("255\n255\n255\n", TestData.run("gdallocationinfo", "-valonly", file("map.ecw"), "10", "10"));
             Assert.Contains("Extent is too small for the zoom", TestData.runProgram(out exitCode, "/cartotypeToEcw", file("out.ctm1"), file("map4.ecw"), "8.0", "46.1", "8.2", "46.0", "4", "0"));
         }
     }

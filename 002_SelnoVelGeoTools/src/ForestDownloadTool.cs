@@ -872,8 +872,9 @@ namespace SelnoVel.GeoTools
         }
 
         /// <summary>
-        /// Converts the warped file to its final format: ECW for MODIS when the configured
-        /// compression factor is above 1, otherwise HFA. The cached output is keyed by extension.
+        /// Converts the warped file to its final format: for MODIS ECW when the configured
+        /// compression factor is above 1 and JPEG 2000 when it is 1, otherwise HFA. The cached
+        /// output is keyed by extension.
         /// </summary>
         string translate(string inputFile)
         {
@@ -884,6 +885,10 @@ namespace SelnoVel.GeoTools
                 if (factor > 1)
                 {
                     rasterFormat = GDALTypes.RasterFormat.ECW;
+                }
+                else if (factor == 1)
+                {
+                    rasterFormat = GDALTypes.RasterFormat.JP2ECW;
                 }
             }
             string extension = GDALTypes.getRasterFormatExtension(rasterFormat);

@@ -17,9 +17,6 @@ namespace SelnoVel.Configuration
         }
 
         /// <summary>
-        /// The FTP server (host[:port]) of the MODIS land cover tiles, ftp.glcf.umd.edu unless set.
-        /// </summary>
-        /// <summary>
         /// The address of the avalanche bulletin (a zip of its danger districts' shape file).
         /// </summary>
         public static string avalancheBulletin
@@ -27,6 +24,9 @@ namespace SelnoVel.Configuration
             get { return ConfigurationManager.AppSettings["avalancheBulletin"]; }
         }
 
+        /// <summary>
+        /// The FTP server (host[:port]) of the MODIS land cover tiles, ftp.glcf.umd.edu unless set.
+        /// </summary>
         public static string modisServer
         {
             get { return ConfigurationManager.AppSettings["modisServer"] ?? "ftp.glcf.umd.edu"; }
