@@ -23,8 +23,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
 
     def answer(self, data):
-        status = 200 if data is not None else 404
-        data = data if data is not None else b'Not Found'
+        status = 200
+        if data is None:
+            status, data = 404, b'Not Found'
         self.send_response(status)
         self.send_header('Content-Length', str(len(data)))
         self.end_headers()

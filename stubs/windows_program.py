@@ -34,12 +34,10 @@ while i < len(args):
     argument = args[i]
     if argument == '-of' and i + 1 < len(args) and args[i + 1] in FORMATS:
         ecw = True
-        command += ['-of', FORMATS[args[i + 1]]] + (['-co', 'CODEC=JP2'] if args[i + 1] == 'JP2ECW' else [])
+        command += ['-of', FORMATS[args[i + 1]]]
         i += 2
         continue
     if argument == '-co' and i + 1 < len(args) and ecw and args[i + 1].split('=')[0].upper() in ECW_OPTIONS:
-        if args[i + 1].upper() == 'TARGET=0' and 'JP2OpenJPEG' in command:
-            command += ['-co', 'REVERSIBLE=YES', '-co', 'QUALITY=100']
         i += 2
         continue
     if argument == '-input_file_list' and i + 1 < len(args):
@@ -58,10 +56,15 @@ while i < len(args):
         command.append(argument)
     i += 1
 
-if 'JP2OpenJPEG' in command and name == 'gdal_translate':
-    bands = json.loads(subprocess.run(['gdalinfo', '-json', command[-2]], capture_output=True).stdout or '{}').get('bands', [])
-    if any(band['type'] in ('Int32', 'UInt32') for band in bands):
-        command[1:1] = ['-co', 'NBITS=28']
+if 'JP2OpenJPEG' in command:
+    options = ['CODEC=JP2']
+    if 'TARGET=0' in (argument.upper() for argument in args):
+        options += ['REVERSIBLE=YES', 'QUALITY=100']
+    if name == 'gdal_translate':
+        bands = json.loads(subprocess.run(['gdalinfo', '-json', command[-2]], capture_output=True).stdout or '{}').get('bands', [])
+        if any(band['type'] in ('Int32', 'UInt32') for band in bands):
+            options.append('NBITS=28')
+    command[1:1] = [word for option in options for word in ('-co', option)]
 exit_code = subprocess.call(command)
 for converted_list in converted_lists:
     os.unlink(converted_list)

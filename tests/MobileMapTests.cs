@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using SelnoVel.MapGenerators;
 using Xunit;
 
@@ -64,8 +65,8 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("UTM zone 32N", TestData.run("gdalinfo", Path.Combine(_dir, "utm", "out.jp2")));
             query(Path.Combine(_dir, "utm", "out_13", "OruxMapsImages.db"), "SELECT writefile('" + file("tile.png") + "', image) FROM tiles ORDER BY length(image) DESC LIMIT 1");
-            string red = TestData.run("gdalinfo", "-mm", file("tile.png")).Split(new[] { "Computed Min/Max=" }, StringSplitOptions.None)[1];
-            Assert.InRange(double.Parse(red.Substring(red.IndexOf(',') + 1, 6).Trim(), System.Globalization.CultureInfo.InvariantCulture), 1, 99);
+            string redMaximum = Regex.Match(TestData.run("gdalinfo", "-mm", file("tile.png")), @"Computed Min/Max=[\d.]+,([\d.]+)").Groups[1].Value;
+            Assert.InRange(double.Parse(redMaximum, System.Globalization.CultureInfo.InvariantCulture), 1, 99);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SelnoVel.GeoTools.Tests
@@ -44,7 +45,7 @@ namespace SelnoVel.GeoTools.Tests
             Assert.True(lake[0] < lake[1] && lake[1] == lake[2], "lake colour 148/248/248 with hillshade: " + string.Join(",", lake));
             Assert.Contains("Feature Count: 1", TestData.run("ogrinfo", "-so", "-al", Path.Combine(work, "Intermediate", "Forests.shp")));
             string contours = TestData.run("ogrinfo", "-so", "-al", Path.Combine(work, "Intermediate", "Contour_Lines_10.shp"));
-            Assert.True(int.Parse(contours.Split(new[] { "Feature Count: " }, System.StringSplitOptions.None)[1].Split('\n')[0]) > 100, "the relief is lost: " + contours);
+            Assert.True(int.Parse(Regex.Match(contours, @"Feature Count: (\d+)").Groups[1].Value) > 100, "the relief is lost: " + contours);
 
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/createPiemonteMap", Path.Combine(_dir, "geo"), work, "T", "10.10", "45.95", "10.15", "45.90", "32632", "10"));
         }

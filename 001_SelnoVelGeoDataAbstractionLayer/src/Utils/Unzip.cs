@@ -84,13 +84,16 @@ namespace SelnoVel.Utils
                 if (isZip())
                 {
                     using (ZipFile zip = new ZipFile(_archive))
-                    using (Stream source = zip.GetInputStream(zip.GetEntry(entry)))
                     {
-                        source.CopyTo(target);
-                        // An entry packed on Unix keeps its permissions, so a program stays executable.
-                        if (zip.GetEntry(entry).HostSystem == (int)HostSystemID.Unix)
+                        ZipEntry zipEntry = zip.GetEntry(entry);
+                        using (Stream source = zip.GetInputStream(zipEntry))
                         {
-                            chmod(target.Name, (uint)(zip.GetEntry(entry).ExternalFileAttributes >> 16) & 0xFFF);
+                            source.CopyTo(target);
+                        }
+                        // An entry packed on Unix keeps its permissions, so a program stays executable.
+                        if (zipEntry.HostSystem == (int)HostSystemID.Unix)
+                        {
+                            chmod(target.Name, (uint)(zipEntry.ExternalFileAttributes >> 16) & 0xFFF);
                         }
                     }
                 }
