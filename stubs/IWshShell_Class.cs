@@ -26,6 +26,12 @@ namespace IWshRuntimeLibrary
             public string TargetPath { get; set; }
             public string WorkingDirectory { get; set; }
 
+            // The interface's vtable gaps stand for members of the real shortcut that nothing calls.
+            void IWshShortcut._VtblGap1_1() { }
+            void IWshShortcut._VtblGap2_5() { }
+            void IWshShortcut._VtblGap3_2() { }
+            void IWshShortcut._VtblGap4_1() { }
+
             public void Save()
             {
                 File.WriteAllLines(_pathLink, new string[] { TargetPath, Arguments, WorkingDirectory, Description });

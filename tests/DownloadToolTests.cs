@@ -110,6 +110,17 @@ namespace SelnoVel.GeoTools.Tests
             Start.run(out exitCode, "/createSrtmHillshades", demDir, Path.Combine(_dir, "again"), "T", "10.1", "42.9", "10.4", "42.7", "900913", "38.2", "2", "1", "ARCSEC3_M90");
             Assert.Equal(0, exitCode);
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/createSrtmHillshades", demDir, Path.Combine(_dir, "again"), "T", "10.5", "42.9", "10.4", "42.7", "900913", "38.2", "2", "1", "ARCSEC3_M90"));
+
+            // Finer than zoom level 20 the finest contour interval holds.
+            Start.run(out exitCode, "/createSrtmHillshades", demDir, Path.Combine(_dir, "fine"), "T", "10.2", "42.8", "10.2005", "42.7995", "900913", "0.05", "2", "1", "ARCSEC3_M90");
+            Assert.Equal(0, exitCode);
+            Assert.True(File.Exists(Path.Combine(_dir, "fine", "T_mergedDem_Contour20.shp")));
+
+            // A tile that can't be fetched at all fails the run rather than leaving a hole.
+            string holeDem = TestData.newDir();
+            TestData.srtmZip(holeDem, 42, 11);
+            TestData.runProgramIn(null, "http://127.0.0.1:9", out exitCode, "/createSrtmHillshades", holeDem, Path.Combine(_dir, "hole"), "T", "11.9", "42.9", "12.1", "42.7", "900913", "38.2", "2", "1", "ARCSEC3_M90");
+            Assert.NotEqual(0, exitCode);
         }
 
         [Fact]

@@ -79,7 +79,16 @@ namespace SelnoVel.GeoTools.Tests
             FeatureDefn defn = layer.GetLayerDefn();
             Assert.Equal(new[] { "keep", "add" }, Enumerable.Range(0, defn.GetFieldCount()).Select(i => defn.GetFieldDefn(i).GetName()));
             Assert.True(OgrHelper.checkFieldDefn(layer, wanted));
+
+            // A field the driver can't create, or a change to a read-only layer, throws.
             dataSource.Dispose();
+            DataSource lists = OgrHelper.createDataSource(Path.Combine(_dir, "lists.shp"), "ESRI Shapefile");
+            Assert.Throws<Exception>(() => OgrHelper.createLayer(lists, "lists", wkbGeometryType.wkbLineString, 21781, new[] { FieldType.OFTIntegerList }, new[] { "list" }));
+            lists.Dispose();
+            DataSource readOnly = OgrHelper.openDataSource(Path.Combine(_dir, "empty.shp"));
+            Assert.Throws<Exception>(() => OgrHelper.checkFieldDefn(readOnly.GetLayerByIndex(0), new[] { new FieldDefn("other", FieldType.OFTString) }));
+            Assert.Throws<Exception>(() => OgrHelper.checkFieldDefn(readOnly.GetLayerByIndex(0), new[] { new FieldDefn("keep", FieldType.OFTString), new FieldDefn("add", FieldType.OFTReal), new FieldDefn("more", FieldType.OFTReal) }));
+            readOnly.Dispose();
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Contains("Feature Count: 1", TestData.run("ogrinfo", "-so", "-al", Path.Combine(work, "Corine_Rock_900913.shp")));
             Assert.Contains("Feature Count: 0", TestData.run("ogrinfo", "-so", "-al", Path.Combine(work, "Corine_Ice_900913.shp")));
             Assert.Contains("Pixel Size = (19.1092570712", TestData.run("gdalinfo", Path.Combine(work, "T_Warped.img")));
-            Assert.Contains("Raw@ForestVectorization>23)&&(Raw@ForestVectorization<=25)", File.ReadAllText(Path.Combine(work, "T_ConvertToVector.sh")));
+            Assert.Contains("Raw@ForestVectorization>=23)&&(Raw@ForestVectorization<=25)", File.ReadAllText(Path.Combine(work, "T_ConvertToVector.sh")));
             Assert.Equal("sh \"" + Path.Combine(work, "T_ConvertToVector.sh") + "\"", clipboard());
 
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/forestDownload", Path.Combine(_dir, "forest"), Path.Combine(_dir, "none"), "T", "8.0", "47.0", "8.1", "46.9", "900913", "19.1", "50", "100"));
@@ -81,7 +81,7 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(0, exitCode);
             Assert.True(File.Exists(Path.Combine(_dir, "forest", "Modis_500", "VCF_COL5_2010_MOD44B", "MOD44B_V5_TRE.2010.ML1718.tif.gz")));
             Assert.Contains("Size is 120, 120", TestData.run("gdalinfo", Path.Combine(work, "T_Warped.img")));
-            Assert.Contains("Raw@ForestVectorization>50)&&(Raw@ForestVectorization<=100)", File.ReadAllText(Path.Combine(work, "T_ConvertToVector.sh")));
+            Assert.Contains("Raw@ForestVectorization>=50)&&(Raw@ForestVectorization<=100)", File.ReadAllText(Path.Combine(work, "T_ConvertToVector.sh")));
         }
     }
 }

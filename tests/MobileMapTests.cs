@@ -60,6 +60,13 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal("13;", query(Path.Combine(_dir, "out", "out_13", "OruxMapsImages.db"), "SELECT DISTINCT z FROM tiles"));
             Assert.True(File.Exists(Path.Combine(_dir, "out", "out_13.sqlitedb")));
 
+            // A zero box stands for the whole map, here one within the DEM's degree.
+            double tile12 = 20037508.342789244 / 2048;
+            TestData.run("gdal_translate", "-a_ullr", (115 * tile12).ToString("R"), (542 * tile12).ToString("R"), (117 * tile12).ToString("R"), (540 * tile12).ToString("R"),
+                "-of", "JP2OpenJPEG", Path.Combine(_dir, "in.jp2"), Path.Combine(_dir, "whole.jp2"));
+            Start.run(out exitCode, "/ecwHillshader", Path.Combine(_dir, "whole.jp2"), Path.Combine(_dir, "whole", "out.jp2"), demDir, "0", "0", "0", "0", "0", "2.0", "1");
+            Assert.Equal(0, exitCode);
+
             // In another EPSG the map is warped first; the mobile map holds the shaded pixels.
             Start.run(out exitCode, "/ecwHillshader", Path.Combine(_dir, "in.jp2"), Path.Combine(_dir, "utm", "out.jp2"), demDir, "32632", "10.0", "42.9", "10.1", "42.8", "2.0", "1");
             Assert.Equal(0, exitCode);

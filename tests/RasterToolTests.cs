@@ -30,6 +30,12 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(new[] { 100, 0, 50 }, pixel(file("out.jp2"), 0, 0));
             Assert.Equal(new[] { 178, 44, 89 }, pixel(file("out.jp2"), 50, 100));
 
+            // A hillshade in three bands, and an output named without a folder.
+            TestData.jp2(file("hill3.jp2"), (r, c) => c, (r, c) => c, (r, c) => c);
+            TestData.runProgramIn(_dir, null, out exitCode, "/hillshader", "color.jp2", "hill3.jp2", "bare.jp2", "0");
+            Assert.Equal(0, exitCode);
+            Assert.Equal(new[] { 119, 29, 59 }, pixel(file("bare.jp2"), 50, 100));
+
             TestData.run("gdal_translate", "-tr", "20", "20", file("hill.jp2"), file("coarse.tif"));
             TestData.run("gdal_translate", "-of", "JP2OpenJPEG", file("coarse.tif"), file("coarse.jp2"));
             Assert.Contains("The cell size of different maps doesn't match", Start.run(out exitCode, "/hillshader", file("color.jp2"), file("coarse.jp2"), file("out2.jp2"), "0"));
@@ -48,6 +54,8 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(new[] { 255, 255, 250 }, pixel(file("out.jp2"), 10, 5));
             Assert.Equal(new[] { 221, 240, 207 }, pixel(file("out.jp2"), 150, 5));
             Assert.Equal(new[] { 100, 255, 250 }, pixel(file("out.jp2"), 220, 5));
+            TestData.runProgramIn(_dir, null, out exitCode, "/mergeForests", "topo.jp2", "forest.jp2", "bare.jp2", "50", "100", "60", "240");
+            Assert.Equal(new[] { 221, 240, 207 }, pixel(file("bare.jp2"), 150, 5));
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/mergeForests", file("topo.jp2"), file("forest.jp2"), file("out2.jp2"), "90", "50", "60", "240"));
         }
 
@@ -69,6 +77,17 @@ namespace SelnoVel.GeoTools.Tests
             info = TestData.run("gdalinfo", Path.Combine(_dir, "out", "cut.jp2"));
             Assert.Contains("Origin = (892773.", info);
             Assert.Contains("Lower Right (  897173.", info);
+
+            // The source's no-data value becomes the target's 0; a file without EPSG code is cut in
+            // the code given for it.
+            TestData.jp2(file("holes.jp2"), (r, c) => c < 128 ? 255 : c);
+            Start.run(out exitCode, "/warpEcw", file("holes.jp2"), "0", "255", Path.Combine(_dir, "out", "holes.jp2"), "32632", "10", "NEAR", "0", "0", "0", "0");
+            Assert.Equal(0, pixel(Path.Combine(_dir, "out", "holes.jp2"), 50, 50)[0]);
+            Assert.NotEqual(0, pixel(Path.Combine(_dir, "out", "holes.jp2"), 200, 50)[0]);
+            TestData.run("gdal_translate", "-of", "GTiff", TestData.asciiGrid(file("plain.asc"), 600000, 5000000, 10, 256), file("plain.ecw"));
+            Start.run(out exitCode, "/warpEcw", file("plain.ecw"), "32632", "0", Path.Combine(_dir, "out", "plain.ecw"), "900913", "20", "NEAR", "10.28", "45.165", "10.30", "45.15");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Pseudo-Mercator", TestData.run("gdalinfo", Path.Combine(_dir, "out", "plain.ecw")));
 
             File.WriteAllText(file("text.ecw"), "no raster");
             Assert.Contains("Not possible to open source file", Start.run(out exitCode, "/warpEcw", file("text.ecw"), "0", "0", Path.Combine(_dir, "out", "x.ecw"), "900913", "20", "NEAR", "0", "0", "0", "0"));
@@ -152,6 +171,15 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(new[] { 8.1, 46.1 }, new[] { ozi[0].horizontal, ozi[0].vertical });
             Assert.Equal(new[] { -8.2, -46.0 }, new[] { ozi[1].horizontal, ozi[1].vertical });
             Assert.Null(Georeference.create(Path.Combine(dir, "c.txt"), 4326, 4326));
+
+            // A machine whose culture writes a decimal comma reads the same decimal points.
+            File.WriteAllText(Path.Combine(dir, "d.points"), "mapX,mapY,pixelX,pixelY,enable\n683400,248100,0.5,-0.5,1\n");
+            using (TestData.culture("de-DE"))
+            {
+                Assert.Equal(-0.5, Georeference.create(Path.Combine(dir, "d.points"), 4326, 21781).gcp[0].yPixel);
+                ozi = Georeference.create(Path.Combine(dir, "b.map"), 4326, 4326).gcp;
+            }
+            Assert.Equal(new[] { 8.1, 46.1 }, new[] { ozi[0].horizontal, ozi[0].vertical });
         }
     }
 }

@@ -54,6 +54,10 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Equal(0, exitCode);
             Assert.Equal(new[] { "j34-001.gif", "j34-001.map" }, System.Array.ConvertAll(Directory.GetFiles(work), Path.GetFileName).OrderBy(name => name));
             Assert.True(File.Exists(Path.Combine(_dir, "geo", "j34.zip")));
+
+            // A server that can't be reached fails the run rather than leaving the sheets out.
+            TestData.runProgramIn(null, "http://127.0.0.1:9", out exitCode, "/downloadRussianMaps", Path.Combine(_dir, "geo2"), Path.Combine(_dir, "work2"), "L", "22.75", "36.8", "23.25", "36.4", "SCALE_1_TO_050K");
+            Assert.NotEqual(0, exitCode);
         }
 
         [Fact]

@@ -216,7 +216,39 @@ namespace SelnoVel.GeoTools.Tests
         /// </summary>
         public static string runProgram(out int exitCode, params string[] args)
         {
-            return run(out exitCode, "mono", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GeoToolsCmd.exe") }.Concat(args).ToArray());
+            return runProgramIn(null, null, out exitCode, args);
+        }
+
+        /// <summary>
+        /// Starts GeoToolsCmd.exe like runProgram, in the folder dir and with httpProxy as its
+        /// http_proxy where they are given.
+        /// </summary>
+        public static string runProgramIn(string dir, string httpProxy, out int exitCode, params string[] args)
+        {
+            return run(out exitCode, dir, httpProxy, "mono", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GeoToolsCmd.exe") }.Concat(args).ToArray());
+        }
+
+        /// <summary>
+        /// Makes the culture, a decimal comma one such as "de-DE", this thread's until disposed.
+        /// </summary>
+        public static IDisposable culture(string name)
+        {
+            return new CultureScope(new System.Globalization.CultureInfo(name));
+        }
+
+        private class CultureScope : IDisposable
+        {
+            private readonly System.Globalization.CultureInfo _previous = System.Threading.Thread.CurrentThread.CurrentCulture;
+
+            public CultureScope(System.Globalization.CultureInfo culture)
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            public void Dispose()
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = _previous;
+            }
         }
 
         /// <summary>
@@ -225,16 +257,21 @@ namespace SelnoVel.GeoTools.Tests
         public static string run(string program, params string[] args)
         {
             int exitCode;
-            return run(out exitCode, program, args);
+            return run(out exitCode, null, null, program, args);
         }
 
-        private static string run(out int exitCode, string program, params string[] args)
+        private static string run(out int exitCode, string dir, string httpProxy, string program, params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a.Replace(@"\", "/") + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
+                WorkingDirectory = dir ?? "",
             };
+            if (httpProxy != null)
+            {
+                info.EnvironmentVariables["http_proxy"] = httpProxy;
+            }
             // The GDAL provider points these at the Windows bundle.
             info.EnvironmentVariables.Remove("GDAL_DATA");
             info.EnvironmentVariables.Remove("PROJ_LIB");

@@ -22,6 +22,11 @@ namespace SelnoVel.GeoTools.Tests
             string compiled = File.ReadAllText(file("out.ctm1"));
             Assert.Contains("/extent=8,46,8.2,46.1", compiled);
             Assert.Contains("/input=forestlines.xml", compiled);
+
+            // Files named without a folder lie in the current one.
+            TestData.runProgramIn(_dir, null, out exitCode, "/osmToCartotype", "in.osm", "", "forest.shp", "", "", "", "", "8.0", "46.1", "8.2", "46.0", "bare.ctm1");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Name='" + _dir + "\\forest'", File.ReadAllText(file("forestlines.xml")));
             Assert.Contains("A parameter has an invalid value", Start.run(out exitCode, "/osmToCartotype", file("in.osm"), "", "", "", "", "", "", "8.0", "46.1", "8.2", "46.0", file("out.map")));
         }
 
@@ -39,6 +44,8 @@ namespace SelnoVel.GeoTools.Tests
             Assert.Contains("Pseudo-Mercator", info);
             // White, the background that ForestTool tints where the land cover has forests.
             Assert.Equal("255\n255\n255\n", TestData.run("gdallocationinfo", "-valonly", file("map.ecw"), "10", "10"));
+            TestData.runProgramIn(_dir, null, out exitCode, "/cartotypeToEcw", "out.ctm1", "bare.ecw", "8.0", "46.1", "8.2", "46.0", "14", "0");
+            Assert.Contains("Size is 2048, 1280", TestData.run("gdalinfo", file("bare.ecw")));
             Assert.Contains("Extent is too small for the zoom", TestData.runProgram(out exitCode, "/cartotypeToEcw", file("out.ctm1"), file("map4.ecw"), "8.0", "46.1", "8.2", "46.0", "4", "0"));
         }
     }

@@ -1138,6 +1138,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
 
             string pathEnv = Environment.GetEnvironmentVariable("PATH");
+            _path = pathEnv;
             pathEnv = shortQgisDir + @"\bin;" + pathEnv;
             Environment.SetEnvironmentVariable("PATH", pathEnv);
 
@@ -1148,10 +1149,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
 
 
-            // _path is read here, after bin was already prepended, so dispose() brings back a PATH
-            // that still contains the QGIS bin folder.
             pathEnv = Environment.GetEnvironmentVariable("PATH");
-            _path = pathEnv;
             pathEnv = pathEnv+";"+shortQgisDir + @"\apps\msys\bin";
             Environment.SetEnvironmentVariable("PATH", pathEnv);
 
@@ -1278,8 +1276,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
             string[] dirs = Directory.GetDirectories(programFiles, programNameFragment);
             foreach (string dir_ in dirs)
             {
-                programFiles = Path.Combine(programFiles, completeProgramName);
-                if (Directory.Exists(programFiles))
+                // The matched folder takes the place of the first folder of completeProgramName.
+                int separator = completeProgramName.IndexOf(Path.DirectorySeparatorChar);
+                programDir = separator < 0 ? dir_ : dir_ + completeProgramName.Substring(separator);
+                if (Directory.Exists(programDir))
                 {
                     string checkFile = Path.Combine(programDir, checkExecutable);
                     if (File.Exists(checkFile))

@@ -135,43 +135,43 @@ namespace SelnoVel.GeoDataAbstractionLayer
                         over.XSize + "," + over.YSize + ")");
                     _logger.Info("logDataset():         PaletteInterp: " +
                         over.GetRasterColorInterpretation().ToString());
+                }
 
-                    int band_blockxsize, band_blockysize;
-                    band.GetBlockSize(out band_blockxsize, out band_blockysize);
-                    _logger.Info("logDataset():   BlockSize (" +
-                    band_blockxsize + "," + band_blockysize + ")");
+                int band_blockxsize, band_blockysize;
+                band.GetBlockSize(out band_blockxsize, out band_blockysize);
+                _logger.Info("logDataset():   BlockSize (" +
+                band_blockxsize + "," + band_blockysize + ")");
 
-                    double minMaxValue;
-                    int hasMinMaxValue;
-                    band.GetMinimum(out minMaxValue, out hasMinMaxValue);
-                    if (hasMinMaxValue != 0)
-                    {
-                        _logger.Info("logDataset():   Minimum: " + minMaxValue);
-                    }
+                double minMaxValue;
+                int hasMinMaxValue;
+                band.GetMinimum(out minMaxValue, out hasMinMaxValue);
+                if (hasMinMaxValue != 0)
+                {
+                    _logger.Info("logDataset():   Minimum: " + minMaxValue);
+                }
 
-                    band.GetMaximum(out minMaxValue, out hasMinMaxValue);
-                    if (hasMinMaxValue != 0)
-                    {
-                        _logger.Info("logDataset():   Maximum: " + minMaxValue);
-                    }
+                band.GetMaximum(out minMaxValue, out hasMinMaxValue);
+                if (hasMinMaxValue != 0)
+                {
+                    _logger.Info("logDataset():   Maximum: " + minMaxValue);
+                }
 
-                    band.GetNoDataValue(out minMaxValue, out hasMinMaxValue);
-                    if (hasMinMaxValue != 0)
-                    {
-                        _logger.Info("logDataset():   NoDataValue: " + minMaxValue);
-                    }
+                band.GetNoDataValue(out minMaxValue, out hasMinMaxValue);
+                if (hasMinMaxValue != 0)
+                {
+                    _logger.Info("logDataset():   NoDataValue: " + minMaxValue);
+                }
 
-                    band.GetOffset(out minMaxValue, out hasMinMaxValue);
-                    if (hasMinMaxValue != 0)
-                    {
-                        _logger.Info("logDataset():   Offset: " + minMaxValue);
-                    }
+                band.GetOffset(out minMaxValue, out hasMinMaxValue);
+                if (hasMinMaxValue != 0)
+                {
+                    _logger.Info("logDataset():   Offset: " + minMaxValue);
+                }
 
-                    band.GetScale(out minMaxValue, out hasMinMaxValue);
-                    if (hasMinMaxValue != 0)
-                    {
-                        _logger.Info("logDataset():   Scale: " + minMaxValue);
-                    }
+                band.GetScale(out minMaxValue, out hasMinMaxValue);
+                if (hasMinMaxValue != 0)
+                {
+                    _logger.Info("logDataset():   Scale: " + minMaxValue);
                 }
 
                 double noDataValue3;

@@ -96,7 +96,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                     // The second argument asks the driver to approximate the field definition if
                     // it cannot store it exactly.
                     int result = layer.CreateField(new FieldDefn(fieldNames[i], fieldTypes[i]), 1 /*TRUE*/);
-                    if (result < 0)
+                    if (result != 0)
                     {
                         throw new Exception("createVectorLayer(): Can't create the field");
                     }
@@ -289,17 +289,16 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 throw new Exception("getFeatures(): layer is null");
             }
 
-            // The argument 0 lets the driver skip an expensive count, so the result may be an
-            // estimate. An empty layer throws.
-            int featureCount = layer.GetFeatureCount(0);
+            // The argument 1 makes the driver count every feature, so the array holds them all. An
+            // empty layer throws.
+            int featureCount = layer.GetFeatureCount(1);
             if (featureCount == 0)
             {
                 throw new Exception("getFeatures(): Feature count is 0");
             }
 
-            // Features are read from the layer's current read position. If the feature count was
-            // low, the write index overruns the array; if it was high, the trailing slots stay
-            // null.
+            // Features are read from the layer's current read position; features already read
+            // leave their slots at the end null.
             Feature[] retVal = new Feature[featureCount];
             int index = 0;
             Feature tmpFeature = layer.GetNextFeature();
@@ -334,7 +333,8 @@ namespace SelnoVel.GeoDataAbstractionLayer
         /// <summary>
         /// Returns true only when the layer already matched on entry. After any single delete or
         /// create, it recurses to rescan from a fresh state, because field indices shift. It
-        /// returns false even once the recursion has brought the layer into line.
+        /// returns false even once the recursion has brought the layer into line. A delete or
+        /// create that the driver refuses throws.
         /// </summary>
         public static bool checkFieldDefn(Layer layer, FieldDefn[] defaultFieldDefns)
         {
@@ -354,7 +354,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
                 if (!isFieldDefnContained(fieldDefn, defaultFieldDefns))
                 {
-                    layer.DeleteField(i);
+                    if (layer.DeleteField(i) != 0)
+                    {
+                        throw new Exception("checkFieldDefn(): Can't delete the field");
+                    }
                     checkFieldDefn(layer, defaultFieldDefns);
                     return false;
                 }
@@ -371,7 +374,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 FieldDefn defaultFieldDefn = defaultFieldDefns[i];
                 if (!isFieldDefnContained(defaultFieldDefn, readFieldDefns))
                 {
-                    layer.CreateField(defaultFieldDefn, 1 /*TRUE*/);
+                    if (layer.CreateField(defaultFieldDefn, 1 /*TRUE*/) != 0)
+                    {
+                        throw new Exception("checkFieldDefn(): Can't create the field");
+                    }
                     checkFieldDefn(layer, defaultFieldDefns);
                     return false;
                 }

@@ -142,11 +142,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
             int xSize = this._band.XSize;
             int ySize = this._band.YSize;
             this.checkRange(offsetX, 0, xSize, "offsetX");
-            // Because max itself is rejected, a window ending exactly on the band's last column
-            // also throws.
-            this.checkRange(offsetX + sizeX, 0, xSize, "offsetX + sizeX");
+            // The window's end is exclusive, so its last column and row are checked.
+            this.checkRange(offsetX + sizeX - 1, 0, xSize, "offsetX + sizeX - 1");
             this.checkRange(offsetY, 0, ySize, "offsetY");
-            this.checkRange(offsetY + sizeY, 0, ySize, "offsetY + sizeY");
+            this.checkRange(offsetY + sizeY - 1, 0, ySize, "offsetY + sizeY - 1");
         }
 
         private void checkRange(int value, int min, int max, string errorText)

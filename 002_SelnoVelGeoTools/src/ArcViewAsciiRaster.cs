@@ -52,11 +52,11 @@ namespace SelnoVel.GeoTools
       // Tag - N_ROWS
       private int                                     _nrows = 0;
 
-      // Tag - X_LL_CENTER
-      private double                                  _xllcenter = 0;
+      // Tag - X_LL_CENTER, NaN until parsed, as zero is a valid coordinate
+      private double                                  _xllcenter = double.NaN;
 
       // Tag - Y_LL_CENTER
-      private double                                  _yllcenter = 0;
+      private double                                  _yllcenter = double.NaN;
 
       // Tag - CELL_SIZE
       private double                                  _cellsize = 0;
@@ -118,19 +118,19 @@ namespace SelnoVel.GeoTools
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [X_LL_CENTER])
          {
-            _xllcenter = Convert.ToDouble(content);
+            _xllcenter = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
             return;
          }
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [Y_LL_CENTER])
          {
-            _yllcenter = Convert.ToDouble(content);
+            _yllcenter = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
             return;
          }
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [CELL_SIZE])
          {
-            _cellsize = Convert.ToDouble(content);
+            _cellsize = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
             return;
          }
          
@@ -200,21 +200,20 @@ namespace SelnoVel.GeoTools
             return false;
          }
 
-         // Each required value is tested against its default of zero, so a header that really
-         // holds zero for one of them is rejected as well.
+         // Each required value is tested against its default, zero or NaN for the coordinates.
          if (_nrows == 0)
          {
             // End of method execution
             return false;
          }
 
-         if (_xllcenter == 0)
+         if (double.IsNaN(_xllcenter))
          {
             // End of method execution
             return false;
          }
    
-         if (_yllcenter == 0)
+         if (double.IsNaN(_yllcenter))
          {
             // End of method execution
             return false;

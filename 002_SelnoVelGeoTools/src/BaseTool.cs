@@ -148,12 +148,11 @@ namespace SelnoVel.GeoTools {
             // Indexed by 20 minus the zoom level, so zoom 20 maps to 20, zoom 12 to 50, zoom 11 to
             // 100, zoom 9 to 500, and zooms 4 to 8 to 1000 or 0.
             int[] recommendedIntervals = { 20, 20, 20, 20, 20, 20, 50, 50, 100, 200, 500, 1000, 0, 0, 0, 0, 0 };
-            // Levels below 4 return the first entry, 20, not the coarsest one; levels above 20
-            // return the last entry, 0.
+            // Levels below 4 return the coarsest entry, 0; levels above 20 the finest, 20.
             if (mobacZoomLevel < 4) {
-                return recommendedIntervals[0];
-            } else if (mobacZoomLevel > 20) {
                 return recommendedIntervals[16];
+            } else if (mobacZoomLevel > 20) {
+                return recommendedIntervals[0];
             } else
                 return recommendedIntervals[20 - mobacZoomLevel];
         }

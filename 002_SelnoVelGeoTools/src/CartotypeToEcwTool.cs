@@ -144,6 +144,8 @@ namespace SelnoVel.GeoTools
         Bitmap convertedBitmap = new Bitmap(stream);
 
         barBlob.insertBitmap(tileXIt * TILE_SIZE_X, 0, TILE_SIZE_X, TILE_SIZE_Y, convertedBitmap);
+        convertedBitmap.Dispose();
+        stream.Dispose();
       }
       _currentBarBitmap = barBlob.getBitmap();
     }
@@ -213,7 +215,7 @@ namespace SelnoVel.GeoTools
       // requested name.
       _outputMap = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_outputMap), System.IO.Path.GetFileNameWithoutExtension(_outputMap)) + "." + newExtension;
 
-      string currentDir = System.IO.Path.GetDirectoryName(_outputMap);
+      string currentDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(_outputMap));
       if (!System.IO.Directory.Exists(currentDir))
       {
         System.IO.Directory.CreateDirectory(currentDir);

@@ -110,7 +110,7 @@ namespace SelnoVel.GeoTools
                 bool successfull = unzip.Extract(file, Path.GetDirectoryName(fullFile));
                 if (successfull == false)
                 {
-                    _logger.ErrorFormat("unzipFromTar(): Problems to extract {0} from {1}", file, tarFile);
+                    throw new Exception(string.Format("unzipFromTar(): Problems to extract {0} from {1}", file, tarFile));
                 }
             }
         }

@@ -280,7 +280,13 @@ namespace SelnoVel.GeoTools
                 return true;
             }
 
-            return false;
+            // An area inside the tile holds none of its corners, but the tile holds the area's.
+            double lon = _ulx * Math.PI / 180, lat = _uly * Math.PI / 180, height = 0;
+            if(Proj4.transform(4248, 24877, ref lon, ref lat, ref height) == false)
+            {
+                throw new Exception("isOverlapping(): Can't transform coordinate");
+            }
+            return lon >= x0 - avr.cellsize * avr.ncols && lon <= x0 && lat >= y0 && lat <= y0 + avr.cellsize * avr.nrows;
         }
 
         //====================================================

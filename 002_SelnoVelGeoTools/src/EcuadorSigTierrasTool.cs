@@ -70,7 +70,7 @@ namespace SelnoVel.GeoTools {
                 File.Delete (_outputFile);
             }
 
-            string m_outputFilePath = Path.GetDirectoryName(_outputFile);    // Filepath without filename.extension
+            string m_outputFilePath = Path.GetDirectoryName(Path.GetFullPath(_outputFile));    // Filepath without filename.extension
             if (!Directory.Exists(m_outputFilePath)) {
                 Directory.CreateDirectory(m_outputFilePath);
             }   

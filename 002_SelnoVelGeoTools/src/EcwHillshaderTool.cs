@@ -257,13 +257,20 @@ namespace SelnoVel.GeoTools
       string demDir = Path.Combine( _workingDir, "Dem" );
       string srtmFile = Path.GetFileNameWithoutExtension( _outputMapFile );
 
-      // A zero box means use the full extent of the (possibly warped) input raster.
+      // A zero box means use the full extent of the (possibly warped) input raster, in WGS84
+      // degrees as the SRTM tool takes it.
       if ( /* no changes */ _ulx == 0 && _uly == 0 && _lrx == 0 && _lry == 0 )
       {
         _ulx = _inputEcwFileReader.leftX;
         _uly = _inputEcwFileReader.upperY;
         _lrx = _inputEcwFileReader.rightX;
         _lry = _inputEcwFileReader.lowerY;
+        double z = 0;
+        if ( !SelnoVel.DotNetProj4.Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _ulx, ref _uly, ref z ) ||
+             !SelnoVel.DotNetProj4.Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _lrx, ref _lry, ref z ) )
+        {
+          throw new Exception( "process(): Can't transform the extent" );
+        }
       }
 
 
@@ -331,6 +338,12 @@ namespace SelnoVel.GeoTools
           break;
         default:
           return false;
+      }
+
+      // A zero box stands for the full extent of the input raster.
+      if ( _ulx == 0 && _uly == 0 && _lrx == 0 && _lry == 0 )
+      {
+        return true;
       }
 
       if ( _lrx <= _ulx )

@@ -90,25 +90,24 @@ namespace SelnoVel.GeoTools
                     errorMessage = BaseTool.getErrorMessage(result);
                 }
                 IList<string> outputFiles = _geoTool.getOutputFiles();
-                raiseStoppedEvent(errorMessage, outputFiles);
-
                 // Clearing _thread makes a later stop log an error instead of aborting a finished
-                // thread.
+                // thread; it comes first, as the handler may start the next run.
                 _thread = null;
+                raiseStoppedEvent(errorMessage, outputFiles);
             }
             catch (ThreadAbortException)
             {
                 _logger.Info("threadMethod(): Thread aborted");
                 errorMessage = BaseTool.getErrorMessage((int) BaseTool.ReturnCodes.THREAD_ABORT);
-                raiseStoppedEvent(errorMessage, null);
                 _thread = null;
+                raiseStoppedEvent(errorMessage, null);
             }
             catch (Exception ex)
             {
                 _logger.ErrorFormat("threadMethod(): Exception during thread execution: {0}", ex.ToString());
                 errorMessage = BaseTool.getErrorMessage((int)BaseTool.ReturnCodes.ERROR_EXECUTION);
-                raiseStoppedEvent(errorMessage, null);
                 _thread = null;
+                raiseStoppedEvent(errorMessage, null);
             }
         }
 

@@ -136,7 +136,7 @@ namespace SelnoVel.GeoTools
                 case LandCoverDataType.CORINE_100:
                     inputFile = getExtentCorine();
                     // For CORINE the raster holds class codes, not percentages. The mapcalc test
-                    // "> 23 and <= 25" in the shell script then selects classes 24 and 25 and
+                    // ">= 23 and <= 25" in the shell script then selects classes 23 to 25 and
                     // overrides the caller's percent range; the properties expose these overridden
                     // values.
                     _fromForestPercent = 23;
@@ -268,11 +268,11 @@ namespace SelnoVel.GeoTools
             catch (System.Net.WebException we)
             {
                 FtpWebResponse response = (FtpWebResponse)we.Response;
-                FtpStatusCode errorCode = response.StatusCode;
+                FtpStatusCode errorCode = response != null ? response.StatusCode : FtpStatusCode.Undefined;
                 _logger.WarnFormat("downloadModis(): Problems to download file {0} because {1}. Status={2}", file, we.Message, errorCode.ToString());
                 // A file-unavailable status means the tile does not exist on the server and is
                 // skipped by returning null. Every other failure falls through to the exception
-                // below. This handler assumes we.Response is an FtpWebResponse.
+                // below, as does a failure without a reply.
                 if (errorCode == FtpStatusCode.ActionNotTakenFileUnavailable)
                 {
                     return null;
@@ -562,7 +562,7 @@ namespace SelnoVel.GeoTools
                 fullFile = downloadCorineVector(uris, fullFile, NR_DOWNLOAD_TRIALS);
                 if(fullFile == null)
                 {
-                    throw new Exception(string.Format("downloadCorineVector(): Can't download the file {0}", fullFile));
+                    throw new Exception(string.Format("downloadCorineVector(): Can't download the file {0}", onlyFile));
                 }
             }
 
@@ -1000,9 +1000,9 @@ namespace SelnoVel.GeoTools
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "# Make a binary forest"));
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "g.region rast=Raw@ForestVectorization"));
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "g.region -p"));
-                // Selects cells in the interval (from, to]. With the defaults 50 and 100, cell
-                // values 51..100 become 1; for CORINE, 23 and 25 select 24 and 25.
-                sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "r.mapcalc 'Raw_Bin = if((Raw@ForestVectorization>{0})&&(Raw@ForestVectorization<={1}),1,0)'", _fromForestPercent, _toForestPercent ));
+                // Selects cells in the interval [from, to], as ForestTool does. With the defaults 50
+                // and 100, cell values 50..100 become 1; for CORINE, 23 and 25 select 23 to 25.
+                sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "r.mapcalc 'Raw_Bin = if((Raw@ForestVectorization>={0})&&(Raw@ForestVectorization<={1}),1,0)'", _fromForestPercent, _toForestPercent ));
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "r.colors map=Raw_Bin@ForestVectorization color=green0.1"));
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, ""));
                 sw.WriteLine(string.Format(INVARIANT_CULTURE_INFO, "# Simplify the raster: method=averge (default)"));

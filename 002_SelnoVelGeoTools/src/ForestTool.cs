@@ -231,7 +231,7 @@ namespace SelnoVel.GeoTools
             }
             // Prepare output file and create target dir if needed
             _outputMap = Path.Combine(Path.GetDirectoryName(_outputMap), Path.GetFileNameWithoutExtension(_outputMap)) + "." + outExt;
-            String outputDir = Path.GetDirectoryName(_outputMap);
+            String outputDir = Path.GetDirectoryName(Path.GetFullPath(_outputMap));
             if (!Directory.Exists(outputDir))
             {
                 Directory.CreateDirectory(outputDir);

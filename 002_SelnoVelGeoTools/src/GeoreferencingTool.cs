@@ -537,6 +537,9 @@ namespace SelnoVel.GeoTools
 			ImageUtils.changePixelFormat(gifImage, null, System.Drawing.Imaging.PixelFormat.Format24bppRgb, out newImageData);
 			Bitmap tiffImage = new Bitmap(newImageData);
 			tiffImage.Save(tiffFile, System.Drawing.Imaging.ImageFormat.Tiff);
+			tiffImage.Dispose();
+			newImageData.Dispose();
+			gifImage.Dispose();
 
 			this.embedGCPsToRaster_Helper(gcps, inputDir, outputDir, tiffFile);
 

@@ -135,10 +135,9 @@ namespace SelnoVel.GeoTools
                     // halved. Example: shade 0 gives 128, so a channel of 200 becomes 200*128>>8 =
                     // 100; shade 255 gives 255, so 200 becomes 199.
                     int factorHillshade = (*p2 >> 1) + 128;
-                    // The hillshade is read as one byte per pixel, while the coloured map is
-                    // walked as three bytes per pixel, so both bitmaps must have those pixel
-                    // layouts.
-                    p2++;
+                    // The coloured map is walked as three bytes per pixel; the hillshade by its own
+                    // pixel size, one byte for a grey band, three for a hillshade in colour bands.
+                    p2 += Image.GetPixelFormatSize(hillshadeMap.PixelFormat) / 8;
                     for (int i = 0; i < 3; i++)
                     {
                         *p = (byte)( *p * factorHillshade >> 8);
@@ -241,7 +240,7 @@ namespace SelnoVel.GeoTools
 			}
 			// The extension of the output path is replaced by the chosen format.
 			_outputMap = Path.Combine (Path.GetDirectoryName (_outputMap), Path.GetFileNameWithoutExtension (_outputMap)) + "." + imageFormat;
-            string dir = Path.GetDirectoryName(_outputMap);
+            string dir = Path.GetDirectoryName(Path.GetFullPath(_outputMap));
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);

@@ -68,7 +68,7 @@ namespace SelnoVel.GeoTools
             int negRefCount = 0;
             // The corrected copy is written beside the input with a backslash separator; it is
             // removed again when nothing changed.
-            string correctedFile = String.Format(@"{0}\{1}_Corrected.osm", Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));
+            string correctedFile = String.Format(@"{0}\{1}_Corrected.osm", Path.GetDirectoryName(Path.GetFullPath(file)), Path.GetFileNameWithoutExtension(file));
             using (StreamReader sr = new StreamReader(file))
             {
                 if (File.Exists(correctedFile))
@@ -169,11 +169,13 @@ namespace SelnoVel.GeoTools
                 response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode != HttpStatusCode.OK)
 				{
+                    response.Close();
                     return false;
                 }
                 Stream responseStream = response.GetResponseStream();
                 using (Stream file1 = File.Create(file))
                     responseStream.CopyTo(file1);
+                response.Close();
             }
             catch (Exception e)
             {

@@ -400,7 +400,7 @@ namespace SelnoVel.GeoTools
             {
                 File.Delete(xmlFile);
             }
-            string workingDir = Path.GetDirectoryName(xmlFile);
+            string workingDir = Path.GetDirectoryName(Path.GetFullPath(xmlFile));
             if (!Directory.Exists(workingDir))
             {
                 Directory.CreateDirectory(workingDir);
@@ -457,10 +457,8 @@ namespace SelnoVel.GeoTools
             textWriter.WriteStartElement(FILE_IDENTIFIER);
             textWriter.QuoteChar = '\'';
             textWriter.WriteStartAttribute("Name");
-            // The shapefile is named by its directory plus base name, without the extension. The
-            // '\\' separator is hard-coded, so a shape path with no directory produces a leading
-            // backslash.
-            textWriter.WriteString(String.Format("{0}\\{1}", Path.GetDirectoryName(shapeFile), Path.GetFileNameWithoutExtension(shapeFile)));
+            // The shapefile is named by its full directory plus base name, without the extension.
+            textWriter.WriteString(String.Format("{0}\\{1}", Path.GetDirectoryName(Path.GetFullPath(shapeFile)), Path.GetFileNameWithoutExtension(shapeFile)));
             textWriter.WriteEndAttribute();
             textWriter.WriteStartAttribute("Layer");
             textWriter.WriteString(String.Format("{0}", layerName));

@@ -263,8 +263,8 @@ namespace SelnoVel.GeoTools
             // Read one line from file
             while ((line = sourceStream.ReadLine()) != null)
             {
-               // Concatenate the contents of the read line
-               source = sourceBuffer + line;
+               // Concatenate the contents of the read line, apart from the previous one
+               source = sourceBuffer + " " + line;
 
                // Remove carriage return and line feed from the content
                source = source.Replace("\r", "");

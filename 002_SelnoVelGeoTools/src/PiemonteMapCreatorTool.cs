@@ -211,9 +211,8 @@ namespace SelnoVel.GeoTools
 
             raiseActionIndicationEvent("About merging the DEM tiles", true);
             String dem10File = mergeRasterTiles(dem10SearchPattern, _mapName + "_Dem", 10);
-            // Processing stops with 16 only when neither the map tiles nor the DEM tiles were
-            // found.
-            if ((dem10File == null) && (rasterMerged == null))
+            // Processing stops with 16 when the map tiles or the DEM tiles were not found.
+            if ((dem10File == null) || (rasterMerged == null))
             {
                 return 16;
             }

@@ -29,20 +29,20 @@ namespace SelnoVel.GeoTools
             enableStart = 0;
             enableLen = line.IndexOf(",");
             String cell = line.Substring(enableStart, enableLen - enableStart);
-            mapx = Convert.ToDouble(cell);
+            mapx = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
 
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            mapy = Convert.ToDouble(cell);
+            mapy = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            pixelx = Convert.ToDouble(cell);
+            pixelx = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            pixely = Convert.ToDouble(cell);
+            pixely = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.Length;
             cell = line.Substring(enableStart, enableLen - enableStart);

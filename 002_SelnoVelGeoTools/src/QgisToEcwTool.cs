@@ -243,8 +243,9 @@ namespace SelnoVel.GeoTools
             // Tile counts round up so a partial last column or row is still covered. For example,
             // a width of 12000 m at 1.25 m per pixel and 4096 pixels per tile gives 12000 / 5120 =
             // 2.34, so 3 tiles.
-            int xTileNr = getBigestInteger((_xRightMargin - _xLeftMargin) / (_xPixelSize * X_PIXEL_NR_PER_TILE));
-            int yTileNr = getBigestInteger((_yUpperMargin - _yLowerMargin) / (_yPixelSize * Y_PIXEL_NR_PER_TILE));
+            // The counts go by whole pixels, so less than a pixel beyond a multiple adds no tile.
+            int xTileNr = getBigestInteger(Math.Floor((_xRightMargin - _xLeftMargin) / _xPixelSize) / X_PIXEL_NR_PER_TILE);
+            int yTileNr = getBigestInteger(Math.Floor((_yUpperMargin - _yLowerMargin) / _yPixelSize) / Y_PIXEL_NR_PER_TILE);
 
             _logger.InfoFormat("createTiles(): Number of tiles in x/y are {0}/{1}",
                 xTileNr,
@@ -480,9 +481,9 @@ namespace SelnoVel.GeoTools
                                 }
                             case MAPSERVER_TAG_SIZE:
                                 {
-                                    // A SIZE tag with the argument "MEDIUM" is left alone. The
-                                    // other SIZE lines get the tile's pixel dimensions.
-                                    if (arguments[0] != "MEDIUM")
+                                    // Only the map's SIZE, width and height, gets the tile's pixel
+                                    // dimensions; the one-value SIZE of styles and labels stays.
+                                    if (arguments.Length == 2)
                                     {
                                         line = createSizeLine(line, xLeftMargin, yLowerMargin, xRightMargin, yUpperMargin);
                                     }
@@ -534,9 +535,8 @@ namespace SelnoVel.GeoTools
         {
             string leadingSpaces = getLeadingSpaces(line);
             string newline = leadingSpaces;
-            // The numbers are formatted with the current culture. On a locale that uses a comma
-            // decimal separator, the EXTENT values would come out with commas.
-            newline += String.Format("{0} {1} {2} {3} {4}",
+            // The numbers are formatted with the invariant culture, as the map server reads them.
+            newline += String.Format(INVARIANT_CULTURE_INFO, "{0} {1} {2} {3} {4}",
                 MAP_SERVER_TAGS[MAPSERVER_TAG_EXTENT],
                 xLeftMargin, yLowerMargin, xRightMargin, yUpperMargin);
             return newline;
@@ -613,6 +613,9 @@ namespace SelnoVel.GeoTools
 
         private void parseMapServerFile()
         {
+            // Each run reads its map file afresh.
+            _xLeftMargin = _yLowerMargin = _xRightMargin = _yUpperMargin = 0;
+            _imageFormat = null;
             using (StreamReader sr = File.OpenText(_mapServerFile))
             {
                 string line = null;
@@ -699,19 +702,19 @@ namespace SelnoVel.GeoTools
 
             if (_xLeftMargin == 0)
             {
-                _xLeftMargin = Convert.ToDouble(arguments[0]);
+                _xLeftMargin = Convert.ToDouble(arguments[0], INVARIANT_CULTURE_INFO);
             }
             if (_yLowerMargin == 0)
             {
-                _yLowerMargin = Convert.ToDouble(arguments[1]);
+                _yLowerMargin = Convert.ToDouble(arguments[1], INVARIANT_CULTURE_INFO);
             }
             if (_xRightMargin == 0)
             {
-                _xRightMargin = Convert.ToDouble(arguments[2]);
+                _xRightMargin = Convert.ToDouble(arguments[2], INVARIANT_CULTURE_INFO);
             }
             if (_yUpperMargin == 0)
             {
-                _yUpperMargin = Convert.ToDouble(arguments[3]);
+                _yUpperMargin = Convert.ToDouble(arguments[3], INVARIANT_CULTURE_INFO);
             }
         }
 

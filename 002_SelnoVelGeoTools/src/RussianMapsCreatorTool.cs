@@ -216,9 +216,7 @@ namespace SelnoVel.GeoTools
             {
                 return ZoomLevelEnum.ZOOM12_SCALE_1_TO_000320000;
             }
-            // The format string has no placeholder, so the scale value does not appear in the
-            // message.
-            throw new Exception(String.Format("calculateZoomLevel(): Unknown scale = ", (int)scale));
+            throw new Exception(String.Format("calculateZoomLevel(): Unknown scale = {0}", (int)scale));
         }
 
         private bool verifyArguments()

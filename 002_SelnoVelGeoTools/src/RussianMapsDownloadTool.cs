@@ -120,7 +120,8 @@ namespace SelnoVel.GeoTools
         }
 
         /// <summary>
-        /// Returns true if the zip is available locally. A file already present in the cache dir is
+        /// Returns true if the zip is available locally, false when the server has no such file;
+        /// other download failures throw. A file already present in the cache dir is
         /// reused and never downloaded again, so a truncated file stays until it fails to unzip.
         /// </summary>
         private bool downloadZipFile(string fileName)
@@ -153,7 +154,7 @@ namespace SelnoVel.GeoTools
             catch (WebException webEx)
             {
                 // A 404 is expected here because many probed suffixes do not exist. It is not
-                // logged and simply yields false.
+                // logged and simply yields false; any other failure ends the run.
                 var webResponse = (HttpWebResponse)webEx.Response;
                 if (webResponse != null)
                 {
@@ -161,8 +162,10 @@ namespace SelnoVel.GeoTools
                     if (statusCode == HttpStatusCode.NotFound)
                     {
                         // The file does not exist. That will happen, because we scan for files with larger index parts that most of the time do not exist.
+                        return (false);
                     }
                 }
+                throw;
             }
             catch (Exception ex)
             {

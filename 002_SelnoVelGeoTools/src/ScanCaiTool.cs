@@ -40,6 +40,7 @@ namespace SelnoVel.GeoTools
 
                     
                 HutWaypoint wp = new CaiHutWaypoint(url, id, readStream);
+                response.Close();
                 // An empty name means the id has no record. That, or any request or parse failure,
                 // gives null, and the caller skips the id.
                 if (wp.name == "") return null; //as this is no existing Id

@@ -162,6 +162,7 @@ namespace SelnoVel.GeoTools
                 MemoryStream outStream = new MemoryStream();
                 
                 byte[] bytes = Encoding.UTF8.GetBytes(streamReader.ReadToEnd());
+                response.Close();
                 inStream.Write(bytes,0,bytes.Length);
                 inStream.Position = 0;
                 clean.Parse(inStream, outStream, tidyMessages);

@@ -475,10 +475,9 @@ namespace SelnoVel.GeoTools
                         File.Delete(localFileName);
                     }
                 }
-                // Without a response there is no status code and the NotFound default applies, so
-                // such failures also return false.
+                // Without a response there is no status code, so such failures throw below.
                 HttpWebResponse response = (HttpWebResponse)we.Response;
-                HttpStatusCode httpStatusCode = HttpStatusCode.NotFound;
+                HttpStatusCode httpStatusCode = 0;
                 string httpStatusMessage = "\"Can't be figured out!\""; 
                 if (response != null)
                 {

@@ -263,7 +263,7 @@ namespace SelnoVel.GeoTools
 			{
 				// The output is always GeoTIFF, whatever the target format is. Conversion to ECW
 				// or JPEG 2000 happens only once, at the merge.
-				int result=gdalAccess.gdalWarp(_sourceEpsg, _targetEpsg, null, new double[1] {0}, 0, false, false, 
+				int result=gdalAccess.gdalWarp(_sourceEpsg, _targetEpsg, new double[1] {_sourceNoData}, new double[1] {0}, 0, false, false, 
 				                                _resamplingAlgorithm, 0,0,0,0,
 				                               inputFile, _targetPixelSize, _targetPixelSize, RasterFormat.GEOTIFF, 
 				                                  outputFile2, false) ;
@@ -373,9 +373,8 @@ namespace SelnoVel.GeoTools
 			double x=_lrx;
 			double y=_lry;
 			double z=0;
-			// The corners are projected into the EPSG stored in the file, not into _sourceEpsg, so
-			// the crop follows the file's own grid.
-			if(!Proj4.transform_degree(4326, _ecwFile.epsg, ref x, ref y, ref z))
+			// The corners are projected into _sourceEpsg, the given code or else the file's own.
+			if(!Proj4.transform_degree(4326, _sourceEpsg, ref x, ref y, ref z))
 			{
 				throw new Exception("getEcwFile(): Can't transform lower left");
 			}
@@ -384,7 +383,7 @@ namespace SelnoVel.GeoTools
 			x=_ulx;
 			y=_uly;
 			z=0;
-			if(!Proj4.transform_degree(4326, _ecwFile.epsg, ref x, ref y, ref z))
+			if(!Proj4.transform_degree(4326, _sourceEpsg, ref x, ref y, ref z))
 			{
 				throw new Exception("getEcwFile(): Can't transform upper right");
 			}

@@ -18,10 +18,9 @@ namespace SelnoVel.GeoTools
             this.pixelSize = pixelSize;
             xOffset = 0;
             yOffset = 0.0;
-            // The scale denominator doubles for each level below 16. Level 16 gives 25000 and
-            // level 14 gives 4 * 25000 = 100000. Levels above 16 make the shift count negative, so
-            // only levels up to 16 follow this pattern.
-            resolution = (1 << (16 - mobacLevel)) * 25000;
+            // The scale denominator doubles for each level below 16 and halves for each above.
+            // Level 16 gives 25000, level 14 gives 4 * 25000 = 100000 and level 18 gives 6250.
+            resolution = (int)(Math.Pow(2, 16 - mobacLevel) * 25000);
             selectedByDefault = true;
         }
 
