@@ -5,6 +5,7 @@
  *----------------------------------------------------------------------------*/
 using System;
 using System.IO;
+using System.Globalization;
 using System.Reflection;
 using System.Drawing.Imaging;
 using log4net;
@@ -118,19 +119,19 @@ namespace SelnoVel.GeoTools
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [X_LL_CENTER])
          {
-            _xllcenter = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
+            _xllcenter = Convert.ToDouble(content, CultureInfo.InvariantCulture);
             return;
          }
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [Y_LL_CENTER])
          {
-            _yllcenter = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
+            _yllcenter = Convert.ToDouble(content, CultureInfo.InvariantCulture);
             return;
          }
 
          if (tag == ARC_VIEW_ASCII_RASTER_TAGS [CELL_SIZE])
          {
-            _cellsize = Convert.ToDouble(content, System.Globalization.CultureInfo.InvariantCulture);
+            _cellsize = Convert.ToDouble(content, CultureInfo.InvariantCulture);
             return;
          }
          

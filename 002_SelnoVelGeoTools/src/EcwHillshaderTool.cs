@@ -266,8 +266,8 @@ namespace SelnoVel.GeoTools
         _lrx = _inputEcwFileReader.rightX;
         _lry = _inputEcwFileReader.lowerY;
         double z = 0;
-        if ( !SelnoVel.DotNetProj4.Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _ulx, ref _uly, ref z ) ||
-             !SelnoVel.DotNetProj4.Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _lrx, ref _lry, ref z ) )
+        if ( !Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _ulx, ref _uly, ref z ) ||
+             !Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _lrx, ref _lry, ref z ) )
         {
           throw new Exception( "process(): Can't transform the extent" );
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using log4net;
 using System.Reflection;
 using System.Collections.Generic;
@@ -91,8 +92,8 @@ namespace SelnoVel.GeoTools
             out double xPixel,
             out double yPixel)
         {
-            xPixel = Convert.ToDouble(pp[0], System.Globalization.CultureInfo.InvariantCulture);
-            yPixel = Convert.ToDouble(pp[1], System.Globalization.CultureInfo.InvariantCulture);
+            xPixel = Convert.ToDouble(pp[0], CultureInfo.InvariantCulture);
+            yPixel = Convert.ToDouble(pp[1], CultureInfo.InvariantCulture);
         }
 
         private void getGeographicalPosition(string[] gp,
@@ -102,17 +103,17 @@ namespace SelnoVel.GeoTools
             horizontal = 0;
             vertical = 0;
 
-            vertical = Convert.ToDouble(gp[0], System.Globalization.CultureInfo.InvariantCulture);
+            vertical = Convert.ToDouble(gp[0], CultureInfo.InvariantCulture);
             // This converts degrees and decimal minutes. For example, 45 and 30 give 45.5, and a
             // hemisphere of "S" or "W" flips the sign.
-            vertical += Convert.ToDouble(gp[1], System.Globalization.CultureInfo.InvariantCulture) / 60;
+            vertical += Convert.ToDouble(gp[1], CultureInfo.InvariantCulture) / 60;
             if (gp[2] == "S")
             {
                 vertical = -vertical;
             }
 
-            horizontal = Convert.ToDouble(gp[3], System.Globalization.CultureInfo.InvariantCulture);
-            horizontal += Convert.ToDouble(gp[4], System.Globalization.CultureInfo.InvariantCulture) / 60;
+            horizontal = Convert.ToDouble(gp[3], CultureInfo.InvariantCulture);
+            horizontal += Convert.ToDouble(gp[4], CultureInfo.InvariantCulture) / 60;
             if (gp[5] == "W")
             {
                 horizontal = -horizontal;

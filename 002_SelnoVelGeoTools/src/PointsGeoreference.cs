@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Reflection;
 using System.Windows.Forms;
 using SelnoVel.GeoDataAbstractionLayer;
@@ -29,20 +30,20 @@ namespace SelnoVel.GeoTools
             enableStart = 0;
             enableLen = line.IndexOf(",");
             String cell = line.Substring(enableStart, enableLen - enableStart);
-            mapx = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
+            mapx = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
 
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            mapy = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
+            mapy = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            pixelx = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
+            pixelx = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.IndexOf(",", enableStart);
             cell = line.Substring(enableStart, enableLen - enableStart);
-            pixely = Convert.ToDouble(cell, System.Globalization.CultureInfo.InvariantCulture);
+            pixely = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
             enableStart = enableLen + 1;
             enableLen = line.Length;
             cell = line.Substring(enableStart, enableLen - enableStart);
