@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using SelnoVel.Configuration;
 using SelnoVel.DotNetProj4;
 using SelnoVel.Utils;
-using System.Drawing.Imaging;
 
 
 namespace SelnoVel.GeoDataAbstractionLayer
@@ -83,7 +82,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
         /// </summary>
         public int gdalMerge_virtualRaster(
             double resolution,
-            bool intoSeperateBands,
+            bool intoSeparateBands,
             int sourceEpsg,
             double[] sourceNoDatas,
             string[] inputFiles,
@@ -114,7 +113,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 arguments.Add(Convert.ToString(resolution, INVARIANT_CULTURE_INFO));
                 arguments.Add(Convert.ToString(resolution, INVARIANT_CULTURE_INFO));
             }
-            if (intoSeperateBands)
+            if (intoSeparateBands)
             {
                 arguments.Add("-separate");
                 arguments.Add("-hidenodata");
@@ -199,7 +198,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 case GDALTypes.ResamplingAlgorithm.BILINEAR: return "bilinear";
                 case GDALTypes.ResamplingAlgorithm.CUBIC: return "cubic";
                 case GDALTypes.ResamplingAlgorithm.CUBIC_SPLINE: return "cubicspline";
-                case GDALTypes.ResamplingAlgorithm.LAZCOS: return "lanczos";
+                case GDALTypes.ResamplingAlgorithm.LANCZOS: return "lanczos";
                 case GDALTypes.ResamplingAlgorithm.Q75: return "q3";
                 default: throw new Exception("getResamplingString(): Unknown algorithm");
             }
@@ -215,7 +214,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             int targetEpsg,
             double[] sourceNoDatas,
             double[] destinationNoDatas,
-            int polynomilalOrder,
+            int polynomialOrder,
             bool forceThinPlate,
             bool forceRpc,
             GDALTypes.ResamplingAlgorithm resampling,
@@ -249,10 +248,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
             // -tps and -rpc are added only together with a positive polynomial order. If the order
             // is 0, both flags are ignored.
-            if (polynomilalOrder > 0)
+            if (polynomialOrder > 0)
             {
                 arguments.Add("-order");
-                arguments.Add(Convert.ToString(polynomilalOrder));
+                arguments.Add(Convert.ToString(polynomialOrder));
                 if (forceThinPlate)
                 {
                     arguments.Add("-tps");
@@ -602,7 +601,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             if (photometric != GDALTypes.Photometric.UNDEFINED)
             {
                 arguments.Add("-co");
-                arguments.Add(string.Format("\"PHOTOMETRIC={0}\"", GDALTypes.getPhotometricSring(photometric)));
+                arguments.Add(string.Format("\"PHOTOMETRIC={0}\"", GDALTypes.getPhotometricString(photometric)));
             }
 
             string[] argumentsArray = new string[arguments.Count];
@@ -848,8 +847,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             if (newLayerType != GDALTypes.LayerType.NONE)
             {
                 arguments.Add("-nlt");
-                string layerTypeString = newLayerType.ToString();
-                arguments.Add(layerTypeString);
+                arguments.Add(newLayerType.ToString());
                 // With a forced geometry type, features that cannot be converted are skipped
                 // instead of stopping the run.
                 arguments.Add("-skipfailures");
@@ -980,8 +978,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             if (outputType != GDALTypes.OutputType.Undefined)
             {
                 arguments.Add("-ot");
-                string strOutputType = outputType.ToString();
-                arguments.Add(strOutputType);
+                arguments.Add(outputType.ToString());
             }
             arguments.Add("\"" + inputShapeFile + "\"");
             arguments.Add("\"" + outputRasterFile + "\"");
@@ -1014,18 +1011,14 @@ namespace SelnoVel.GeoDataAbstractionLayer
         private string getShortName(string longName)
         {
             char[] shortName = new char[300];
-            uint returnLength = GetShortPathName(longName, shortName, 300);
+            uint returnLength = GetShortPathName(longName, shortName, shortName.Length);
             if (returnLength == 0)
             {
                 _logger.WarnFormat("getShortName(): Returned 0 for file {0}", longName);
             }
             // The return value is the number of characters written without the terminator, so the
             // buffer is cut to that length and the padding is discarded.
-            int length = Convert.ToInt32(returnLength);
-            string str = new string(shortName);
-            str = str.Substring(0, length);
-            
-            return str;
+            return new string(shortName, 0, (int)returnLength);
         }  
 
         /// <summary>
@@ -1045,8 +1038,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             {
                 return path;
             }
-            string str = path.Substring(0, index);
-            return str;
+            return path.Substring(0, index);
 
         }
 
@@ -1097,7 +1089,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             {
                 throw new Exception("startGdalProviderEmbeddedGdal(): No embedded GDAL found");
             }
-            string gdalDir = Path.Combine(appDir, "GDAL");
+            string gdalDir = Path.Combine(appDir, GDALInstaller.GDAL_DIR);
             string shortgdalDir = getShortName(gdalDir);
             _logger.InfoFormat("startGdalProviderEmbeddedGdal(): path={0}", shortgdalDir);
 
@@ -1213,7 +1205,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             {
                 throw new Exception("startGdalProviderLib(): No embedded GDAL found");
             }
-            string gdalDir = Path.Combine(appDir, "GDAL");
+            string gdalDir = Path.Combine(appDir, GDALInstaller.GDAL_DIR);
             string shortgdalDir = getShortName(gdalDir);
             _logger.InfoFormat("startGdalProviderLib(): gdalRoot={0}", shortgdalDir);
 
@@ -1274,11 +1266,11 @@ namespace SelnoVel.GeoDataAbstractionLayer
             
             //Get Versions of the program from the Program Files Dir
             string[] dirs = Directory.GetDirectories(programFiles, programNameFragment);
-            foreach (string dir_ in dirs)
+            foreach (string dir in dirs)
             {
                 // The matched folder takes the place of the first folder of completeProgramName.
                 int separator = completeProgramName.IndexOf(Path.DirectorySeparatorChar);
-                programDir = separator < 0 ? dir_ : dir_ + completeProgramName.Substring(separator);
+                programDir = separator < 0 ? dir : dir + completeProgramName.Substring(separator);
                 if (Directory.Exists(programDir))
                 {
                     string checkFile = Path.Combine(programDir, checkExecutable);
@@ -1301,7 +1293,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             string programFiles;
             // The ProgramFilesX86 special folder is used as the base in both cases, and the 64-bit
             // branches below derive their path from it.
-            programFiles = programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
             //On 32-Bit OS People install in "C:\Program Files". On 64-Bit Os People may also install in "C:\Program Files", but it is actually a 32-Bit program in there
             if (is32Bit)
@@ -1346,8 +1338,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             foreach (double noDataValue in noDatas)
             {
                 // Each value is truncated toward zero here, so -0.9 becomes 0 and 12.6 becomes 12.
-                int tmp = (int)noDataValue;
-                noDataString = noDataString + Convert.ToInt32(tmp);
+                noDataString = noDataString + (int)noDataValue;
                 noDataString = noDataString + " ";
             }
             // Drops the trailing space left by the loop before the closing quote is added.

@@ -224,8 +224,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             // gdal110.dll is the marker file. It must stay in the ROOT entries of GDAL_FILE_INFO,
             // or isInstalled never returns true after an install.
             String dllFile = String.Format("{0}\\gdal{1}.dll", installDirectory, getGdalMainVersionString(_version));
-            bool result = File.Exists(dllFile);
-            return result;
+            return File.Exists(dllFile);
         }
 
         #endregion

@@ -12,10 +12,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
         int gdalTranslate(int sourceEpsg,string inputFile, int[] bands, double[] noDataValues, double minHorizontal, double maxHorizontal, double minVertical, double maxVertical, GDALTypes.RasterFormat outputRasterFormat, string outputFile, bool large, GDALTypes.ColorTable colorTable);
 
         //gdalwarp, gdalWarp, map coordinate raster
-        int gdalWarp(int sourceEpsg, int targetEpsg, double[] sourceNoDatas, double[] destinationNoDatas, int polynomilalOrder, bool forceThinPlate,bool forceRpc, GDALTypes.ResamplingAlgorithm resampling, double minHorizontal, double maxHorizontal, double minVertical, double maxVertical, string inputFile, double xRes, double yRes, GDALTypes.RasterFormat outputRasterFormat, string outputFile, bool large);
+        int gdalWarp(int sourceEpsg, int targetEpsg, double[] sourceNoDatas, double[] destinationNoDatas, int polynomialOrder, bool forceThinPlate,bool forceRpc, GDALTypes.ResamplingAlgorithm resampling, double minHorizontal, double maxHorizontal, double minVertical, double maxVertical, string inputFile, double xRes, double yRes, GDALTypes.RasterFormat outputRasterFormat, string outputFile, bool large);
 
         //gdal_merge, gdalMerge_virtualRaster virtual raster
-        int gdalMerge_virtualRaster(double resoultion, bool intoSeperateBands, int sourceEpsg, double[] sourceNoDatas, string[] inputFiles, double minHorizontal, double maxHorizontal, double minVertical, double maxVertical, GDALTypes.RasterFormat outputRasterFormat, string outputFile, bool large);
+        int gdalMerge_virtualRaster(double resolution, bool intoSeparateBands, int sourceEpsg, double[] sourceNoDatas, string[] inputFiles, double minHorizontal, double maxHorizontal, double minVertical, double maxVertical, GDALTypes.RasterFormat outputRasterFormat, string outputFile, bool large);
 
         //gdaldem hillshade, gdaldemHillshade, hillshade  raster
         int gdaldemHillshade(int sourceEpsg, double zFactor, double scale, double azimuthLight,double altitudeLight, string inputFile, GDALTypes.RasterFormat outputRasterFormat, string outputFile);

@@ -27,6 +27,10 @@ namespace SelnoVel.GeoDataAbstractionLayer
             CFloat32,
             CFloat64,
         }
+        /// <summary>
+        /// Numeric values are fixed explicitly, so they can be stored or compared as integers;
+        /// reordering must keep them.
+        /// </summary>
         public enum LayerType
         {
             NONE = 0,
@@ -37,11 +41,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             GEOMETRYCOLLECTION = 5,
             MULTIPOINT = 6,
             MULTIPOLYGON = 7,
-            /// <summary>
-            /// Numeric values are fixed explicitly, so they can be stored or compared as integers;
-            /// reordering must keep them.
-            /// </summary>
-            MULTILINESTRIN = 8,
+            MULTILINESTRING = 8,
         }
         public enum ColorTable
         {
@@ -65,7 +65,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             BILINEAR,
             CUBIC,
             CUBIC_SPLINE,
-            LAZCOS,
+            LANCZOS,
             /// <summary>
             /// The third quartile (75 %) of the source pixels, gdalwarp's q3.
             /// </summary>
@@ -155,7 +155,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
         /// The returned names are the same as the enum member names, so adding an enum value needs
         /// a matching case here or it throws.
         /// </summary>
-        public static string getPhotometricSring(Photometric photometric)
+        public static string getPhotometricString(Photometric photometric)
         {
             switch (photometric)
             {
@@ -180,7 +180,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 case Photometric.ITULAB:
                     return "ITULAB";
                 default:
-                    throw new System.Exception(string.Format ("getPhotometricSring(): Not yet supported for photometric {0}!", photometric.ToString()));
+                    throw new System.Exception(string.Format ("getPhotometricString(): Not yet supported for photometric {0}!", photometric.ToString()));
             }
         }
 

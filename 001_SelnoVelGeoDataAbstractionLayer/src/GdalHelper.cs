@@ -109,8 +109,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             ds.GetGeoTransform(geoTransform);
             foreach (double geoTransCoeff in geoTransform)
             {
-                double transCoeff = (double)geoTransCoeff;
-                _logger.Info("logDataset():    " + transCoeff);
+                _logger.Info("logDataset():    " + geoTransCoeff);
             }
 
             // Display raster bands
@@ -174,14 +173,14 @@ namespace SelnoVel.GeoDataAbstractionLayer
                     _logger.Info("logDataset():   Scale: " + minMaxValue);
                 }
 
-                double noDataValue3;
-                int hasNoData3;
+                double noDataValue;
+                int hasNoData;
                 // The band's no-data value is logged once per band, independent of overviews.
-                band.GetNoDataValue(out noDataValue3, out hasNoData3);
+                band.GetNoDataValue(out noDataValue, out hasNoData);
 
-                if (hasNoData3 != 0)
+                if (hasNoData != 0)
                 {
-                    _logger.InfoFormat("logDataset():   NoData-Value: {0}", noDataValue3);
+                    _logger.InfoFormat("logDataset():   NoData-Value: {0}", noDataValue);
                 }
             }
         }

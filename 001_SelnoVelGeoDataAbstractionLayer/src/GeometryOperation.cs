@@ -55,9 +55,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 sum +=  (secondPoint[i] - firstPoint[i]) * (secondPoint[i] - firstPoint[i]);
             }
 
-            double distance = Math.Sqrt(sum);
-
-            return distance;
+            return Math.Sqrt(sum);
         }
 
         /* Calculates the inclination (gradient) of a section in degree (0 - 90).
@@ -70,8 +68,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
             // Identical x and y give h = 0: a height difference then yields 90 degrees, and no
             // height difference gives 0 / 0 = NaN.
-            double inclination = Math.Atan(v / h) * 180 / Math.PI;
-            return inclination;
+            return Math.Atan(v / h) * 180 / Math.PI;
         }
 
         /// <summary>

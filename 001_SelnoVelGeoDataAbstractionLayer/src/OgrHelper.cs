@@ -18,7 +18,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
 {
     public class OgrHelper
     {
-        #region Memebers
+        #region Members
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         #endregion
 
@@ -115,9 +115,9 @@ namespace SelnoVel.GeoDataAbstractionLayer
             int featureCount = feature.GetFieldCount();
             for (int i = 0; i < featureCount; i++)
             {
-                string astr = feature.GetFieldDefnRef(i).GetName();
+                string name = feature.GetFieldDefnRef(i).GetName();
 
-                if (string.Compare(astr, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(name, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     string readValue = feature.GetFieldAsString(i);
                     // The raw value is treated as UTF-8 bytes held one per char. It is decoded,
@@ -147,12 +147,11 @@ namespace SelnoVel.GeoDataAbstractionLayer
             int featureCount = feature.GetFieldCount();
             for (int i = 0; i < featureCount; i++)
             {
-                string astr = feature.GetFieldDefnRef(i).GetName();
+                string name = feature.GetFieldDefnRef(i).GetName();
 
-                if (string.Compare(astr, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(name, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    int intValue = feature.GetFieldAsInteger(i);
-                    return intValue;
+                    return feature.GetFieldAsInteger(i);
                 }
             }
 
@@ -164,12 +163,11 @@ namespace SelnoVel.GeoDataAbstractionLayer
             int featureCount = feature.GetFieldCount();
             for (int i = 0; i < featureCount; i++)
             {
-                string astr = feature.GetFieldDefnRef(i).GetName();
+                string name = feature.GetFieldDefnRef(i).GetName();
 
-                if (string.Compare(astr, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
+                if (string.Compare(name, fieldName, StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    double doubleValue = feature.GetFieldAsDouble(i);
-                    return doubleValue;
+                    return feature.GetFieldAsDouble(i);
                 }
             }
 
@@ -184,17 +182,16 @@ namespace SelnoVel.GeoDataAbstractionLayer
         {
             char[] inputCh = input.ToCharArray();
             byte[] inputBy = new byte[inputCh.Length];
-            for (int ss = 0; ss < inputBy.Length; ss++)
+            for (int i = 0; i < inputBy.Length; i++)
             {
-                inputBy[ss] = (byte)inputCh[ss];
+                inputBy[i] = (byte)inputCh[i];
             }
             System.Text.UTF8Encoding u8 = new System.Text.UTF8Encoding();
             System.Text.Decoder utf8Decode = u8.GetDecoder();
             int charCount = utf8Decode.GetCharCount(inputBy, 0, inputBy.Length);
             char[] outputCh = new char[charCount];
             utf8Decode.GetChars(inputBy, 0, inputBy.Length, outputCh, 0);
-            string output = new System.String(outputCh);
-            return output;
+            return new string(outputCh);
         }
 
         /// <summary>
@@ -206,12 +203,11 @@ namespace SelnoVel.GeoDataAbstractionLayer
             System.Text.UTF8Encoding u8 = new System.Text.UTF8Encoding();
             byte[] inputBy = u8.GetBytes(input);
             char[] outputCh = new char[inputBy.Length];
-            for (int ss = 0; ss < inputBy.Length; ss++)
+            for (int i = 0; i < inputBy.Length; i++)
             {
-                outputCh[ss] = (char)inputBy[ss];
+                outputCh[i] = (char)inputBy[i];
             }
-            string output = new System.String(outputCh);
-            return output;
+            return new string(outputCh);
         }
 
         /// <summary>
@@ -264,8 +260,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
 
             // Opens read-only (update = 0). Returns null if the file cannot be opened, instead of
             // throwing.
-            OSGeo.OGR.DataSource data = Ogr.Open(ogrFile, 0);
-            return data;
+            return Ogr.Open(ogrFile, 0);
         }
 
         /// <summary>
@@ -343,9 +338,6 @@ namespace SelnoVel.GeoDataAbstractionLayer
             // - Create all fields that are missing!
             FeatureDefn featureDefn = layer.GetLayerDefn();
             int fieldCount = featureDefn.GetFieldCount();
-            bool[] found = new bool[defaultFieldDefns.Length];
-            // Initialize does nothing on a bool array, and found is never read afterwards.
-            found.Initialize();
 
             // Find fields that are wrong!
             for (int i = 0; i < fieldCount; i++)

@@ -195,8 +195,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                     retValSum += weight * nearestPoint[2];
                 }
             }
-            double retVal = retValSum / weightSum;
-            return retVal;
+            return retValSum / weightSum;
         }
 
         /// <summary>
@@ -338,9 +337,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             // deltaY.
             tmpNewPoint[0] = deltaX; tmpNewPoint[1] = (-this._pixelSizeY) - deltaY; tmpNewPoint[2] = 0;
 
-            double interpolatedValue = this.calcInterpolatedValue(tmpPoints, tmpNewPoint);
-
-            return interpolatedValue;
+            return this.calcInterpolatedValue(tmpPoints, tmpNewPoint);
         }
 
         /// <summary>
@@ -355,8 +352,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             {
                 double[] point = new double[3];
                 route.GetPoint(i, point);
-                double height = this.getValue(point);
-                retList.Add(height);
+                retList.Add(this.getValue(point));
             }
             return retList;
         }

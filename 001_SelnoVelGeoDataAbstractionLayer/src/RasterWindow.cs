@@ -101,8 +101,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             if (!checkRange(x, y))
                 return double.NaN;
 
-            Double value = (Double) _array[y * _sizeX + x];
-            return value;
+            return _array[y * _sizeX + x];
         }
     }
 }

@@ -52,10 +52,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
                 return double.NaN;
             }
 
-            // Calculate value
-            double value = (double)(_array[y * _sizeX + x]);
-
-            return value;
+            return _array[y * _sizeX + x];
         }
     }
 }

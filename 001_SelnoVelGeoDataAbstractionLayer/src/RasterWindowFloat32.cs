@@ -51,7 +51,7 @@ namespace SelnoVel.GeoDataAbstractionLayer
             }
 
             // Calculate value
-            double value = (double)(_array[y * _sizeX + x]);
+            double value = _array[y * _sizeX + x];
 
             // Calculate value and return it
             if (!double.IsNaN(_noDataValue) && value == _noDataValue)

@@ -234,7 +234,7 @@ namespace SelnoVel.GeoTools
 
             raiseActionIndicationEvent("About reprojecting the hillshades", true);
             String hillshadeReprojectedFile = reproject(hillshadeFile, _targetEpsg, _targetPixelSize,
-                    GDALTypes.ResamplingAlgorithm.LAZCOS);
+                    GDALTypes.ResamplingAlgorithm.LANCZOS);
             // The auxiliary metadata sidecar of the reprojected hillshade is removed, so only the
             // image itself goes on to the later steps.
             String hillshadeReprojectedXmlFile = hillshadeReprojectedFile + ".aux.xml";
