@@ -162,25 +162,25 @@ namespace SelnoVel.GeoTools
                   continue;
                }
 
-               // Darts may be separated by more then one space
-               string[] darts;
+               // Parts may be separated by more then one space
+               string[] parts;
                
                // Splitting on spaces with empty entries removed handles runs of spaces; tabs are
                // not separators here.
-               darts = line.Split (new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+               parts = line.Split (new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                
                // Only lines of exactly a name and a value are considered, so short data rows with
                // two values also reach parseTag and are ignored there unless the first value
                // equals a tag name.
-               if (darts.Length != 2)
+               if (parts.Length != 2)
                {
                   continue;
                }
                
                // Tag names are compared exactly, so a header written in other letter case is not
                // recognised.
-               string tag = darts [0].Trim(' ');
-               string content = darts [1].Trim(' ');
+               string tag = parts [0].Trim(' ');
+               string content = parts [1].Trim(' ');
                
                // Parse tag
                parseTag(tag, content);

@@ -170,15 +170,15 @@ namespace SelnoVel.GeoTools {
             return null;
         }
 
-        public object[] parseArguments(bool commnadIncluded, string[] args)
+        public object[] parseArguments(bool commandIncluded, string[] args)
         {
             // Every tool offers an execute method with the parameters needed
             // to execute the tool
             ParameterInfo[] paramInfos = getParameterInfos();
 
-            int offset = commnadIncluded ? 1 : 0;
+            int offset = commandIncluded ? 1 : 0;
             // The argument count must match the execute parameters exactly, plus one leading
-            // command word when commnadIncluded is true; any other count yields null rather than a
+            // command word when commandIncluded is true; any other count yields null rather than a
             // partial array.
             if (args.Length != paramInfos.Length + offset)
                 return null;
@@ -190,20 +190,16 @@ namespace SelnoVel.GeoTools {
                 object[] parsedParameters = new object[args.Length - offset];
                 for (int i = 0; i < paramInfos.Length; i++)
                 {
-                    int intDummy = 0;
-                    byte byteDummy = 0;
-                    double doubleDummy = 0;
-
                     Type paramType = paramInfos[i].ParameterType;
                     // Enum names are matched case-sensitively; ints, bytes and doubles use the
                     // invariant culture so "1.5" parses the same on every machine.
                     if (paramType.IsEnum)
                         parsedParameters[i] = Enum.Parse(paramType, args[i + offset]);
-                    else if (paramType == intDummy.GetType())
+                    else if (paramType == typeof(int))
                         parsedParameters[i] = Convert.ToInt32(args[i + offset], INVARIANT_CULTURE_INFO);
-                    else if (paramType == byteDummy.GetType())
+                    else if (paramType == typeof(byte))
                         parsedParameters[i] = Convert.ToByte(args[i + offset], INVARIANT_CULTURE_INFO);
-                    else if (paramType == doubleDummy.GetType())
+                    else if (paramType == typeof(double))
                         parsedParameters[i] = Convert.ToDouble(args[i + offset], INVARIANT_CULTURE_INFO);
                     else
                         parsedParameters[i] = args[i + offset];
@@ -445,8 +441,8 @@ namespace SelnoVel.GeoTools {
                 return val;
             }
 
-            string[] val2 = val.Split('+');
-            return val2[val2.Length - 1];
+            string[] parts = val.Split('+');
+            return parts[parts.Length - 1];
         }
 
         protected virtual string getActionPrefix() {

@@ -74,7 +74,7 @@ namespace SelnoVel.GeoTools
 
       if (!verifyArguments())
       {
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       try
@@ -84,14 +84,13 @@ namespace SelnoVel.GeoTools
       catch (Exception e)
       {
         _logger.ErrorFormat("execute(): Exception during execution = {0}", e.ToString());
-        return 4;
+        return ERROR_EXCEPTION;
       }
     }
 
     private bool verifyArguments()
     {
-      bool validParameters = true;
-      return validParameters;
+      return true;
     }
 
     [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
@@ -161,8 +160,8 @@ namespace SelnoVel.GeoTools
           updateTileLineBitmap(lineNr);
         }
 
-        var lockListineNr = lineNr % TILE_SIZE_Y;
-        System.Drawing.Rectangle lockRect = new Rectangle(0, lockListineNr, _sizeX, 1);
+        var lockLineNr = lineNr % TILE_SIZE_Y;
+        System.Drawing.Rectangle lockRect = new Rectangle(0, lockLineNr, _sizeX, 1);
         System.Drawing.Imaging.BitmapData bitmapData = _currentBarBitmap.LockBits(lockRect, System.Drawing.Imaging.ImageLockMode.ReadOnly, _currentBarBitmap.PixelFormat);
 
         IntPtr pixelPtr = bitmapData.Scan0;
@@ -240,7 +239,7 @@ namespace SelnoVel.GeoTools
       // Origin is the upper-left corner, and the negative Y increment makes rows advance
       // southward.
       _ecwOutputMap.cellIncrementY = -_pixelSize;
-      _ecwOutputMap.epsg = 900913;
+      _ecwOutputMap.epsg = EPSG_CODE_GOOGLE_MAPS;
 
       // The delegate is kept in a field so it is not collected while native code still calls it
       // during CompressStart.
@@ -316,7 +315,7 @@ namespace SelnoVel.GeoTools
       // first.
       x = _ulx * Math.PI / 180;
       y = _uly * Math.PI / 180;
-      var ret = Proj4.transform(4326, 900913, ref x, ref y, ref z);
+      var ret = Proj4.transform(Proj4.WORLD_GEODETIC_SYSTEM, EPSG_CODE_GOOGLE_MAPS, ref x, ref y, ref z);
       if (ret == false)
       {
         throw (new Exception("Can't transform upper left coorner to Google Mercator Coordinates"));
@@ -326,7 +325,7 @@ namespace SelnoVel.GeoTools
 
       x = _lrx * Math.PI / 180;
       y = _lry * Math.PI / 180;
-      ret = Proj4.transform(4326, 900913, ref x, ref y, ref z);
+      ret = Proj4.transform(Proj4.WORLD_GEODETIC_SYSTEM, EPSG_CODE_GOOGLE_MAPS, ref x, ref y, ref z);
       if (ret == false)
       {
         throw (new Exception("Can't transform lower right coorner to Google Mercator Coordinates"));
@@ -373,7 +372,7 @@ namespace SelnoVel.GeoTools
       if (result == false)
       {
         _logger.ErrorFormat("execute(): Size is too small! Use lower pixel size respectively higher mobac zoom level");
-        return 13;
+        return ERROR_EXTENT_TOO_SMALL_FOR_ZOOM;
       }
 
       processMap();

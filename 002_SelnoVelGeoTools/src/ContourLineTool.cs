@@ -80,7 +80,7 @@ namespace SelnoVel.GeoTools
 
         }
         #endregion
-        #region private mehhods
+        #region private methods
         //====================================================
         private void  calcStatistics(Geometry inputGeometry, Geometry outputGeometry, RasterView dem, ref double meanElevation, ref double sigmaElevation)
         {
@@ -141,11 +141,11 @@ namespace SelnoVel.GeoTools
                 if(sigmaInterval < _maxSigma)
                 {
                     // add the output shape file feature:
-                   Feature ouputFeature = new Feature(outputFeatureDefn);
-                   ouputFeature.SetGeometry(polyline);
-                   ouputFeature.SetField((int)0, elevation);
+                   Feature outputFeature = new Feature(outputFeatureDefn);
+                   outputFeature.SetGeometry(polyline);
+                   outputFeature.SetField(0, elevation);
                     
-                    return ouputFeature;
+                    return outputFeature;
                 }
             }
             return null;

@@ -42,7 +42,7 @@ namespace SelnoVel.GeoTools
 
       if (!verifyArguments())
       {
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       try
@@ -54,7 +54,7 @@ namespace SelnoVel.GeoTools
       catch (Exception e)
       {
         _logger.ErrorFormat("execute(): Exception during execution = {0}", e.ToString());
-        return 4;
+        return ERROR_EXCEPTION;
       }
     }
 
@@ -75,7 +75,7 @@ namespace SelnoVel.GeoTools
       if (succ == false)
       {
         _logger.ErrorFormat("execute(): Problems to transform!");
-        return 12;
+        return ERROR_UNKNOWN;
       }
       isLonLat = Proj4.getProj4String(_epsgOut).Contains("longlat");
       if (isLonLat == true)
@@ -89,8 +89,7 @@ namespace SelnoVel.GeoTools
 
     private bool verifyArguments()
     {
-      bool validParameters = true;
-      return validParameters;
+      return true;
     }
   }
 }

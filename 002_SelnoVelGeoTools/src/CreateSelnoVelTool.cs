@@ -139,7 +139,7 @@ namespace SelnoVel.GeoTools
             
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
 
             try
@@ -151,7 +151,7 @@ namespace SelnoVel.GeoTools
                 _logger.ErrorFormat("execute(): Exception during execution = {0}", ex.ToString());
                 // Return codes: 2 means invalid arguments, 4 means an exception was thrown; any
                 // other non-zero value comes from a sub-tool.
-                return 4; // Mono Interruption
+                return ERROR_EXCEPTION; // Mono Interruption
             }
         }
 
@@ -202,7 +202,7 @@ namespace SelnoVel.GeoTools
                 workingDir,
                 _mapName,
                 _ulx, _uly, _lrx, _lry,
-                900913,
+                EPSG_CODE_GOOGLE_MAPS,
                 metersPerPixel,
                 _verticalExageration,
                 _horizontalResampling,
@@ -220,7 +220,7 @@ namespace SelnoVel.GeoTools
                 _geoDataDir_Forests,
                 workingDir,
                 _mapName + "_Forest",
-                _ulx, _uly, _lrx, _lry, 900913,
+                _ulx, _uly, _lrx, _lry, EPSG_CODE_GOOGLE_MAPS,
                 metersPerPixel,
                 _fromForestPercent,
                 _toForestPercent);
@@ -428,9 +428,9 @@ namespace SelnoVel.GeoTools
         private bool enlargeExtent()
         {
             // Unlike process(int, string), this divides by 2^(zoom-1) only and leaves out the 256,
-            // so the value is the width of one whole tile in meters, not of one pixel. Example:
-            // zoom 15 gives about 1223 m.
-            double metersPerPixel = 20037508.342789244 / (Math.Pow(2, _fromMobacZoomLevel - 1));
+            // so the value is the width of one whole tile in meters. Example: zoom 15 gives about
+            // 1223 m.
+            double metersPerTile = 20037508.342789244 / (Math.Pow(2, _fromMobacZoomLevel - 1));
             var c11 = Coordinate.createFromGeograficalCoordinates(_ulx, _uly, Coordinate.MapDatum.WGS84, 0);
             var c12 = Coordinate.createFromGeograficalCoordinates(_lrx, _lry, Coordinate.MapDatum.WGS84, 0);
 
@@ -441,12 +441,12 @@ namespace SelnoVel.GeoTools
             double x22 = c22.horizontal; double y22 = c22.vertical;
 
             // First center tiles.
-            x11 = Math.Floor(x11 / metersPerPixel) * metersPerPixel;
-            y11 = Math.Ceiling(y11 / metersPerPixel) * metersPerPixel;
-            x22 = Math.Ceiling(x22 / metersPerPixel) * metersPerPixel;
-            y22 = Math.Floor(y22 / metersPerPixel) * metersPerPixel;
-            double nrHorizontalTiles = Math.Ceiling((x22 - x11) / metersPerPixel);
-            double nrVerticalTiles = Math.Ceiling((y11 - y22) / metersPerPixel);
+            x11 = Math.Floor(x11 / metersPerTile) * metersPerTile;
+            y11 = Math.Ceiling(y11 / metersPerTile) * metersPerTile;
+            x22 = Math.Ceiling(x22 / metersPerTile) * metersPerTile;
+            y22 = Math.Floor(y22 / metersPerTile) * metersPerTile;
+            double nrHorizontalTiles = Math.Ceiling((x22 - x11) / metersPerTile);
+            double nrVerticalTiles = Math.Ceiling((y11 - y22) / metersPerTile);
 
             // Don't do it if only less than 2x2 tiles should be created
             if (nrHorizontalTiles < 2 || nrVerticalTiles < 2)
@@ -456,10 +456,10 @@ namespace SelnoVel.GeoTools
             }
 
             // Now enlarge
-            x11 -= metersPerPixel * EXTENT_ENLARGEMENT_PERCENT / 100.0;
-            y11 += metersPerPixel * EXTENT_ENLARGEMENT_PERCENT / 100.0;
-            x22 += metersPerPixel * EXTENT_ENLARGEMENT_PERCENT / 100.0;
-            y22 -= metersPerPixel * EXTENT_ENLARGEMENT_PERCENT / 100.0;
+            x11 -= metersPerTile * EXTENT_ENLARGEMENT_PERCENT / 100.0;
+            y11 += metersPerTile * EXTENT_ENLARGEMENT_PERCENT / 100.0;
+            x22 += metersPerTile * EXTENT_ENLARGEMENT_PERCENT / 100.0;
+            y22 -= metersPerTile * EXTENT_ENLARGEMENT_PERCENT / 100.0;
 
             c21 = Coordinate.createFromCartesianCoordinates(x11, y11, Coordinate.MapDatum.WGS84,
                 Coordinate.CoordinateSystem.CARTESIAN_XY, 0.0);
@@ -521,8 +521,8 @@ namespace SelnoVel.GeoTools
 
             //*************************************************************
             int retVal;
-            var coastlineDownlaodTool = new CoastlineDownloadTool(new ActionIndicationDelegate(raiseActionIndicationEvent), null);
-            retVal = coastlineDownlaodTool.execute(_geoDataDir_Coastlines);
+            var coastlineDownloadTool = new CoastlineDownloadTool(new ActionIndicationDelegate(raiseActionIndicationEvent), null);
+            retVal = coastlineDownloadTool.execute(_geoDataDir_Coastlines);
             raiseProgressIndicationEvent(++_currentStepNumber, _totalStepNumber);
             if (retVal != 0)
             {
@@ -590,18 +590,18 @@ namespace SelnoVel.GeoTools
                 raiseProgressIndicationEvent(++_currentStepNumber, _totalStepNumber);
                 return 0;
             }
-            EcwToMobileTool ecwToMapsforgeTool = new EcwToMobileTool(new ActionIndicationDelegate(raiseActionIndicationEvent), null);
+            EcwToMobileTool ecwToMobileTool = new EcwToMobileTool(new ActionIndicationDelegate(raiseActionIndicationEvent), null);
             // The name includes the zoom range, for example "Italy_Elba_OSM_14_15", or just "_14"
             // when only one zoom level is built.
             string mapName = string.Format("{0}_OSM_{1}", _mapName, _fromMobacZoomLevel);
             if (_fromMobacZoomLevel != _toMobacZoomLevel) {
                 mapName += string.Format("_{0}", _toMobacZoomLevel);
             }
-            int retVal = ecwToMapsforgeTool.execute(
+            int retVal = ecwToMobileTool.execute(
                 _workingDir,
                 mapName,
                 appType,
-                900913
+                EPSG_CODE_GOOGLE_MAPS
                 );
             raiseProgressIndicationEvent(++_currentStepNumber, _totalStepNumber);
             return retVal;
@@ -648,7 +648,7 @@ namespace SelnoVel.GeoTools
             // Convert
             var gdalInterface = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             int retVal = gdalInterface.gdalTranslate(
-                900913,
+                EPSG_CODE_GOOGLE_MAPS,
                 ecwFile,
                 null,
                 null,

@@ -103,7 +103,7 @@ namespace SelnoVel.GeoTools
 
             warpHillshades();
             GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
-            int err = gdalProvider.gdalTranslate(900913, _warpedMergedHillshades, null, GDALTypes.RasterFormat.ECW, _translatedWarpedMergedHillshades, true, GDALTypes.ColorTable.DEFAULT);
+            int err = gdalProvider.gdalTranslate(EPSG_CODE_GOOGLE_MAPS, _warpedMergedHillshades, null, GDALTypes.RasterFormat.ECW, _translatedWarpedMergedHillshades, true, GDALTypes.ColorTable.DEFAULT);
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)
             {
                 throw new Exception(String.Format("translateHillshades(): Failed to generate file {0}", _translatedWarpedMergedHillshades));
@@ -135,7 +135,7 @@ namespace SelnoVel.GeoTools
             GDALInterface gdalProvider = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             double pixelScale = 20037508.342789244 / (Math.Pow(2, 15) * 256);
             pixelScale *= 2;
-            int err = gdalProvider.gdalWarp(24877, 900913, null, null, 0, false, false, GDALTypes.ResamplingAlgorithm.CUBIC, 0.0, 0.0, 0.0, 0.0, 
+            int err = gdalProvider.gdalWarp(24877, EPSG_CODE_GOOGLE_MAPS, null, null, 0, false, false, GDALTypes.ResamplingAlgorithm.CUBIC, 0.0, 0.0, 0.0, 0.0, 
                                 _mergedHillshades, pixelScale, pixelScale, GDALTypes.RasterFormat.PCIDSK, _warpedMergedHillshades, false);
             
             if (err != (int)GDALTypes.ErrorCode.ERROR_NONE)

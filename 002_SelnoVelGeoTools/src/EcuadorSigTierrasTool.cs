@@ -53,14 +53,14 @@ namespace SelnoVel.GeoTools {
             executionStarted ();
             _outputFile = outputFile;
             if (!verifyArguments ()) {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
             try {
                 return process ();
             } catch (Exception e) {
                 // Return codes: 0 success, 2 invalid arguments, 4 any exception during processing.
                 _logger.ErrorFormat ("execute(): Exception {0} ocurred!", e.ToString ());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
 
@@ -70,9 +70,9 @@ namespace SelnoVel.GeoTools {
                 File.Delete (_outputFile);
             }
 
-            string m_outputFilePath = Path.GetDirectoryName(Path.GetFullPath(_outputFile));    // Filepath without filename.extension
-            if (!Directory.Exists(m_outputFilePath)) {
-                Directory.CreateDirectory(m_outputFilePath);
+            string outputDir = Path.GetDirectoryName(Path.GetFullPath(_outputFile));    // Filepath without filename.extension
+            if (!Directory.Exists(outputDir)) {
+                Directory.CreateDirectory(outputDir);
             }   
 
             // Prepare the output file

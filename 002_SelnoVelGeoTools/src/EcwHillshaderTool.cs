@@ -100,7 +100,7 @@ namespace SelnoVel.GeoTools
       // working directory.
       if ( !verifyArguments() )
       {
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       try
@@ -110,7 +110,7 @@ namespace SelnoVel.GeoTools
       catch ( Exception exc )
       {
         _logger.ErrorFormat( "execute(): Exception {0} ocurred!", exc.ToString() );
-        return 4;
+        return ERROR_EXCEPTION;
       }
     }
 
@@ -135,7 +135,7 @@ namespace SelnoVel.GeoTools
       double lat = _lry;
       double h = 0;  // dummy
 
-      if ( !Proj4.transform_degree( 4326, _epsg, ref lon, ref lat, ref h ) )
+      if ( !Proj4.transform_degree( Proj4.WORLD_GEODETIC_SYSTEM, _epsg, ref lon, ref lat, ref h ) )
       {
         throw new Exception( "getEcwFile(): Can't transform lower left" );
       }
@@ -145,7 +145,7 @@ namespace SelnoVel.GeoTools
       lat = _uly;
       h = 0;
 
-      if ( !Proj4.transform_degree( 4326, _epsg, ref lon, ref lat, ref h ) )
+      if ( !Proj4.transform_degree( Proj4.WORLD_GEODETIC_SYSTEM, _epsg, ref lon, ref lat, ref h ) )
       {
         throw new Exception( "getEcwFile(): Can't transform upper right" );
       }
@@ -166,7 +166,7 @@ namespace SelnoVel.GeoTools
         return null;
       }
 
-      double range;
+      double targetPixelSize;
 
       // no change
       if ( _epsg == 0 )
@@ -182,11 +182,11 @@ namespace SelnoVel.GeoTools
 
       // Keeps the source pixel size for the warp target; Google Mercator instead snaps it to the
       // exact mobac level size, see MapSourceDescriptor.checkPixelSizeCompliance.
-      range = (Math.Abs( inputFile.cellIncrementX ) + Math.Abs( inputFile.cellIncrementY )) / 2.0;
-      if ( _epsg == 900913 )
+      targetPixelSize = (Math.Abs( inputFile.cellIncrementX ) + Math.Abs( inputFile.cellIncrementY )) / 2.0;
+      if ( _epsg == EPSG_CODE_GOOGLE_MAPS )
       {
         int mobacZoomLevel = inputFile.GetZoomLevel();        
-        range = 2.0037508342789244E7 / ( Math.Pow( 2.0, (double)(mobacZoomLevel - 1) ) * 256.0 );
+        targetPixelSize = 2.0037508342789244E7 / ( Math.Pow( 2.0, mobacZoomLevel - 1 ) * 256.0 );
       }
 
       GDALInterface gdalProvider = GDALProvider.getInstance( GDAL_DEFAULT_PROVIDER );
@@ -198,7 +198,7 @@ namespace SelnoVel.GeoTools
       if ( !File.Exists( warped ) )
       {
         WarpEcwTool warpTool = new WarpEcwTool( raiseActionIndicationEvent, null );
-        int result = warpTool.execute( _inputMapFile, inputFile.epsg, 0, warped, _epsg, range, ResamplingAlgorithm.CUBIC, _ulx, _uly, _lrx, _lry );
+        int result = warpTool.execute( _inputMapFile, inputFile.epsg, 0, warped, _epsg, targetPixelSize, ResamplingAlgorithm.CUBIC, _ulx, _uly, _lrx, _lry );
         if ( result != 0 )
         {
           throw new Exception( "getEcwFile(): Problems during warping" );
@@ -229,22 +229,22 @@ namespace SelnoVel.GeoTools
       if ( _inputEcwFileReader == null )
       {
         _logger.ErrorFormat( "process(): Input map {0} has not a regular ecw file format!", _inputMapFile );
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       // Zero is treated as unequal x and y cell sizes, which the later steps cannot handle.
       if ( _inputEcwFileReader.cellIncrement == 0 )
       {
         _logger.ErrorFormat( "process(): Input map {0} has not different cellIncrement in X and Y!", _inputEcwFileReader.fileName );
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       // Mobile tile packages for Google Mercator require the pixel size to match a mobac zoom
       // level exactly.
-      if ( _inputEcwFileReader.epsg == 900913 && !_inputEcwFileReader.HasMobacZoomLevel() )
+      if ( _inputEcwFileReader.epsg == EPSG_CODE_GOOGLE_MAPS && !_inputEcwFileReader.HasMobacZoomLevel() )
       {
         _logger.ErrorFormat( "process(): Input map {0} has Google Mercator Projection (EPSG=900913), but the pixel size is not on an allowed mobac zoom level!", _inputEcwFileReader.fileName );
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       if ( !System.IO.Directory.Exists( _workingDir ) )
@@ -266,8 +266,8 @@ namespace SelnoVel.GeoTools
         _lrx = _inputEcwFileReader.rightX;
         _lry = _inputEcwFileReader.lowerY;
         double z = 0;
-        if ( !Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _ulx, ref _uly, ref z ) ||
-             !Proj4.transform_degree( _inputEcwFileReader.epsg, 4326, ref _lrx, ref _lry, ref z ) )
+        if ( !Proj4.transform_degree( _inputEcwFileReader.epsg, Proj4.WORLD_GEODETIC_SYSTEM, ref _ulx, ref _uly, ref z ) ||
+             !Proj4.transform_degree( _inputEcwFileReader.epsg, Proj4.WORLD_GEODETIC_SYSTEM, ref _lrx, ref _lry, ref z ) )
         {
           throw new Exception( "process(): Can't transform the extent" );
         }
@@ -307,7 +307,7 @@ namespace SelnoVel.GeoTools
       raiseProgressIndicationEvent( ++_currentStepNumber, _totalStepNumber );
 
       // The Galileo package is built only for Google Mercator maps.
-      if ( _inputEcwFileReader.epsg == 900913 )
+      if ( _inputEcwFileReader.epsg == EPSG_CODE_GOOGLE_MAPS )
       {
         result = ecwToMobileTool.execute( _workingDir, mapName, EcwToMobileTool.MobileAppType.GALILEO_IPHONE, _inputEcwFileReader.epsg );
         if ( result != 0 )

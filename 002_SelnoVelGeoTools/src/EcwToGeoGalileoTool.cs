@@ -223,7 +223,7 @@ namespace SelnoVel.GeoTools
             // The descriptor is chosen here, after verifyArguments, so the null check there sees
             // only the field initializer and cannot catch an unsupported app type; that case
             // throws here instead.
-            _mapGeneratorDescriptor = geteGeneratorDescriptor(_mobileAppType);
+            _mapGeneratorDescriptor = getGeneratorDescriptor(_mobileAppType);
 
             _mapComposition = new MapComposition(_workingDir, _mapName, _mapGeneratorDescriptor, _forceEpsg);
             _mapFormat = null;
@@ -275,11 +275,9 @@ namespace SelnoVel.GeoTools
             return (int)ExitCode.OK;
         }
 
-        private MapGeneratorDescriptor geteGeneratorDescriptor(MobileAppType mobileAppType)
+        private MapGeneratorDescriptor getGeneratorDescriptor(MobileAppType mobileAppType)
         {
-            MobileAppType bla = mobileAppType;
-
-            switch (bla)
+            switch (mobileAppType)
             {
                 case MobileAppType.ORUXMAPS_ANDROID:
                     return MapGeneratorDescriptor.ORUXMAPS_MAP_GENERATOR_DESCRIPTOR;
@@ -288,7 +286,7 @@ namespace SelnoVel.GeoTools
                 case MobileAppType.NAVIMAP_WINPHONE:
                     return MapGeneratorDescriptor.NAVIMAP_MAP_GENERATOR_DESCRIPTOR;
             }
-            throw new Exception("geteGeneratorDescriptor(): Unsupported mobile app");
+            throw new Exception("getGeneratorDescriptor(): Unsupported mobile app");
         }
 
         private bool verifyArguments()

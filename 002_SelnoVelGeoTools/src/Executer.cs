@@ -9,7 +9,7 @@ using SelnoVel.Globals;
 
 namespace SelnoVel.GeoTools
 {
-    #region Tile Generator class
+    #region Executer class
 
     /// <summary>
     /// Runs one tool on a dedicated background thread and reports completion through stoppedEvent.
@@ -111,14 +111,14 @@ namespace SelnoVel.GeoTools
             }
         }
 
-        private void raiseStoppedEvent(string errorMessage, IList<string> outputFiless)
+        private void raiseStoppedEvent(string errorMessage, IList<string> outputFiles)
         {
             // Copying the delegate first avoids a race with a handler unsubscribing between the
             // null check and the call.
             StoppedDelegate handler = stoppedEvent;
             if (handler != null)
             {
-                handler(errorMessage, outputFiless);
+                handler(errorMessage, outputFiles);
             }
         }
 

@@ -44,7 +44,7 @@ namespace SelnoVel.GeoTools
         [Display(Description = "Lower right latitude in WGS84 and decimal degree.")]
         double _lry = 45.80;
         [Display(Description = "The EPSG code to which the forest data shall be translated to.")]
-        int _targetEpsg = 900913;
+        int _targetEpsg = EPSG_CODE_GOOGLE_MAPS;
         [Display(Description = "The pixel size (in meters), where to the raster shall be resampled.")]
         double _pixelSize = 19.109257071294063;
         [Display(Description = "Lower limit of percentage to be considered as forest.")]
@@ -65,7 +65,7 @@ namespace SelnoVel.GeoTools
         }
 
         #endregion
-        #region Publin method:  
+        #region Public method:  
 
         [Display(Description = "Downloads forest coverage data from the internet.")]
         public int execute(string forestDir,
@@ -98,7 +98,7 @@ namespace SelnoVel.GeoTools
             // returns 0.
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
 
             try
@@ -108,7 +108,7 @@ namespace SelnoVel.GeoTools
             catch (Exception e)
             {
                 _logger.ErrorFormat("execute(): Exception during execution = {0}", e.ToString());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
         #endregion
@@ -224,14 +224,14 @@ namespace SelnoVel.GeoTools
         string downloadModis(int x,
                              int y)
         {
-            string a = calculateModisCode(x, y);
-            if (a == null)
+            string modisCode = calculateModisCode(x, y);
+            if (modisCode == null)
             {
                 return null;
             }
 
             // Cached archive path per tile. An existing file is reused without downloading again.
-            string file = string.Format(@"{0}\Modis_500\VCF_COL5_2010_MOD44B\MOD44B_V5_TRE.2010.{1}.tif.gz", _forestDir, a);
+            string file = string.Format(@"{0}\Modis_500\VCF_COL5_2010_MOD44B\MOD44B_V5_TRE.2010.{1}.tif.gz", _forestDir, modisCode);
             if (File.Exists(file))
             {
                 return file;
@@ -358,7 +358,7 @@ namespace SelnoVel.GeoTools
             GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             exit = g.gdalMerge_virtualRaster(0.0,
                                              false,
-                                             4326,
+                                             Proj4.WORLD_GEODETIC_SYSTEM,
                                              new double[] { 200, 253 },
                                              inputFiles,
                                              0, 0, 0, 0,
@@ -386,7 +386,7 @@ namespace SelnoVel.GeoTools
 
             GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // Clips the merged VRT to the requested extent in WGS84 degrees, keeping band 1 only.
-            exit = g.gdalTranslate(4326,
+            exit = g.gdalTranslate(Proj4.WORLD_GEODETIC_SYSTEM,
                                    inputFile,
                                    new int[] { 1 },
                                    null,
@@ -737,12 +737,12 @@ namespace SelnoVel.GeoTools
             // Transforms the WGS84 corners into EPSG:3035 metres, the coordinate system of the
             // CORINE vectors, for the spatial filter. The result is reprojected to the target
             // EPSG.
-            if (!Proj4.transform_degree(4326, 3035, ref ulxTransf, ref ulyTransf, ref z))
+            if (!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, 3035, ref ulxTransf, ref ulyTransf, ref z))
             {
                 throw new Exception("getExtractCorineVector(): Problems to convert upper left corner");
             }
             z = 0;
-            if (!Proj4.transform_degree(4326, 3035, ref lrxTransf, ref lryTransf, ref z))
+            if (!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, 3035, ref lrxTransf, ref lryTransf, ref z))
             {
                 throw new Exception("getExtractCorineVector(): Problems to convert lower right corner");
             }
@@ -809,7 +809,7 @@ namespace SelnoVel.GeoTools
             GDALInterface g = GDALProvider.getInstance(GDAL_DEFAULT_PROVIDER);
             // The coordinates passed are in EPSG:3035 metres even though 4326 is passed as the
             // first argument.
-            exit = g.gdalTranslate(4326,
+            exit = g.gdalTranslate(Proj4.WORLD_GEODETIC_SYSTEM,
                                    inputFile,
                                    new int[] { 1 },
                                    null,
@@ -849,7 +849,7 @@ namespace SelnoVel.GeoTools
             // 200 and 253 are marked as nodata only for MODIS, matching the merge step. CORINE is
             // warped without a nodata set.
             double[] nodataSet = (_landCoverDataType != LandCoverDataType.CORINE_100) ? new double[] { 200, 253 } : null;
-            int sourceEpsg = (_landCoverDataType == LandCoverDataType.CORINE_100) ? 3035 : 4326;
+            int sourceEpsg = (_landCoverDataType == LandCoverDataType.CORINE_100) ? 3035 : Proj4.WORLD_GEODETIC_SYSTEM;
             exit = g.gdalWarp(sourceEpsg,
                               _targetEpsg,
                               nodataSet,
@@ -1103,7 +1103,7 @@ namespace SelnoVel.GeoTools
             x = xMin;
             y = yMin;
             z = 0;
-            ret = Proj4.transform_degree(4326, 3035, ref x, ref y, ref z);
+            ret = Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, 3035, ref x, ref y, ref z);
             if (!ret)
             {
                 _logger.WarnFormat("convertExtentFrom4326to3035(): Can't transform lower left corner of corine image, will use Modis500");
@@ -1115,7 +1115,7 @@ namespace SelnoVel.GeoTools
             x = xMax;
             y = yMax;
             z = 0;
-            ret = Proj4.transform_degree(4326, 3035, ref x, ref y, ref z);
+            ret = Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, 3035, ref x, ref y, ref z);
             if (!ret)
             {
                 _logger.WarnFormat("convertExtentFrom4326to3035(): Can't transform upper right corner of corine image, will use Modis500");
@@ -1148,7 +1148,7 @@ namespace SelnoVel.GeoTools
             // Transforms the lower-left corner of the CORINE coverage, given in EPSG:3035 metres,
             // into WGS84 degrees so it can be compared with the requested extent. Any transform
             // failure falls back to MODIS.
-            ret = Proj4.transform_degree(3035, 4326, ref x, ref y, ref z);
+            ret = Proj4.transform_degree(3035, Proj4.WORLD_GEODETIC_SYSTEM, ref x, ref y, ref z);
             if (!ret)
             {
                 _logger.WarnFormat("figureOutLandCoverDataType(): Can't transform lower left corner of corine image, will use Modis500");
@@ -1162,7 +1162,7 @@ namespace SelnoVel.GeoTools
             x = 7400000;
             y = 5500000;
             z = 0;
-            ret = Proj4.transform_degree(3035, 4326, ref x, ref y, ref z);
+            ret = Proj4.transform_degree(3035, Proj4.WORLD_GEODETIC_SYSTEM, ref x, ref y, ref z);
             if (!ret)
             {
                 _logger.WarnFormat("figureOutLandCoverDataType(): Can't transform upper right corner of corine image, will use Modis500");

@@ -88,8 +88,8 @@ namespace SelnoVel.GeoTools
         {
             // Raise event to the outer world...
             double percents_done = (100 * lineNr / _sizeY);
-            String param1 = String.Format("{0}. {1:F1} % done!", getMethodDescription(), percents_done);
-            raiseActionIndicationEvent(param1);
+            String actionIndicationString = String.Format("{0}. {1:F1} % done!", getMethodDescription(), percents_done);
+            raiseActionIndicationEvent(actionIndicationString);
 
             _logger.InfoFormat("updateTileLineBitmap(): We are on line {0}/{1}. Part of work done is {2:F1} %", 
                 lineNr, _sizeY, percents_done);

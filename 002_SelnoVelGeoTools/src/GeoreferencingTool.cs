@@ -61,10 +61,10 @@ namespace SelnoVel.GeoTools
 		private bool _fullBuild = false;
 		
 		[System.ComponentModel.DataAnnotations.Display(Description="The EPSG projection code of the scanned map images.")]
-		private int _mapEpsg = 4326; // Default geographc WGS84 projection
+		private int _mapEpsg = Proj4.WORLD_GEODETIC_SYSTEM; // Default geographc WGS84 projection
 		
 		[System.ComponentModel.DataAnnotations.Display(Description="The EPSG projection code of the Ground Control Points (GCP) files, whereby qGis *.points files and ozi explorer *.map files are supported.")]
-		private int _gcpEpsg = 4326; // Default geographc WGS84 projection
+		private int _gcpEpsg = Proj4.WORLD_GEODETIC_SYSTEM; // Default geographc WGS84 projection
 
 		[System.ComponentModel.DataAnnotations.Display(Description="The directory, where the scanned map iamges are located.", GroupName="Directory")]
 		private string _searchDir = @"D:\Secure\GPS\Projekte\Cuba";
@@ -287,8 +287,8 @@ namespace SelnoVel.GeoTools
 				}
 				else
 				{
-					_logger.WarnFormat("getRasterFileList(): No points file found for {0}", file)
-;				}
+					_logger.WarnFormat("getRasterFileList(): No points file found for {0}", file);
+				}
 			}
 
 			if (rasterFiles.Count == 0)

@@ -52,7 +52,7 @@ namespace SelnoVel.GeoTools
             // mismatch, 9 no overlap, 0 success.
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
             try
             {
@@ -61,7 +61,7 @@ namespace SelnoVel.GeoTools
             catch (Exception exp)
             {
                 _logger.ErrorFormat("execute(): Exception during execution = {0}", exp.ToString());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
 
@@ -303,26 +303,26 @@ namespace SelnoVel.GeoTools
                 && _ecwColorMapFile.epsg != _ecwHillshadeFile.epsg)
             {
                 _logger.ErrorFormat("execute(): Input raster files don't have same projection: ColorMap={0}, HillshadeMap={1}", _ecwColorMapFile.epsg, _ecwHillshadeFile.epsg);
-                return 7;
+                return ERROR_DIFFERENT_PROJ;
             }
 
             if (!verifyCellSize(_ecwColorMapFile.cellIncrementX, _ecwHillshadeFile.cellIncrementX))
             {
                 _logger.ErrorFormat("execute(): Cell size in X dosn't correspond good enough");
-                return 8;
+                return ERROR_DIFFERENT_CELLSIZE;
             }
 
             if (!verifyCellSize(_ecwColorMapFile.cellIncrementY, _ecwHillshadeFile.cellIncrementY))
             {
                 _logger.ErrorFormat("execute(): Cell size in Y dosn't correspond good enough");
-                return 8;
+                return ERROR_DIFFERENT_CELLSIZE;
             }
 
             // Find out whether they overlap at all
             if (!_ecwColorMapFile.isOverlapping(_ecwHillshadeFile))
             {
                 _logger.ErrorFormat("execute(): Input raster files don't overlap at all");
-                return 9;
+                return ERROR_NO_OVERLAPPING;
             }
 
             double startX;
@@ -332,7 +332,7 @@ namespace SelnoVel.GeoTools
             if (!_ecwColorMapFile.getIntersection(_ecwHillshadeFile, out startX, out endX, out startY, out endY))
             {
                 _logger.ErrorFormat("execute(): Can't calculate the intersection between the rasters");
-                return 9;
+                return ERROR_NO_OVERLAPPING;
             }
             _coloredMapPosX = Convert.ToInt32(Math.Round((startX - _ecwColorMapFile.leftX) / _ecwColorMapFile.cellIncrementX));
             _sizeX = Convert.ToInt32(Math.Round((endX - startX) / _ecwColorMapFile.cellIncrementX));

@@ -50,7 +50,7 @@ namespace SelnoVel.GeoTools
             _lry = lry;
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
             try
             {
@@ -59,7 +59,7 @@ namespace SelnoVel.GeoTools
             catch (Exception exp)
             {
                 _logger.ErrorFormat("execute(): Exception during execution = {0}", exp.ToString());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
 
@@ -132,7 +132,7 @@ namespace SelnoVel.GeoTools
                 if (!gotOsmMapSuccessfully)
 				{
                     _logger.ErrorFormat("process(): Sorry had a problem to download the requested osm extent");
-                    return 10;
+                    return ERROR_DOWNLOAD;
                 }
             }
             else
@@ -142,7 +142,7 @@ namespace SelnoVel.GeoTools
                 if (!gotOsmMapSuccessfully)
 				{
                     _logger.ErrorFormat("process(): Sorry had a problem to extract the requested osm extent");
-                    return 11;
+                    return ERROR_EXTRACTION;
                 }
             }
             addOutputFile(_outputFile);

@@ -163,19 +163,19 @@ namespace SelnoVel.GeoTools
                 // The layer names passed here must match the names the rules file and the
                 // generator expect. Every shape layer is declared as 900913 (mercator) except
                 // contour lines.
-                createShapeMetaFile(_forestLines, forestLinesXmlMetaFile, "forestlines", 900913);
+                createShapeMetaFile(_forestLines, forestLinesXmlMetaFile, "forestlines", EPSG_CODE_GOOGLE_MAPS);
             }
             string iceLinesXmlMetaFile = null;
             if (_iceLines != null)
             {
                 iceLinesXmlMetaFile = Path.Combine(workingDir, "icelines.xml");
-                createShapeMetaFile(_iceLines, iceLinesXmlMetaFile, "icelines", 900913);
+                createShapeMetaFile(_iceLines, iceLinesXmlMetaFile, "icelines", EPSG_CODE_GOOGLE_MAPS);
             }
             string rockLinesXmlMetaFile = null;
             if (_rockLines != null)
             {
                 rockLinesXmlMetaFile = Path.Combine(workingDir, "rocklines.xml");
-                createShapeMetaFile(_rockLines, rockLinesXmlMetaFile, "rocklines", 900913);
+                createShapeMetaFile(_rockLines, rockLinesXmlMetaFile, "rocklines", EPSG_CODE_GOOGLE_MAPS);
             }
             // Countour lines
             string contourLinesXmlMetaFile = null;
@@ -184,14 +184,14 @@ namespace SelnoVel.GeoTools
                 contourLinesXmlMetaFile = Path.Combine(workingDir, "contourlines.xml");
                 // Contour lines are declared as 4326 and so get PointFormat "degree" instead of
                 // "mercator".
-                createShapeMetaFile(_contourLines, contourLinesXmlMetaFile, "contourlines", 4326);
+                createShapeMetaFile(_contourLines, contourLinesXmlMetaFile, "contourlines", Proj4.WORLD_GEODETIC_SYSTEM);
             }
             // Coast lines
             string coastLinesXmlMetaFile = null;
             if (_coastLines != null)
             {
                 coastLinesXmlMetaFile = Path.Combine(workingDir, "coastlines.xml");
-                createShapeMetaFile(_coastLines, coastLinesXmlMetaFile, "outline", 900913);
+                createShapeMetaFile(_coastLines, coastLinesXmlMetaFile, "outline", EPSG_CODE_GOOGLE_MAPS);
             }
 
             // Null entries stand for skipped layers. The order here sets the order of the /input=
@@ -427,13 +427,13 @@ namespace SelnoVel.GeoTools
             textWriter.WriteStartElement("ShpFileGroup");
             // Only 900913 and 4326 get a PointFormat attribute; any other EPSG code is written
             // without one.
-            if (epsg == 900913)
+            if (epsg == EPSG_CODE_GOOGLE_MAPS)
             {
                 textWriter.WriteStartAttribute("PointFormat");
                 textWriter.WriteString("mercator");
                 textWriter.WriteEndAttribute();
             } 
-            else if (epsg == 4326)
+            else if (epsg == Proj4.WORLD_GEODETIC_SYSTEM)
             {
                 textWriter.WriteStartAttribute("PointFormat");
                 textWriter.WriteString("degree");

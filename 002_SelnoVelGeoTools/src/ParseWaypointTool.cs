@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.IO;
 using log4net;
+using SelnoVel.DotNetProj4;
 using SelnoVel.Waypoints;
 
 namespace SelnoVel.GeoTools
@@ -143,7 +144,7 @@ namespace SelnoVel.GeoTools
 
             // The waypoint is converted to geodetic WGS84 only to test it against the fixed area;
             // the stored waypoint keeps its projected coordinates.
-            waypoint.getCoordinates(4326, out el, out lon, out lat);
+            waypoint.getCoordinates(Proj4.WORLD_GEODETIC_SYSTEM, out el, out lon, out lat);
 
             // Waypoints outside longitude -81 to -75 or latitude -5 to 1.5 are dropped, so matches
             // falling outside the regional area never reach the list.
@@ -296,7 +297,7 @@ namespace SelnoVel.GeoTools
          {
             // Return code 2 means invalid arguments, 4 an exception during processing and 0
             // success.
-            return 2;
+            return ERROR_PARAMETER_VERIFICATION;
          }
 
          // Process stuff
@@ -309,7 +310,7 @@ namespace SelnoVel.GeoTools
             _logger.ErrorFormat("execute(): Exception during execution = {0}", e.ToString());
 
             // End of method execution
-            return 4;
+            return ERROR_EXCEPTION;
          }
       }
 

@@ -106,7 +106,7 @@ namespace SelnoVel.GeoTools
             // Arguments are checked before any directory is created or any file is downloaded.
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
 
             try
@@ -116,7 +116,7 @@ namespace SelnoVel.GeoTools
             catch (Exception e)
             {
                 _logger.ErrorFormat("execute(): Exception {0} ocurred!", e.ToString());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
 
@@ -214,7 +214,7 @@ namespace SelnoVel.GeoTools
             // Processing stops with 16 when the map tiles or the DEM tiles were not found.
             if ((dem10File == null) || (rasterMerged == null))
             {
-                return 16;
+                return ERROR_MAP_NOT_AVAILABLE;
             }
 
             raiseActionIndicationEvent("About reprojecting the topographic raster map", true);
@@ -718,7 +718,7 @@ namespace SelnoVel.GeoTools
             // The final map goes straight into the working directory, as ECW for EPSG 900913 and
             // as JPEG 2000 otherwise. Like every step it is cached, so an existing final map ends
             // this step at once.
-            String extension = _targetEpsg == 900913 ? "ecw" : "jp2";
+            String extension = _targetEpsg == EPSG_CODE_GOOGLE_MAPS ? "ecw" : "jp2";
 
             String hillshadeColorFile = String.Format(@"{0}\{1}.{2}",
                     _workingDir, _mapName, extension);
@@ -810,7 +810,7 @@ namespace SelnoVel.GeoTools
             Double transformedY = _lry;
             Double z = 0;
 
-            if (!DotNetProj4.Proj4.transform_degree(4326, epsg,
+            if (!DotNetProj4.Proj4.transform_degree(DotNetProj4.Proj4.WORLD_GEODETIC_SYSTEM, epsg,
                     ref transformedX, ref transformedY, ref z))
             {
                 throw new Exception("getEcwFile(): Can't transform lower left");
@@ -823,7 +823,7 @@ namespace SelnoVel.GeoTools
             transformedY = _uly;
             z = 0;
 
-            if (!DotNetProj4.Proj4.transform_degree(4326, epsg,
+            if (!DotNetProj4.Proj4.transform_degree(DotNetProj4.Proj4.WORLD_GEODETIC_SYSTEM, epsg,
                     ref transformedX, ref transformedY, ref z))
             {
                 throw new Exception("getEcwFile(): Can't transform upper right");

@@ -63,7 +63,7 @@ namespace SelnoVel.GeoTools
 
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
 
             try
@@ -74,7 +74,7 @@ namespace SelnoVel.GeoTools
             {
                 _logger.ErrorFormat("execute(): Exception during execution = {0}",
                     e.ToString());
-                return 4;
+                return ERROR_EXCEPTION;
             }
         }
 

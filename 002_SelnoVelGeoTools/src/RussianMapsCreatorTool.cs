@@ -139,7 +139,7 @@ namespace SelnoVel.GeoTools
                 _uly,
                 _lrx,
                 _lry,
-                900913,
+                EPSG_CODE_GOOGLE_MAPS,
                 pixelSize,
                 _verticalExageration,
                 _horizontalResampling,

@@ -62,7 +62,7 @@ namespace SelnoVel.GeoTools
             }
         }
         #endregion
-        #region private mehhods
+        #region private methods
         //====================================================
         private int process()
         {

@@ -59,7 +59,7 @@ namespace SelnoVel.GeoTools
             executionStarted();
             if (!verifyArguments())
             {
-                return 2;
+                return ERROR_PARAMETER_VERIFICATION;
             }
             try
             {
@@ -68,7 +68,7 @@ namespace SelnoVel.GeoTools
             catch (Exception ex)
             {
                 _logger.ErrorFormat("execute(): Exception during execution = {0}", ex.ToString());
-                return 4; // Mono Interruption
+                return ERROR_EXCEPTION; // Mono Interruption
             }
         }
 

@@ -112,7 +112,7 @@ namespace SelnoVel.GeoTools
          // Verify that all arguments are fine
          if (!verifyArguments())
          {
-            return 2;
+            return ERROR_PARAMETER_VERIFICATION;
          }
 
          // Process stuff
@@ -127,7 +127,7 @@ namespace SelnoVel.GeoTools
             _logger.ErrorFormat("execute(): Exception {0} ocurred!", e.ToString());
 
             // End of method execution
-            return 4;
+            return ERROR_EXCEPTION;
          }
       }
 

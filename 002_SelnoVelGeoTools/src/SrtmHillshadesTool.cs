@@ -51,7 +51,7 @@ namespace SelnoVel.GeoTools
         private double _lry = 42.7;
 
         [System.ComponentModel.DataAnnotations.Display(Description = "The desired EPSG projection code for the hillshade map.")]
-        private int _targetEpsg = 900913; // Pseudo Mercator (Google, OpenStreetMap, Bing)
+        private int _targetEpsg = EPSG_CODE_GOOGLE_MAPS; // Pseudo Mercator (Google, OpenStreetMap, Bing)
         [System.ComponentModel.DataAnnotations.Display(Description = "The desired pixel size in meters.")]
         private double _pixelSize = 2.388657133911;
         [System.ComponentModel.DataAnnotations.Display(Description = "The DEM  height values get multiplied with this factor before the hillshading is created.")]
@@ -198,7 +198,7 @@ namespace SelnoVel.GeoTools
             z = 0;
             // The corners are given in WGS84 degrees, but the warp window needs target projection
             // units, so both corners are transformed first.
-            if (!Proj4.transform_degree((int)Proj4.WORLD_GEODETIC_SYSTEM, _targetEpsg, ref x, ref y, ref z))
+            if (!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, _targetEpsg, ref x, ref y, ref z))
             {
                 throw new System.Exception (String.Format("resampleHillshades(): Can't transform coordinaters. Failed to generate file {0}", _resampledWarpedMergedHillshades));
             }
@@ -208,7 +208,7 @@ namespace SelnoVel.GeoTools
             x = _lrx;
             y = _lry;
             z = 0;
-            if (!Proj4.transform_degree((int)Proj4.WORLD_GEODETIC_SYSTEM, _targetEpsg, ref x, ref y, ref z))
+            if (!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, _targetEpsg, ref x, ref y, ref z))
             {
                 throw new System.Exception(String.Format("resampleHillshades(): Can't transform coordinaters. Failed to generate file {0}", _resampledWarpedMergedHillshades));
             }

@@ -48,7 +48,7 @@ namespace SelnoVel.GeoTools
       // fields, not the parameters.
       if (!verifyArguments())
       {
-        return 2;
+        return ERROR_PARAMETER_VERIFICATION;
       }
 
       try
@@ -58,7 +58,7 @@ namespace SelnoVel.GeoTools
       catch (Exception e)
       {
         _logger.ErrorFormat("execute(): Exception {0} ocurred!", e.ToString());
-        return 4;
+        return ERROR_EXCEPTION;
       }
     }
 

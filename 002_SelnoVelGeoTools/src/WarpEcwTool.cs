@@ -103,7 +103,7 @@ namespace SelnoVel.GeoTools
 			// or coordinates show up later as code 4.
 			if(!verifyArguments())
 			{
-				return 2;
+				return ERROR_PARAMETER_VERIFICATION;
 			}
 
 			try
@@ -115,7 +115,7 @@ namespace SelnoVel.GeoTools
 				// Any failure during processing, including GDAL or PROJ errors thrown as
 				// exceptions, is reported as return code 4.
 				_logger.ErrorFormat("execute(): Exception {0} ocurred!", e);
-				return 4;
+				return ERROR_EXCEPTION;
 			}
 		}
 
@@ -143,7 +143,7 @@ namespace SelnoVel.GeoTools
 			if(null==_ecwFile)
 			{
 				_logger.ErrorFormat("process(): Not possible to open source file {0}", _sourceFile);
-				return 5;
+				return ERROR_FILE_CURRUPT;
 			}
 			// When a code is given explicitly it wins over the file's code, and a mismatch is only
 			// logged.
@@ -374,7 +374,7 @@ namespace SelnoVel.GeoTools
 			double y=_lry;
 			double z=0;
 			// The corners are projected into _sourceEpsg, the given code or else the file's own.
-			if(!Proj4.transform_degree(4326, _sourceEpsg, ref x, ref y, ref z))
+			if(!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, _sourceEpsg, ref x, ref y, ref z))
 			{
 				throw new Exception("getEcwFile(): Can't transform lower left");
 			}
@@ -383,7 +383,7 @@ namespace SelnoVel.GeoTools
 			x=_ulx;
 			y=_uly;
 			z=0;
-			if(!Proj4.transform_degree(4326, _sourceEpsg, ref x, ref y, ref z))
+			if(!Proj4.transform_degree(Proj4.WORLD_GEODETIC_SYSTEM, _sourceEpsg, ref x, ref y, ref z))
 			{
 				throw new Exception("getEcwFile(): Can't transform upper right");
 			}
@@ -485,7 +485,7 @@ namespace SelnoVel.GeoTools
 		private string _targetFile="D:\\Secure\\GPS\\Projekte\\Italy\\Elba\\Elba_IGM25_EPSG900913.ecw";
 
 		[Display(Description="The desired EPSG projection code for the reprojected ECW target raster map.")]
-		private int _targetEpsg=900913;
+		private int _targetEpsg=EPSG_CODE_GOOGLE_MAPS;
 
 		[Display(Description="The desired pixel size in meters.")]
 		private double _targetPixelSize=2.388657133911;
