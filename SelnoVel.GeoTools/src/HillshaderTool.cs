@@ -69,9 +69,9 @@ namespace SelnoVel.GeoTools
         {
             // Relative difference, so the check works for any unit and sign; a tolerance of 0.1%
             // is accepted. A zero first increment divides by zero.
-            double decrement = Math.Abs((increment1 - increment2) / increment1);
+            double relativeError = Math.Abs((increment1 - increment2) / increment1);
             // increment are independet of being positive or negative
-            if (decrement > 0.001)
+            if (relativeError > 0.001)
             {
                 return false;
             }
@@ -183,14 +183,14 @@ namespace SelnoVel.GeoTools
             {
                 // The writer asks for lines in order; every 256th line loads the next band of
                 // TILE_SIZE_Y rows, so this modulus must equal TILE_SIZE_Y.
-                if ((lineNr % 256) == 0)
+                if ((lineNr % TILE_SIZE_Y) == 0)
                 {
                     updateTileLineBitmap(lineNr);
                 }
                 {
                     // Row inside the current band, e.g. line 600 reads row 88 of the band loaded
                     // at line 512.
-                    int colorLineNr = lineNr % 256;
+                    int colorLineNr = lineNr % TILE_SIZE_Y;
                     System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, colorLineNr,
                                                                  _sizeX, 1);
                     System.Drawing.Imaging.BitmapData bitmapData = _currentBarBitmap.LockBits(rect,

@@ -165,13 +165,11 @@ namespace SelnoVel.GeoTools
 
       for ( int i = 0; i < _availableZoomLevels.Length - 1; i++ )
       {
-        int k = i;
-        int l = i + 1;
-        if ( _availableZoomLevels[l].mobacLevel > _availableZoomLevels[k].mobacLevel )
+        if ( _availableZoomLevels[i + 1].mobacLevel > _availableZoomLevels[i].mobacLevel )
         {
-          IZoomLevel tmpZ = _availableZoomLevels[k];
-          _availableZoomLevels[k] = _availableZoomLevels[l];
-          _availableZoomLevels[l] = tmpZ;
+          IZoomLevel tmpZ = _availableZoomLevels[i];
+          _availableZoomLevels[i] = _availableZoomLevels[i + 1];
+          _availableZoomLevels[i + 1] = tmpZ;
 
           ready = false;
         }
@@ -256,7 +254,7 @@ namespace SelnoVel.GeoTools
       }
 
       // For mobile phone maps the pixel size must be on a mobac zoom level
-      double correctPixelSize = 2.0037508342789244E7 / ( Math.Pow( 2.0, (double)(mobacZoomLevel - 1) ) * 256.0 );
+      double correctPixelSize = 2.0037508342789244E7 / ( Math.Pow( 2.0, mobacZoomLevel - 1 ) * 256.0 );
       double relativeError = Math.Abs( correctPixelSize - actualPixelSize ) / correctPixelSize;
 
       if ( relativeError < ROUNDING_TOLERANCE )
@@ -512,7 +510,7 @@ namespace SelnoVel.GeoTools
 
     public double latLowerRightDefault
     {
-      get { return 0.0; ; }
+      get { return 0.0; }
     }
 
     public double lonUpperLeftExtreme

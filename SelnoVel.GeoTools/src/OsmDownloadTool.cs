@@ -128,7 +128,7 @@ namespace SelnoVel.GeoTools
             {
                 raiseActionIndicationEvent("Will download now an osm file of the desired extent, which can take some time");
                 // Arguments go as left, bottom, right, top: ulx, lry, lrx, uly.
-                bool gotOsmMapSuccessfully = getOsmMapByOverlayApi(_outputFile, _ulx, _lry, _lrx, _uly);
+                bool gotOsmMapSuccessfully = getOsmMapByOverpassApi(_outputFile, _ulx, _lry, _lrx, _uly);
                 if (!gotOsmMapSuccessfully)
 				{
                     _logger.ErrorFormat("process(): Sorry had a problem to download the requested osm extent");
@@ -149,7 +149,7 @@ namespace SelnoVel.GeoTools
             return 0;
         }
 
-        private bool getOsmMapByOverlayApi(string file, double left, double bottom, double right, double top)
+        private bool getOsmMapByOverpassApi(string file, double left, double bottom, double right, double top)
         {
             byte[] requestContent = createXmlRequestContent(left, bottom, right, top);
             var myUri = new Uri(OSM_OVERPASS_API_URL);
@@ -179,7 +179,7 @@ namespace SelnoVel.GeoTools
             }
             catch (Exception e)
             {
-                _logger.ErrorFormat("getOsmMapByOverlayApi(): Exception = {0}", e.ToString());
+                _logger.ErrorFormat("getOsmMapByOverpassApi(): Exception = {0}", e.ToString());
                 return false;
             }
             // Download a file which size is less then 1000 - bad, since there must be a ocean somewhere in every file
@@ -187,7 +187,7 @@ namespace SelnoVel.GeoTools
             // A reply under 1000 bytes is taken as an error or empty answer rather than data.
             if (info.Length < 1000)
             {
-                _logger.ErrorFormat("getOsmMapByOverlayApi(): OSM responded with a file, that has a very small size! May be the Overpass API request is wrong!!!");
+                _logger.ErrorFormat("getOsmMapByOverpassApi(): OSM responded with a file, that has a very small size! May be the Overpass API request is wrong!!!");
                 return false;
             }
             return true;
@@ -247,7 +247,6 @@ namespace SelnoVel.GeoTools
             xtw.WriteEndElement();
             xtw.Flush();
             // ToArray returns a fresh buffer, so the array allocated here is replaced.
-            rawContent = new byte[ms.Length];
             rawContent = ms.ToArray();
             xtw.Close();
 

@@ -305,30 +305,30 @@ namespace SelnoVel.GeoTools
             string execDir = Assembly.GetExecutingAssembly().Location;
             execDir = Path.GetDirectoryName(execDir);
             // Prepare list of input files and geojson files
-            ArrayList fileList = new ArrayList();
+            ArrayList arguments = new ArrayList();
             // Argument order matters: options first, then terrain, then the metadata inputs and
             // the rules file, and finally the OSM input and output paths as the last two
             // positional arguments.
-            fileList.Add("/lowreslayers=yes");
-            fileList.Add("/compress=a");
-            fileList.Add("/project=m");
-            fileList.Add("/clip=yes");
+            arguments.Add("/lowreslayers=yes");
+            arguments.Add("/compress=a");
+            arguments.Add("/project=m");
+            arguments.Add("/clip=yes");
             // The extent is written as minX,minY,maxX,maxY. For example, ul=(10,50) and lr=(11,49)
             // give "/extent=10,49,11,50". The invariant culture makes sure '.' is the decimal
             // separator whatever the locale.
-            fileList.Add(string.Format(INVARIANT_CULTURE_INFO, "/extent={0},{1},{2},{3}", _ulx, _lry, _lrx, _uly));
+            arguments.Add(string.Format(INVARIANT_CULTURE_INFO, "/extent={0},{1},{2},{3}", _ulx, _lry, _lrx, _uly));
             // Terrain shadow
             if (_demDir != null && _demDir != "")
             {
                 // The DEM directory is passed twice, once after each /terrain= option, because
                 // each /usgs= belongs to the /terrain= option just before it. The first pass
                 // shades the terrain and the second produces heights.
-                fileList.Add("/interval=100");
-                fileList.Add("/terrain=shadow");
-                fileList.Add(String.Format("/usgs=\"{0}\"", _demDir));
-                fileList.Add("/sun=315");
-                fileList.Add("/terrain=height-feet");
-                fileList.Add(String.Format("/usgs=\"{0}\"", _demDir));
+                arguments.Add("/interval=100");
+                arguments.Add("/terrain=shadow");
+                arguments.Add(String.Format("/usgs=\"{0}\"", _demDir));
+                arguments.Add("/sun=315");
+                arguments.Add("/terrain=height-feet");
+                arguments.Add(String.Format("/usgs=\"{0}\"", _demDir));
             }
             // Simbols file - forest etc...
             if (xmlMetaFiles != null)
@@ -340,24 +340,24 @@ namespace SelnoVel.GeoTools
                         // Only the bare file name is passed. This resolves only because the
                         // metadata files are written into workingDir, which is also the process's
                         // current directory.
-                        fileList.Add(String.Format("/input=\"{0}\"", Path.GetFileName(xmlMetaFile)));
+                        arguments.Add(String.Format("/input=\"{0}\"", Path.GetFileName(xmlMetaFile)));
                     }
                 }
             }
             // Osm rules
             String rulesFile = String.Format("{0}\\standard.osm_to_ctm1_rules", execDir);
-            fileList.Add(String.Format("/input=\"{0}\"", rulesFile));
+            arguments.Add(String.Format("/input=\"{0}\"", rulesFile));
             // Input file
-            fileList.Add(String.Format("\"{0}\"", _osmFile));
+            arguments.Add(String.Format("\"{0}\"", _osmFile));
             // Output file
-            fileList.Add(String.Format("\"{0}\"", _cartoTypeFile));
-            string[] param1 = new string[fileList.Count];
-            fileList.CopyTo(param1);
+            arguments.Add(String.Format("\"{0}\"", _cartoTypeFile));
+            string[] argumentsArray = new string[arguments.Count];
+            arguments.CopyTo(argumentsArray);
             // Prepare which binary to execute
             String execMapMakerFile = Environment.Is64BitOperatingSystem ? "generate_map_data_type1_x64.exe" : "generate_map_data_type1.exe";
             String execFile = Path.Combine(execDir, execMapMakerFile);
 
-            int result = ProcessUtils.runProcess(true, execFile, workingDir, param1);
+            int result = ProcessUtils.runProcess(true, execFile, workingDir, argumentsArray);
             if (result != 0)
             {
                 _logger.ErrorFormat("createCartotypeFile(): Returned with exit code {0}", result);

@@ -833,7 +833,7 @@ namespace SelnoVel.GeoTools
             maxVertical = transformedY;
         }
 
-        private Boolean verifyExtemes()
+        private Boolean verifyExtremes()
         {
             // These are the accepted area bounds in degrees, and every corner must lie inside
             // them. The default area, 8.25 to 8.40 east by 45.95 to 46.05 north, fits.
@@ -844,25 +844,25 @@ namespace SelnoVel.GeoTools
 
             if ((_ulx < X_MIN) || (_lrx < X_MIN))
             {
-                _logger.ErrorFormat("verifyExtemes(): An x value is maller then {0}", X_MIN);
+                _logger.ErrorFormat("verifyExtremes(): An x value is maller then {0}", X_MIN);
                 return false;
             }
 
             if ((_ulx > X_MAX) || (_lrx > X_MAX))
             {
-                _logger.ErrorFormat("verifyExtemes(): An x value is larger then {0}", X_MAX);
+                _logger.ErrorFormat("verifyExtremes(): An x value is larger then {0}", X_MAX);
                 return false;
             }
 
             if ((_uly < Y_MIN) || (_lry < Y_MIN))
             {
-                _logger.ErrorFormat("verifyExtemes(): An y value is maller then {0}", Y_MIN);
+                _logger.ErrorFormat("verifyExtremes(): An y value is maller then {0}", Y_MIN);
                 return false;
             }
 
             if ((_uly > Y_MAX) || (_lry > Y_MAX))
             {
-                _logger.ErrorFormat("verifyExtemes(): An y value is larger then {0}", Y_MAX);
+                _logger.ErrorFormat("verifyExtremes(): An y value is larger then {0}", Y_MAX);
                 return false;
             }
 
@@ -885,7 +885,7 @@ namespace SelnoVel.GeoTools
                 return false;
             }
 
-            if (!verifyExtemes())
+            if (!verifyExtremes())
             {
                 return false;
             }
@@ -1003,31 +1003,31 @@ namespace SelnoVel.GeoTools
 
         private void unzip()
         {
-            Int32 minMajorTileNumber = 0;
+            Int32 minMajorXOffset = 0;
             Int32 minMajorYOffset = 0;
             // The corner (ulx, lry) gives the first major tile and row offset, the corner (lrx,
             // uly) the last; every tile and row in between is unpacked.
-            _tileNumberingScheme.getMajorOffset(_ulx, _lry, out minMajorTileNumber, out minMajorYOffset);
+            _tileNumberingScheme.getMajorOffset(_ulx, _lry, out minMajorXOffset, out minMajorYOffset);
 
-            Int32 maxMajorTileNumber = 0;
+            Int32 maxMajorXOffset = 0;
             Int32 maxMajorYOffset = 0;
-            _tileNumberingScheme.getMajorOffset(_lrx, _uly, out maxMajorTileNumber, out maxMajorYOffset);
+            _tileNumberingScheme.getMajorOffset(_lrx, _uly, out maxMajorXOffset, out maxMajorYOffset);
             
             for (Int32 majorOffsetY = minMajorYOffset; majorOffsetY <= maxMajorYOffset; majorOffsetY++)
             {
-                for (Int32 majorTileNumber = minMajorTileNumber; majorTileNumber <= maxMajorTileNumber; majorTileNumber++)
+                for (Int32 majorOffsetX = minMajorXOffset; majorOffsetX <= maxMajorXOffset; majorOffsetX++)
                 {
                     // Each major tile is unpacked as 16 raster subtiles, numbered 1 to 16 here.
                     for (Int32 minorTileNumber = 1; minorTileNumber <= 16; minorTileNumber++)
                     {
-                        String rasterFileName = _tileNumberingScheme.getRasterFileName(majorTileNumber, majorOffsetY, minorTileNumber);
+                        String rasterFileName = _tileNumberingScheme.getRasterFileName(majorOffsetX, majorOffsetY, minorTileNumber);
                         unzip(rasterFileName, RASTER_SUBDIR, new String[] { ".tif", ".tfw" });
                     }
 
-                    String demFileName = _tileNumberingScheme.getDemFileName(majorTileNumber, majorOffsetY);
+                    String demFileName = _tileNumberingScheme.getDemFileName(majorOffsetX, majorOffsetY);
                     unzip(demFileName, DEM10_SUBDIR, new String[] { ".asc" });
 
-                    String vectorFileName = _tileNumberingScheme.getVectorFileName(majorTileNumber, majorOffsetY);
+                    String vectorFileName = _tileNumberingScheme.getVectorFileName(majorOffsetX, majorOffsetY);
                     unzip(vectorFileName, VECTOR_SUBDIR, new String[] { "l_arc.", "_polygon." });
                 }
             }

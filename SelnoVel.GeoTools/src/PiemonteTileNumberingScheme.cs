@@ -55,7 +55,7 @@ namespace SelnoVel.GeoTools
 
         public PiemonteTileNumberingScheme()
         {
-            craeteMajorTileNumberList();
+            createMajorTileNumberList();
         
         }
 
@@ -123,8 +123,8 @@ namespace SelnoVel.GeoTools
             {
                 // Expects exactly three digits right after "_f"; fewer characters throw from
                 // Substring, non-digits throw from Convert.
-                String iMajTile = fileName.Substring(iFs + 2, 3);
-                majorTile = Convert.ToInt32(iMajTile);
+                String majorTileString = fileName.Substring(iFs + 2, 3);
+                majorTile = Convert.ToInt32(majorTileString);
             }
 
             else throw new Exception(String.Format("parseMajorTile(): Cant parse from file name {0}", fileName));
@@ -136,15 +136,15 @@ namespace SelnoVel.GeoTools
             int iFs = fileName.IndexOf("_s");
             if (iFs >= 0)
             {
-                String iMajTile = fileName.Substring(iFs + 2, 3);
+                String majorTileString = fileName.Substring(iFs + 2, 3);
 
-                majorTile = Convert.ToInt32(iMajTile);
+                majorTile = Convert.ToInt32(majorTileString);
 
-                string iMinTile = fileName.Substring(iFs + 5, 3);
+                string minorTileString = fileName.Substring(iFs + 5, 3);
 
                 // The three digits after the major number are the minor number times ten, matching
                 // the "* 10" in getRasterFileName; 010 gives 1, 160 gives 16.
-                minorTile = Convert.ToInt32(iMinTile)/10 ;
+                minorTile = Convert.ToInt32(minorTileString)/10 ;
             }
                         
             else throw new Exception(String.Format("parseMinorTile(): Cant parse from file name {0}", fileName));
@@ -194,10 +194,10 @@ namespace SelnoVel.GeoTools
         /// </summary>
         private int getMajorTile(int xMajorTileOffset, int yMajorTileOffset)
         {
-            int iMajorStart = MAJOR_TILE_NUMBERS[yMajorTileOffset, 0];
+            int iMajorStart = MAJOR_TILE_NUMBERS[yMajorTileOffset, TILE_START_COLUMN];
 
             // Inverse of getLowerLeftCoord: offset 3 in row 1 gives 224 + 3 - 1 = 226.
-            int iMajorTile = iMajorStart + xMajorTileOffset - MAJOR_TILE_NUMBERS[yMajorTileOffset, 2];
+            int iMajorTile = iMajorStart + xMajorTileOffset - MAJOR_TILE_NUMBERS[yMajorTileOffset, TILE_X_OFFSET];
 
             return iMajorTile;
         }
@@ -220,7 +220,7 @@ namespace SelnoVel.GeoTools
         /// <summary>
         /// Lists every valid major tile number, row by row in table order.
         /// </summary>
-        private void craeteMajorTileNumberList()
+        private void createMajorTileNumberList()
         {
             _majorTileNumberList = new List<int>();
 

@@ -24,29 +24,29 @@ namespace SelnoVel.GeoTools
             double mapy = 0.0;
             double pixelx = 0.0;
             double pixely = 0.0;
-            int enableStart = 0;
-            int enableLen = 0;
+            int cellStart = 0;
+            int cellEnd = 0;
 
-            enableStart = 0;
-            enableLen = line.IndexOf(",");
-            String cell = line.Substring(enableStart, enableLen - enableStart);
+            cellStart = 0;
+            cellEnd = line.IndexOf(",");
+            String cell = line.Substring(cellStart, cellEnd - cellStart);
             mapx = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
 
-            enableStart = enableLen + 1;
-            enableLen = line.IndexOf(",", enableStart);
-            cell = line.Substring(enableStart, enableLen - enableStart);
+            cellStart = cellEnd + 1;
+            cellEnd = line.IndexOf(",", cellStart);
+            cell = line.Substring(cellStart, cellEnd - cellStart);
             mapy = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
-            enableStart = enableLen + 1;
-            enableLen = line.IndexOf(",", enableStart);
-            cell = line.Substring(enableStart, enableLen - enableStart);
+            cellStart = cellEnd + 1;
+            cellEnd = line.IndexOf(",", cellStart);
+            cell = line.Substring(cellStart, cellEnd - cellStart);
             pixelx = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
-            enableStart = enableLen + 1;
-            enableLen = line.IndexOf(",", enableStart);
-            cell = line.Substring(enableStart, enableLen - enableStart);
+            cellStart = cellEnd + 1;
+            cellEnd = line.IndexOf(",", cellStart);
+            cell = line.Substring(cellStart, cellEnd - cellStart);
             pixely = Convert.ToDouble(cell, CultureInfo.InvariantCulture);
-            enableStart = enableLen + 1;
-            enableLen = line.Length;
-            cell = line.Substring(enableStart, enableLen - enableStart);
+            cellStart = cellEnd + 1;
+            cellEnd = line.Length;
+            cell = line.Substring(cellStart, cellEnd - cellStart);
             int iEnable = Convert.ToInt32(cell);
 
 

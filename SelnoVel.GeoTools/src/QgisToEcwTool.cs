@@ -32,7 +32,7 @@ namespace SelnoVel.GeoTools
         /// <summary>
         /// Rounds a double up to the next integer
         /// </summary>
-        private int getBigestInteger(double val)
+        private int roundUp(double val)
         {
             // Whole values stay as they are, so an exact fit adds no extra tile: 8192 / 4096 gives
             // 2 tiles, 8193 / 4096 gives 3.
@@ -244,8 +244,8 @@ namespace SelnoVel.GeoTools
             // a width of 12000 m at 1.25 m per pixel and 4096 pixels per tile gives 12000 / 5120 =
             // 2.34, so 3 tiles.
             // The counts go by whole pixels, so less than a pixel beyond a multiple adds no tile.
-            int xTileNr = getBigestInteger(Math.Floor((_xRightMargin - _xLeftMargin) / _xPixelSize) / X_PIXEL_NR_PER_TILE);
-            int yTileNr = getBigestInteger(Math.Floor((_yUpperMargin - _yLowerMargin) / _yPixelSize) / Y_PIXEL_NR_PER_TILE);
+            int xTileNr = roundUp(Math.Floor((_xRightMargin - _xLeftMargin) / _xPixelSize) / X_PIXEL_NR_PER_TILE);
+            int yTileNr = roundUp(Math.Floor((_yUpperMargin - _yLowerMargin) / _yPixelSize) / Y_PIXEL_NR_PER_TILE);
 
             _logger.InfoFormat("createTiles(): Number of tiles in x/y are {0}/{1}",
                 xTileNr,
@@ -303,9 +303,9 @@ namespace SelnoVel.GeoTools
         {
             // First get a PNG tile from mapserver
 
-            string ImageExtension = getExtension(_imageFormat);
+            string imageExtension = getExtension(_imageFormat);
 
-            string pngFile = String.Format("{0}\\{1}.{2}", _tempDir, tileName, ImageExtension);
+            string pngFile = String.Format("{0}\\{1}.{2}", _tempDir, tileName, imageExtension);
             // Tiles that already exist are skipped, so a rerun only renders what is missing. A
             // half-written image from a crash would also be skipped.
             if (!File.Exists(pngFile))

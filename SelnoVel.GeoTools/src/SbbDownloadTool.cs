@@ -87,8 +87,7 @@ namespace SelnoVel.GeoTools
         }
         private string getField(string line)
         {
-            string s = line;
-            string[] parts = s.Split(new char[]{';'});
+            string[] parts = line.Split(new char[]{';'});
             if(parts == null)
             {
                 return null;

@@ -31,12 +31,12 @@ namespace SelnoVel.GeoTools
             try
             {
                 var response = (HttpWebResponse)webRequest.GetResponse();
-                Stream stream1 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 // The pages are read as ISO-8859-1. Using another encoding would garble accented
                 // Italian names.
                 Encoding encode = System.Text.Encoding.GetEncoding("iso-8859-1");
                 // Pipes the stream to a higher level stream reader with the required encoding format. 
-                StreamReader readStream = new StreamReader(stream1, encode);
+                StreamReader readStream = new StreamReader(responseStream, encode);
 
                     
                 HutWaypoint wp = new CaiHutWaypoint(url, id, readStream);

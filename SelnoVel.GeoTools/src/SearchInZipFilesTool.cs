@@ -137,7 +137,7 @@ namespace SelnoVel.GeoTools
       private int getNumberFiles(string dir)
       {
          // This pass only counts files to give the progress total, and it must use the same
-         // patterns, skips and recursion as seachInFiles so that the progress ends at the total.
+         // patterns, skips and recursion as searchInFiles so that the progress ends at the total.
          int numberOfFiles = 0;
 
          // Retrieve all zip-files from the search directory
@@ -200,7 +200,7 @@ namespace SelnoVel.GeoTools
       /// <summary>
       /// Method searches for the search text in the files contained in the zip files
       /// </summary>
-      private int seachInFiles(string dir)
+      private int searchInFiles(string dir)
       {
          int numberOfSearchTextsFound = 0;
 
@@ -239,7 +239,7 @@ namespace SelnoVel.GeoTools
             {
                // A failure part way through an archive keeps the hits already counted from it but
                // loses the rest of its files, so progress may stop short of the total.
-               _logger.WarnFormat("seachInFiles(): Couldn't unzip the zipFile {0}", zipFile);
+               _logger.WarnFormat("searchInFiles(): Couldn't unzip the zipFile {0}", zipFile);
                continue;
             }
          }
@@ -255,7 +255,7 @@ namespace SelnoVel.GeoTools
 
          foreach (string subDir in subDirs)
          {
-            numberOfSearchTextsFound += seachInFiles(subDir);
+            numberOfSearchTextsFound += searchInFiles(subDir);
          }
 
          // End of method execution
@@ -394,7 +394,7 @@ namespace SelnoVel.GeoTools
          raiseProgressIndicationEvent();
 
          // Search in matching zip files in the search directory
-         int numberOfSearchTextsFound = seachInFiles(_searchDirectory);
+         int numberOfSearchTextsFound = searchInFiles(_searchDirectory);
 
          // Announce result
          raiseActionIndicationEvent(string.Format("Found the search text \"{0}\" {1} times", _searchText, numberOfSearchTextsFound));
